@@ -1,0 +1,25 @@
+/*
+ * Phase whose every tick hands the session to the owner's Matchmaker.TickConvergePoll. Enter and
+ * Exit do nothing, so the phase keeps no state of its own.
+ */
+namespace PeakCSR
+{
+    public sealed class WaitingPhase : IMatchPhase
+    {
+        private readonly MatchCoordinator _owner;
+
+        public WaitingPhase(MatchCoordinator owner)
+        {
+            _owner = owner;
+        }
+
+        public void Enter(MatchSession session) { }
+
+        public void Tick(MatchSession session)
+        {
+            _owner.Matchmaker.TickConvergePoll(session);
+        }
+
+        public void Exit(MatchSession session) { }
+    }
+}
