@@ -585,7 +585,7 @@ namespace PeakCSR
                         plugin.PreferChineseUi.Value = i == 0;
                         // Both the stored preference and the live CsrLoc language are set, so they
                         // agree.
-                        CsrLoc.Current = i == 0 ? CsrLanguage.Chinese : CsrLanguage.English;
+                        CsrLoc.Current = i == 0 ? CsrLanguage.ZhCn : CsrLanguage.EnUs;
                     }, 130f);
 
                 // BeginCapture is passed as the key row's callback; it receives the config entry

@@ -95,7 +95,7 @@ namespace PeakCSR
                 List<string> unknown;
                 VanillaItemBaseline.Verdict verdict =
                     VanillaItemBaseline.Check(version, names, out unknown);
-                if (verdict == VanillaItemBaseline.Verdict.NoBaseline)
+                if (verdict == VanillaItemBaseline.Verdict.Unavailable)
                 {
                     PcsrLog.LogInfo("[PeakCSR] 道具数据库快照: 版本 " + version + " 无对应基线, 跳过判定"
                         + " (本次共 " + names.Count + " 个道具)。");
@@ -106,7 +106,7 @@ namespace PeakCSR
                     return;
                 }
 
-                // Any verdict other than NoBaseline or Clean falls through and is reported as
+                // Any verdict other than Unavailable or Clean falls through and is reported as
                 // unknown names.
                 if (verdict == VanillaItemBaseline.Verdict.Clean)
                 {

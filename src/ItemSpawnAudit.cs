@@ -114,8 +114,8 @@ namespace PeakCSR
             List<string> unknown;
             VanillaItemBaseline.Verdict verdict =
                 VanillaItemBaseline.Check(gameVersion, new[] { normalized }, out unknown);
-            if (verdict == VanillaItemBaseline.Verdict.NoBaseline) return;
-            // NoBaseline and Clean both end here; only Suspicious continues.
+            if (verdict == VanillaItemBaseline.Verdict.Unavailable) return;
+            // Unavailable and Clean both end here; only Suspicious continues.
             if (verdict != VanillaItemBaseline.Verdict.Suspicious) return;
 
             // A null or empty caller means a game frame was reached first or no frame could be

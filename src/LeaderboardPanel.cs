@@ -251,9 +251,9 @@ namespace PeakCSR
                 {
                     string updated = svc != null ? CloudLadderClient.FormatRefreshClock(svc.LastRefreshedAtMs) : "--:--:--";
                     int pending = svc != null ? svc.PendingReportCount : 0;
-                    // Until the sync is Ready, the service's own status text is shown (empty if
-                    // null); once Ready, the line reports how many entries the board holds.
-                    string st = svc != null && svc.Status.Kind != LadderSyncService.SyncKind.Ready
+                    // Until the sync is Updated, the service's own status text is shown (empty if
+                    // null); once Updated, the line reports how many entries the board holds.
+                    string st = svc != null && svc.Status.Kind != LadderSyncService.CloudStatusKind.Updated
                         ? (svc.CloudStatus ?? "")
                         : CsrLoc.T("cloud.updated", boardCount);
                     _lblMeta.text = st + "   " + CsrLoc.T("win.queue.refreshed", updated)

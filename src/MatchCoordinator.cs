@@ -982,7 +982,7 @@ namespace PeakCSR
             // The loss is always settled locally with the forfeit reason, whichever gateway path
             // was taken.
             Gateway.PushSystemChat(CsrLoc.T("chat.forfeit.self"));
-            Settlement.ConcludeMatch(session, isWin: false, reason: CsrLoc.T("status.loss.forfeit"));
+            Settlement.ConcludeMatch(session, iWon: false, reason: CsrLoc.T("status.loss.forfeit"));
         }
 
         // 离开房间并释放资源，回到空闲 Idle 状态 (供大厅 UI 调用)

@@ -313,7 +313,7 @@ namespace PeakCSR
                 if (!session.ObservingDisconnect)
                 {
                     PcsrLog.LogWarning("[PeakCSR] 我方已登顶但登顶宣告尚未送达对手，暂不判胜: 双方此刻都在盲判，先等送达或进入观察窗。");
-                    _owner.Guardian.BeginDisconnectObservation(session, "peak not delivered", self: false);
+                    _owner.Guardian.BeginDisconnectObservation(session, "peak not delivered", requireLiveEvidence: false);
                 }
                 return;
             }
@@ -495,7 +495,7 @@ namespace PeakCSR
             session.MyRerollVoteActive = false;
             session.OppRerollVoteActive = false;
             // 终局音效。作废局不播放。
-            if (!isVoid) PcsrSfx.Play(iWon ? PcsrSfxId.Victory : PcsrSfxId.Defeat);
+            if (!isVoid) PcsrSfx.Play(iWon ? PcsrSfxId.MatchWin : PcsrSfxId.MatchLose);
 
             // 非作废局用最新上报进度取一次 max；我方登顶时进度记为 1。
             if (!isVoid)

@@ -349,7 +349,7 @@ namespace PeakCSR
             // Any active practice phase other than Idle or Switching hides all five buttons and
             // returns before the forfeit gate check, so the gate is never reopened during such a
             // phase.
-            if (pr != null && pr.IsActive && pr.Phase != PeakCSR.Practice.PracticePhase.Idle
+            if (pr != null && pr.IsActive && pr.Phase != PeakCSR.Practice.PracticePhase.Inactive
                 && pr.Phase != PeakCSR.Practice.PracticePhase.Switching)
             {
                 UiKit.SetActive(_btnAction, false);

@@ -169,7 +169,7 @@ namespace PeakCSR
                 bool allowlistEverLoaded = _allowlistEverLoaded;
 
                 ModAllowlistState state = allowlistEverLoaded
-                    ? ModAllowlistState.Ready
+                    ? ModAllowlistState.Loaded
                     : ModAllowlistState.NotReady;
 
                 List<ModViolation> found;

@@ -813,9 +813,9 @@ namespace PeakCSR
                 if (__instance == null) return;
                 // Masking stops once the gate reports the map revealed; from then on the label
                 // keeps whatever RefreshContent wrote.
-                if (!RankedPeak.Ui.Native.PcsrLiveRaceGate.IsPcsrRoom()) return;
+                if (!PcsrLiveRaceGate.IsPcsrRoom()) return;
                 if (MapRevealGate.IsRevealed()) return;
-                var race = RankedPeak.Ui.Native.PcsrLiveRaceGate.CurrentRace;
+                var race = PcsrLiveRaceGate.CurrentRace;
                 if (race == null) return;
 
                 var label = MetaLabel(__instance);
@@ -907,7 +907,7 @@ namespace PeakCSR
                 // Casting to object compares against real null, bypassing Unity's overloaded
                 // equality for destroyed objects.
                 if ((object)__instance == null || race == null) return;
-                if (!RankedPeak.Ui.Native.PcsrLiveRaceGate.IsPcsrRoom()) return;
+                if (!PcsrLiveRaceGate.IsPcsrRoom()) return;
                 if (MapRevealGate.IsRevealed()) return;
 
                 var label = InfoLabel(__instance);
@@ -971,9 +971,9 @@ namespace PeakCSR
             {
                 if (boardingPass == null) return;
                 if (boardingPass.ascentDesc == null) return;
-                if (!RankedPeak.Ui.Native.PcsrLiveRaceGate.IsPcsrRoom()) return;
+                if (!PcsrLiveRaceGate.IsPcsrRoom()) return;
                 if (MapRevealGate.IsRevealed()) return;
-                var race = RankedPeak.Ui.Native.PcsrLiveRaceGate.CurrentRace;
+                var race = PcsrLiveRaceGate.CurrentRace;
                 if (race == null) return;
                 // Uses the gate's current race, not any value passed to ShowRaceInfo.
                 boardingPass.ascentDesc.text = MapRevealMask.MaskAll(boardingPass.ascentDesc.text, race);
@@ -1002,7 +1002,7 @@ namespace PeakCSR
             try
             {
                 if (entry == null || string.IsNullOrEmpty(__result)) return;
-                if (!RankedPeak.Services.RoomMagicCodec.IsCurrentCsrMagicMs(entry.AutoEndMs)) return;   // 非 CSR 魔法的房间不改
+                if (!RoomMagicCodec.IsCurrentCsrMagicMs(entry.AutoEndMs)) return;   // 非 CSR 魔法的房间不改
                 // Unrated CSR rooms keep their map fields visible in the browser.
                 if (!IsRated(entry.AutoEndMs)) return;
 
@@ -1037,7 +1037,7 @@ namespace PeakCSR
             PcsrRuleFormat format;
             int ascent;
             bool rated;
-            RankedPeak.Services.RoomMagicCodec.ParseMagicAutoEndMs(autoEndMs, out format, out ascent, out rated);
+            RoomMagicCodec.ParseMagicAutoEndMs(autoEndMs, out format, out ascent, out rated);
             return rated;
         }
     }

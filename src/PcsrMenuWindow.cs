@@ -102,7 +102,7 @@ namespace PeakCSR
             var mc = MatchCoordinator.Instance;
             var pr = PeakCSR.Practice.PracticeCoordinator.Instance;
             bool enterGame =
-                (pr != null && pr.IsActive && pr.Phase != PeakCSR.Practice.PracticePhase.Idle
+                (pr != null && pr.IsActive && pr.Phase != PeakCSR.Practice.PracticePhase.Inactive
                  && pr.Phase != PeakCSR.Practice.PracticePhase.Switching)
                 || (mc != null && mc.IsInGamePhase);
             // Outside a game phase and outside active practice the latch clears, so the next entry
@@ -129,7 +129,7 @@ namespace PeakCSR
             if (_window.Subtitle != null)
                 _window.Subtitle.text = CsrLoc.T("win.subtitle");
             if (_langBtnLabel != null)
-                _langBtnLabel.text = CsrLoc.Current == CsrLoc.Lang.Zh ? "中文 / EN" : "EN / 中文";
+                _langBtnLabel.text = CsrLoc.Current == CsrLanguage.ZhCn ? "中文 / EN" : "EN / 中文";
             // 窗口打开时立即刷新各面板文案。
             if (_open)
                 RefreshAll();

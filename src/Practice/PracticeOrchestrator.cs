@@ -334,7 +334,7 @@ namespace PeakCSR.Practice
         /// </summary>
         private void TickRunning()
         {
-            // 本机这一局已经打完 (核心已进入 FinishedState): 不再后台匹配排位房, 收起练习状态
+            // 本机这一局已经打完 (核心已进入 Finished): 不再后台匹配排位房, 收起练习状态
             if (IsLocalRunFinished())
             {
                 PcsrLog.LogInfo("[PeakCSR] 练习局已结束, 停止后台匹配探针。");
@@ -902,7 +902,7 @@ namespace PeakCSR.Practice
         }
 
         /// <summary>
-        /// 本机这一局是否已经打完 (核心 RaceTimer 进入 FinishedState)。
+        /// 本机这一局是否已经打完 (核心 RaceTimer 进入 Finished)。
         /// 用来阻止已结束的练习局继续后台排队/静默切换进排位房。
         /// </summary>
         private static bool IsLocalRunFinished()
@@ -912,7 +912,7 @@ namespace PeakCSR.Practice
             {
                 RankedPeak.Timer.RaceTimer timer = RankedPeak.Timer.RaceTimer.Instance;
                 if (timer == null) return false;
-                return timer.State == RankedPeak.Timer.TimerState.FinishedState;
+                return timer.State == RankedPeak.Timer.TimerState.Finished;
             }
             catch
             {
