@@ -1063,6 +1063,8 @@ namespace PeakCSR
             _currentSession = new MatchSession(
                 Gateway, format, normalized, rated, Time.realtimeSinceStartup, NotifyStateChanged)
             { StrictRulesetJoin = strictRuleset, PendingFormat = format, PendingAscent = normalized };
+            _currentSession.AttachSettlement(Settlement);
+            MatchTeardownService.EnsureInitialized();
 
             // 换图重开 (Immediate 模式): 把期望的对手 SteamId 写进新会话。
             if (TryTakeRematchExpectation(format, normalized, rated, _currentSession))

@@ -1,0 +1,76 @@
+// Stand-in for UnityEngine.Time (Unity engine): a clock advanced only by StandInPlayerLoop.Frame.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>Engine clock. Every value moves only when StandInPlayerLoop.Frame runs (realtimeSinceStartup included).</summary>
+    public static class Time
+    {
+        private static double s_Time;
+        private static double s_UnscaledTime;
+        private static double s_RealTime;
+        private static double s_LevelLoadTime;
+        private static float s_DeltaTime;
+        private static float s_UnscaledDeltaTime;
+        private static float s_SmoothDeltaTime;
+        private static int s_FrameCount;
+        private static float s_TimeScale = 1f;
+
+        public static float time { get { return (float)s_Time; } }
+        public static double timeAsDouble { get { return s_Time; } }
+        public static float unscaledTime { get { return (float)s_UnscaledTime; } }
+        public static double unscaledTimeAsDouble { get { return s_UnscaledTime; } }
+        public static float deltaTime { get { return s_DeltaTime; } }
+        public static float unscaledDeltaTime { get { return s_UnscaledDeltaTime; } }
+        public static float smoothDeltaTime { get { return s_SmoothDeltaTime; } }
+        public static float realtimeSinceStartup { get { return (float)s_RealTime; } }
+        public static double realtimeSinceStartupAsDouble { get { return s_RealTime; } }
+        public static float timeSinceLevelLoad { get { return (float)(s_Time - s_LevelLoadTime); } }
+        public static double timeSinceLevelLoadAsDouble { get { return s_Time - s_LevelLoadTime; } }
+        public static int frameCount { get { return s_FrameCount; } }
+        public static int renderedFrameCount { get { return s_FrameCount; } }
+        public static float fixedTime { get { return (float)s_Time; } }
+        public static double fixedTimeAsDouble { get { return s_Time; } }
+        public static float fixedUnscaledTime { get { return (float)s_UnscaledTime; } }
+        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
+        public static bool inFixedTimeStep { get { return false; } }
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float maximumDeltaTime { get; set; } = 0.33333334f;
+        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
+        public static int captureFramerate { get; set; }
+        public static float captureDeltaTime { get; set; }
+
+        public static float timeScale
+        {
+            get { return s_TimeScale; }
+            set
+            {
+                if (value < 0f || float.IsNaN(value)) throw new ArgumentException("Time.timeScale can't be negative.");
+                s_TimeScale = value;
+            }
+        }
+
+        internal static void Advance(float dt)
+        {
+            s_FrameCount++;
+            s_UnscaledDeltaTime = dt;
+            s_UnscaledTime += dt;
+            s_RealTime += dt;
+            s_DeltaTime = dt * s_TimeScale;
+            s_Time += s_DeltaTime;
+            s_SmoothDeltaTime = s_FrameCount <= 1 ? s_DeltaTime : s_SmoothDeltaTime + (s_DeltaTime - s_SmoothDeltaTime) * 0.2f;
+        }
+
+        internal static void MarkLevelLoaded() { s_LevelLoadTime = s_Time; }
+
+        internal static void ResetStandIn()
+        {
+            s_Time = s_UnscaledTime = s_RealTime = s_LevelLoadTime = 0;
+            s_DeltaTime = s_UnscaledDeltaTime = s_SmoothDeltaTime = 0f;
+            s_FrameCount = 0;
+            s_TimeScale = 1f;
+            fixedDeltaTime = 0.02f;
+            maximumDeltaTime = 0.33333334f;
+        }
+    }
+}
