@@ -744,6 +744,7 @@ namespace PeakCSR
             {
                 bool sfin = self.State == "finished";
                 SelfProgress = self.Progress;
+                ProgressMonotonicState.Correct(self.Progress, sfin);
                 // A report of 0.999 or more counts toward the best mark only once the player is
                 // finished. Example: best 0.8 and an unfinished 0.9995 leaves 0.8, while a
                 // finished 1.0 sets 1.0. With best 1.0, an unfinished report of 0.4 drops the best

@@ -11,9 +11,11 @@
  * loading, counting down or running marks the session's EnteredMatchScene fields, and leaving a
  * match scene calls MatchCoordinator.OnLeftMatchScene. A small persistent object also re-checks the
  * active scene every frame, so a session that reaches the loading state only after its map became
- * active is still marked.
+ * active is still marked. The game's pause-menu "main menu" button is hooked too: before the game
+ * leaves the map, a match in progress is announced as a voluntary leave (LEAVE packet, local loss).
  */
 using System;
+using HarmonyLib;
 using Photon.Pun;
 using RankedPeak.Services;
 using UnityEngine;
@@ -328,6 +330,26 @@ namespace PeakCSR
             private void Update()
             {
                 Tick();
+            }
+        }
+    }
+
+    /// <summary>
+    /// 游戏暂停菜单「返回主菜单」: 离开地图前先走 AnnounceVoluntaryLeave (对局中途退出广播 LEAVE 并判负)。
+    /// </summary>
+    [HarmonyPatch(typeof(PauseMenuHandler), nameof(PauseMenuHandler.ReturnToMainMenu))]
+    public static class PauseMenuLeavePatch
+    {
+        public static void Prefix()
+        {
+            try
+            {
+                var coordinator = MatchCoordinator.Instance;
+                if (coordinator != null) coordinator.AnnounceVoluntaryLeave();
+            }
+            catch (Exception e)
+            {
+                PcsrLog.LogWarning("[PeakCSR] 暂停菜单退出时宣告离场失败: " + e.Message);
             }
         }
     }

@@ -214,6 +214,8 @@ public static class StandInGame
         camGo.AddComponent<Camera>();
         camGo.AddComponent<MainCamera>();
 
+        new GameObject("PauseMenuHandler").AddComponent<PauseMenuHandler>();
+
         BuildLocalCharacter(RoutePoint(0));
         Debug.Log("[Game] level " + sceneName + " built: " + string.Join(" > ", biomes));
     }
