@@ -132,6 +132,59 @@ namespace PeakCSR.Tests
         }
     }
 
+    /// <summary>Two players (Alice and Bob, two Steam ids) against the stand-in servers.</summary>
+    public class Duel : IDisposable
+    {
+        public const string AliceId = "76561190000000001";
+        public const string BobId = "76561190000000002";
+        public ServersFixture Servers { get; private set; }
+        public HostProcess A { get; private set; }
+        public HostProcess B { get; private set; }
+
+        public Duel() : this(new ServersFixture()) { }
+
+        public Duel(ServersFixture servers)
+        {
+            Servers = servers;
+            A = new HostProcess("Alice", AliceId, servers);
+            B = new HostProcess("Bob", BobId, servers);
+            foreach (HostProcess p in new[] { A, B })
+            {
+                p.WaitFor(@"音效预热完成", 30);
+                int mark = p.Mark;
+                p.Do("key F10");
+                p.WaitFor(@"ui_open", 10, mark);
+            }
+        }
+
+        /// <summary>A queues first (and creates the room), then B queues and joins it; returns when both verified the handshake.</summary>
+        public void Meet(string formatButton = "BtnStandard")
+        {
+            int a = A.Mark, b = B.Mark;
+            A.Do("click " + formatButton);
+            A.Do("click BtnAction");
+            A.WaitFor(@"已进入排位房间", 30, a);
+            B.Do("click " + formatButton);
+            B.Do("click BtnAction");
+            A.WaitFor(@"对手握手校验成功", 40, a);
+            B.WaitFor(@"对手握手校验成功", 40, b);
+        }
+
+        /// <summary>Waits until both race timers run (after the countdown).</summary>
+        public void WaitRunning()
+        {
+            A.WaitFor(@"started: timer running", 60);
+            B.WaitFor(@"started: timer running", 60);
+        }
+
+        public virtual void Dispose()
+        {
+            A.Dispose();
+            B.Dispose();
+            Servers.Dispose();
+        }
+    }
+
     /// <summary>One player in this process on the engine's stepped clock (for single-player jobs).</summary>
     public static class Game
     {
