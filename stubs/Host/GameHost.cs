@@ -78,8 +78,9 @@ namespace Host
             Directory.CreateDirectory(Path.Combine(Options.Dir, "BepInEx", "config"));
             Copy(Path.Combine(source, "RankedPeak.dll"), Path.Combine(plugins, "RankedPeak", "RankedPeak.dll"));
             Copy(Path.Combine(source, "PeakCSR.dll"), Path.Combine(plugins, PluginFolder, "PeakCSR.dll"));
+            // The sound files come with a fresh install only: an installed audio folder stays as the player left it.
             string audio = Path.Combine(source, "audio");
-            if (Directory.Exists(audio))
+            if (Directory.Exists(audio) && !Directory.Exists(Path.Combine(plugins, PluginFolder, "audio")))
                 foreach (string f in Directory.GetFiles(audio))
                     Copy(f, Path.Combine(plugins, PluginFolder, "audio", Path.GetFileName(f)));
         }
