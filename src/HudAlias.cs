@@ -764,14 +764,14 @@ public static class RaceBoardNamePatch
             return null;
         }
         string repl = HudAlias.DisplayNameFor(orig, steamId);
-        if (string.IsNullOrEmpty(repl) || string.Equals(repl, orig, StringComparison.Ordinal))
-        {
-            return null;
-        }
-        // 主播模式下对手名再换成固定化名。
+        // 主播模式下对手名再换成固定化名 (also when the opponent has no nickname yet).
         if (HudAlias.ShouldAlias() && !HudAlias.IsSelfName(orig))
         {
             repl = HudAlias.ForPlayer(PcsrLiveRaceGate.CurrentRace, orig);
+        }
+        if (string.IsNullOrEmpty(repl) || string.Equals(repl, orig, StringComparison.Ordinal))
+        {
+            return null;
         }
         // orig.Length is the length of the prefix already confirmed by StartsWith, so Substring
         // stays in range.

@@ -63,8 +63,8 @@ public static class MapRevealGate
 
     private static bool IsSessionRevealed(MatchSession s)
     {
-        // Every pending stage up to transport binding hides; any other state reveals. For example,
-        // ArmPending returns false, so Mask yields HiddenText.
+        // Every pending stage and every flow state before settlement hides; Finished and Idle
+        // reveal. For example, ArmPending returns false, so Mask yields HiddenText.
         return s.State switch
         {
             CsMatchState.QueueIntentPending or
@@ -72,6 +72,9 @@ public static class MapRevealGate
             CsMatchState.AssemblyPending or
             CsMatchState.ArmPending or
             CsMatchState.TransportBoundPending => false,
+            // 盲打：结算前全程隐藏 (the session flow never sets the pending states above).
+            CsMatchState.SearchingLobby or CsMatchState.WaitingOpponent or CsMatchState.LoadingLevel or
+            CsMatchState.Countdown or CsMatchState.Running => false,
             _ => true
         };
     }
