@@ -230,7 +230,9 @@ namespace PeakCSR
 
         private void OnOpenFullClicked()
         {
-            if (!ClickGuard.Allow("board.refresh", 3f)) return;
+            // Its own key: "board.refresh" is the board's open-and-refresh limit, which this click
+            // would otherwise use up before the board's opening pull.
+            if (!ClickGuard.Allow("board.open_full", 3f)) return;
             _host.OpenFullBoard();
         }
 

@@ -28,7 +28,7 @@ public static class MapRevealGate
     public static string RouteText =>
         CsrLoc.T(RouteKey) is { Length: > 0 } L ? L : "已隐藏路线";
 
-    /// <summary>有活动比赛时：确认中隐藏，其余可见；否则按当前比赛状态判定。</summary>
+    /// <summary>有活动比赛时：结算前隐藏，结算后可见；否则按当前比赛状态判定。</summary>
     public static bool IsRevealed()
     {
         // When there is no coordinator instance, both the session check and the queue-window check

@@ -1,6 +1,7 @@
 // Stand-in for the climbing game itself (its scenes and the player's input): builds the main menu page
-// in the "Title"/"MainMenu" scenes and a plain level in every "Level_N" scene, and offers the moves the
-// host's commands make (climb, light a campfire, summit, die, play dead, spawn an item, describe).
+// in the "Title"/"MainMenu" scenes (and goes online to Photon there) and a plain level in every "Level_N"
+// scene, and offers the moves the host's commands make (climb, light a campfire, summit, die, play dead,
+// spawn an item, describe).
 // Every value in the level comes from these moves; nothing is scripted.
 using System;
 using System.Collections.Generic;
@@ -80,6 +81,8 @@ public static class StandInGame
         if (name == "Title" || name == "MainMenu")
         {
             BuildMainMenu();
+            // The main menu goes online (Photon's master server) unless the client is connected or offline.
+            if (!PhotonNetwork.IsConnected) NetworkingUtilities.ConnectToNetwork(null, false);
         }
         else if (name.StartsWith("Level_", StringComparison.Ordinal))
         {

@@ -402,13 +402,11 @@ namespace RankedPeak.Services
             return null;
         }
 
-        /// <summary>Stores, uploads and (in a race) reports a finished run.</summary>
+        /// <summary>Uploads and (in a race) reports a finished run (the timer has stored it already).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ReportFinish(RunRecord record)
         {
             if (record == null) return;
-            long delta;
-            RunStorageService.AddRun(record, out delta);
             RunUploadService.Instance?.Upload(record);
             RaceInfo r = CurrentRace;
             if (r != null && !string.IsNullOrEmpty(record.InviteCode) && record.InviteCode == r.InviteCode)

@@ -1,8 +1,8 @@
 // Stand-in for the race add-on's race timer (the race add-on the plug-in builds on): times the local
 // climber's run in a level. In a race it follows the race server's clock (countdown, then running from
 // the start); a solo run runs from the moment the level is ready. It records a split whenever the climber
-// completes a biome, counts what it sees about the run, and on the win hands the finished run to
-// RaceService.ReportFinish.
+// completes a biome, counts what it sees about the run, and on the win stores the finished run
+// (RunStorageService.AddRun) and hands it to RaceService.ReportFinish.
 using System;
 using System.Collections.Generic;
 using RankedPeak.Models;
@@ -282,6 +282,9 @@ namespace RankedPeak.Timer
             };
             LastRun = record;
             RankedPeakPlugin.Log?.LogInfo("run finished in " + _frozenMs + " ms (" + _splits.Count + " splits)");
+            // The run is stored (and its PB delta known) before it is uploaded and reported.
+            long pbDelta;
+            RunStorageService.AddRun(record, out pbDelta);
             RaceService.Instance?.ReportFinish(record);
         }
 
