@@ -264,4 +264,48 @@ namespace PeakCSR.Tests
             public override void WriteLine(string value) { _a.WriteLine(value); lock (_b) _b.WriteLine(value); }
         }
     }
+
+    /// <summary>F11: a third player in the Photon room of a running match voids it (Alice in this process, Bob a host).</summary>
+    public class GuardIntruderTests
+    {
+        [Fact]
+        public void ThirdPlayerInTheMatchRoomVoidsTheMatchAndLeavesTheRoom()
+        {
+            using (var servers = new ServersFixture())
+            using (var bob = new HostProcess("Bob", Duel.BobId, servers))
+            {
+                bob.WaitFor(@"音效预热完成", 30);
+                MatchFlowSteps.OpenMenu(bob);
+                Host.GameHost alice = Game.Boot("Alice", servers);
+                try
+                {
+                    MatchFlowLeaveMapTests.RunReal(() => false, 3);
+                    alice.Execute("key F10");
+                    MatchFlowLeaveMapTests.RunReal(() => false, 1);
+                    alice.Execute("click BtnAction");
+                    MatchSession s = null;
+                    Assert.True(MatchFlowLeaveMapTests.RunReal(() => (s = MatchCoordinator.Instance.CurrentSession) != null
+                        && s.State == CsMatchState.WaitingOpponent && !string.IsNullOrEmpty(s.InviteCode), 30), "Alice opens a room");
+                    bob.Send("click BtnAction");
+                    Assert.True(MatchFlowLeaveMapTests.RunReal(() => s.State == CsMatchState.Running, 60), "the race runs");
+                    Assert.Equal(2, Photon.Pun.PhotonNetwork.PlayerList.Length);
+
+                    Photon.Pun.PhotonNetwork.CurrentRoom.StandInSetRemotePlayers(new[]
+                    {
+                        new System.Collections.Generic.KeyValuePair<string, string>(Duel.BobId, "Bob"),
+                        new System.Collections.Generic.KeyValuePair<string, string>("76561190000000666", "Mallory"),
+                    });
+                    StandInPlayerLoop.Frame(1.1f);
+                    Assert.True(s.MatchVoided);
+                    Assert.Equal(CsMatchState.Finished, s.State);
+                    Assert.Equal("photon_room_hijack:IntruderPresent", s.VoidReason);
+                    Assert.False(Photon.Pun.PhotonNetwork.InRoom);
+                }
+                finally
+                {
+                    Game.Shutdown();
+                }
+            }
+        }
+    }
 }

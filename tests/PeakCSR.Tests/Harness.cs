@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Host;
@@ -191,6 +192,7 @@ namespace PeakCSR.Tests
         public static GameHost Boot(string name = "Solo", ServersFixture servers = null, string dir = null)
         {
             Photon.Pun.PhotonNetwork.StandInReset();
+            ForgetProcessClocks();
             var options = new HostOptions { Dir = dir ?? HostProcess.TempDir(name), SteamId = "76561190000009999", Name = name };
             if (servers != null)
             {
@@ -200,6 +202,19 @@ namespace PeakCSR.Tests
             GameHost host = GameHost.Boot(options);
             Run(0.5f);
             return host;
+        }
+
+        /// <summary>
+        /// A real game process starts once; here every boot restarts the engine clock, so the plug-in's
+        /// process-wide request gate and sweep times left by an earlier in-process game are cleared.
+        /// </summary>
+        private static void ForgetProcessClocks()
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(CloudLadderClient).GetField("_inFlightRequests", flags).SetValue(null, 0);
+            typeof(CloudLadderClient).GetField("_lastRequestEndedAt", flags).SetValue(null, -999f);
+            typeof(CloudLadderClient).GetField("_slotLeakSince", flags).SetValue(null, -1f);
+            typeof(PhotonRoomOwnershipGate).GetField("_nextSweep", flags).SetValue(null, -1f);
         }
 
         /// <summary>Steps the engine clock by the given seconds (30 frames a second).</summary>

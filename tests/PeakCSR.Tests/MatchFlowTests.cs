@@ -496,7 +496,7 @@ namespace PeakCSR.Tests
         }
 
         /// <summary>Frames on the real clock (the other player runs in real time too) until cond holds.</summary>
-        private static bool RunReal(Func<bool> cond, double seconds)
+        internal static bool RunReal(Func<bool> cond, double seconds)
         {
             var clock = Stopwatch.StartNew();
             double last = 0;

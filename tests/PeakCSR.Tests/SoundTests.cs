@@ -143,7 +143,7 @@ namespace PeakCSR.Tests
                 host.Do("key F10");
                 host.Do("click BtnHelp");
                 host.WaitFor(@"play PcsrSfx_ui_click", 10, mark);
-                Assert.True(host.Dump().Any(l => l.Contains("PcsrHandbook/TitleBar")));
+                Assert.Contains(host.Dump(), l => l.Contains("PcsrHandbook/TitleBar"));
                 Assert.False(host.Has("ui_open", mark));
             }
         }
