@@ -22,7 +22,7 @@ namespace UnityEngine
         /// <summary>True once Quit() has run.</summary>
         public static bool HasQuit { get; private set; }
 
-        /// <summary>Destroys every object immediately, clears scenes, time, input, pending loads and web requests; then an empty active scene "Boot".</summary>
+        /// <summary>Destroys every object immediately, clears scenes, input, pending loads and web requests (the clock keeps running, as in one process); then an empty active scene "Boot".</summary>
         public static void Reset()
         {
             Debug.SetMainThread();

@@ -63,11 +63,13 @@ namespace UnityEngine
 
         internal static void MarkLevelLoaded() { s_LevelLoadTime = s_Time; }
 
+        /// <summary>
+        /// The clocks and the frame count keep running: they count since the process started, and
+        /// code keeps time stamps in static fields across a reset.
+        /// </summary>
         internal static void ResetStandIn()
         {
-            s_Time = s_UnscaledTime = s_RealTime = s_LevelLoadTime = 0;
             s_DeltaTime = s_UnscaledDeltaTime = s_SmoothDeltaTime = 0f;
-            s_FrameCount = 0;
             s_TimeScale = 1f;
             fixedDeltaTime = 0.02f;
             maximumDeltaTime = 0.33333334f;

@@ -178,6 +178,7 @@ namespace PeakCSR.Tests
     {
         private readonly StringWriter _log = new StringWriter();
         private readonly TextWriter _console = Console.Out;
+        private readonly ServersFixture _servers = new ServersFixture();
 
         public GuardInProcessTests() { Console.SetOut(TextWriter.Synchronized(new Tee(_console, _log))); }
 
@@ -185,6 +186,7 @@ namespace PeakCSR.Tests
         {
             Game.Shutdown();
             Console.SetOut(_console);
+            _servers.Dispose();
         }
 
         private string Log { get { lock (_log) return _log.ToString(); } }
@@ -212,7 +214,7 @@ namespace PeakCSR.Tests
         [Fact]
         public void SummitReachedBelowThePeakHeightIsNotCountedAndIsReported()
         {
-            Host.GameHost host = Game.Boot("Sam");
+            Host.GameHost host = Game.Boot("Sam", _servers);
             Practise(host);
             Character me = Character.localCharacter;
             MountainProgressHandler route = MountainProgressHandler.Instance;
@@ -285,7 +287,8 @@ namespace PeakCSR.Tests
                     alice.Execute("click BtnAction");
                     MatchSession s = null;
                     Assert.True(MatchFlowLeaveMapTests.RunReal(() => (s = MatchCoordinator.Instance.CurrentSession) != null
-                        && s.State == CsMatchState.WaitingOpponent && !string.IsNullOrEmpty(s.InviteCode), 30), "Alice opens a room");
+                        && s.State == CsMatchState.WaitingOpponent && !string.IsNullOrEmpty(s.InviteCode), 30),
+                        "Alice opens a room: " + MatchCoordinator.Instance.StatusMessage + " | " + string.Join(" / ", Game.Dump(alice).Where(l => l.Contains("BtnAction") || l.Contains("LblStatus"))));
                     bob.Send("click BtnAction");
                     Assert.True(MatchFlowLeaveMapTests.RunReal(() => s.State == CsMatchState.Running, 60), "the race runs");
                     Assert.Equal(2, Photon.Pun.PhotonNetwork.PlayerList.Length);

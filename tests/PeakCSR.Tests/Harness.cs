@@ -192,7 +192,7 @@ namespace PeakCSR.Tests
         public static GameHost Boot(string name = "Solo", ServersFixture servers = null, string dir = null)
         {
             Photon.Pun.PhotonNetwork.StandInReset();
-            ForgetProcessClocks();
+            ForgetCutOffRequests();
             var options = new HostOptions { Dir = dir ?? HostProcess.TempDir(name), SteamId = "76561190000009999", Name = name };
             if (servers != null)
             {
@@ -205,16 +205,12 @@ namespace PeakCSR.Tests
         }
 
         /// <summary>
-        /// A real game process starts once; here every boot restarts the engine clock, so the plug-in's
-        /// process-wide request gate and sweep times left by an earlier in-process game are cleared.
+        /// A request that an earlier in-process game had in flight was cut off by the engine reset and
+        /// never gives back the plug-in's process-wide request slot; a real game process starts once.
         /// </summary>
-        private static void ForgetProcessClocks()
+        private static void ForgetCutOffRequests()
         {
-            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
-            typeof(CloudLadderClient).GetField("_inFlightRequests", flags).SetValue(null, 0);
-            typeof(CloudLadderClient).GetField("_lastRequestEndedAt", flags).SetValue(null, -999f);
-            typeof(CloudLadderClient).GetField("_slotLeakSince", flags).SetValue(null, -1f);
-            typeof(PhotonRoomOwnershipGate).GetField("_nextSweep", flags).SetValue(null, -1f);
+            typeof(CloudLadderClient).GetField("_inFlightRequests", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
         }
 
         /// <summary>Steps the engine clock by the given seconds (30 frames a second).</summary>

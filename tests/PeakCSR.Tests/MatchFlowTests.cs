@@ -69,13 +69,23 @@ namespace PeakCSR.Tests
         /// <summary>The newest report in a player's report_archive.json.</summary>
         public static JObject LastReport(HostProcess p)
         {
-            var reports = (JArray)JObject.Parse(File.ReadAllText(Path.Combine(p.DataDir, "report_archive.json")))["reports"];
+            var reports = (JArray)ReadJson(Path.Combine(p.DataDir, "report_archive.json"))["reports"];
             return (JObject)reports[0];
         }
 
         public static int Elo(HostProcess p)
         {
-            return (int)JObject.Parse(File.ReadAllText(Path.Combine(p.DataDir, "elo_profile.json")))["elo"];
+            return (int)ReadJson(Path.Combine(p.DataDir, "elo_profile.json"))["elo"];
+        }
+
+        /// <summary>The host writes its files just after it logs the settlement, so a read may come a moment early.</summary>
+        private static JObject ReadJson(string path)
+        {
+            for (int i = 0; ; i++)
+            {
+                try { return JObject.Parse(File.ReadAllText(path)); }
+                catch (IOException) when (i < 100) { Thread.Sleep(100); }
+            }
         }
 
         /// <summary>Ends the player's process at once, the way a crash or a pulled cable would.</summary>
@@ -475,7 +485,8 @@ namespace PeakCSR.Tests
                     alice.Execute("click BtnAction");
                     MatchSession s = null;
                     Assert.True(RunReal(() => (s = MatchCoordinator.Instance.CurrentSession) != null
-                        && s.State == CsMatchState.WaitingOpponent && !string.IsNullOrEmpty(s.InviteCode), 30), "Alice opens a room");
+                        && s.State == CsMatchState.WaitingOpponent && !string.IsNullOrEmpty(s.InviteCode), 30),
+                        "Alice opens a room: " + MatchCoordinator.Instance.StatusMessage + " | " + string.Join(" / ", Game.Dump(alice).Where(l => l.Contains("BtnAction") || l.Contains("LblStatus"))));
                     int mark = bob.Mark;
                     bob.Send("click BtnAction");
                     Assert.True(RunReal(() => s.State == CsMatchState.Running && s.EnteredMatchSceneOnce, 60), "the race runs on Alice's map");

@@ -133,18 +133,21 @@ namespace PeakCSR.Tests
         public void MissingSoundFileIsCountedAndSkippedTheOthersStillPlay()
         {
             string dir = HostProcess.TempDir("NoOpen");
-            using (var first = new HostProcess("NoOpen", "76561190000000021", null, dir))
-                first.WaitFor(@"音效预热完成: 12 个已加载", 30);
-            File.Delete(Path.Combine(dir, "BepInEx", "plugins", "ALDERA-CR-PeakCSR", "audio", "ui_open.wav"));
-            using (var host = new HostProcess("NoOpen", "76561190000000021", null, dir))
+            using (var servers = new ServersFixture())
             {
-                host.WaitFor(@"音效预热完成: 11 个已加载, 1 个缺失", 30);
-                int mark = host.Mark;
-                host.Do("key F10");
-                host.Do("click BtnHelp");
-                host.WaitFor(@"play PcsrSfx_ui_click", 10, mark);
-                Assert.Contains(host.Dump(), l => l.Contains("PcsrHandbook/TitleBar"));
-                Assert.False(host.Has("ui_open", mark));
+                using (var first = new HostProcess("NoOpen", "76561190000000021", servers, dir))
+                    first.WaitFor(@"音效预热完成: 12 个已加载", 30);
+                File.Delete(Path.Combine(dir, "BepInEx", "plugins", "ALDERA-CR-PeakCSR", "audio", "ui_open.wav"));
+                using (var host = new HostProcess("NoOpen", "76561190000000021", servers, dir))
+                {
+                    host.WaitFor(@"音效预热完成: 11 个已加载, 1 个缺失", 30);
+                    int mark = host.Mark;
+                    host.Do("key F10");
+                    host.Do("click BtnHelp");
+                    host.WaitFor(@"play PcsrSfx_ui_click", 10, mark);
+                    Assert.Contains(host.Dump(), l => l.Contains("PcsrHandbook/TitleBar"));
+                    Assert.False(host.Has("ui_open", mark));
+                }
             }
         }
     }

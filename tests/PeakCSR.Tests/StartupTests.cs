@@ -10,7 +10,8 @@ namespace PeakCSR.Tests
         [Fact]
         public void HostLoadsPluginAppliesEveryPatchWritesConfigAndQuitsCleanly()
         {
-            using (var host = new HostProcess("Start", "76561190000000011", null))
+            using (var servers = new ServersFixture())
+            using (var host = new HostProcess("Start", "76561190000000011", servers))
             {
                 host.WaitFor(@"\[PeakCSR\] PeakCSR 0\.6\.30 已启动", 30);
                 string selfCheck = host.WaitFor(@"\[PeakCSR\] 补丁自检", 5);
