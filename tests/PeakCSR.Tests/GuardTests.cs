@@ -276,21 +276,9 @@ namespace PeakCSR.Tests
             using (var servers = new ServersFixture())
             using (var bob = new HostProcess("Bob", Duel.BobId, servers))
             {
-                bob.WaitFor(@"音效预热完成", 30);
-                MatchFlowSteps.OpenMenu(bob);
-                Host.GameHost alice = Game.Boot("Alice", servers);
                 try
                 {
-                    MatchFlowLeaveMapTests.RunReal(() => false, 3);
-                    alice.Execute("key F10");
-                    MatchFlowLeaveMapTests.RunReal(() => false, 1);
-                    alice.Execute("click BtnAction");
-                    MatchSession s = null;
-                    Assert.True(MatchFlowLeaveMapTests.RunReal(() => (s = MatchCoordinator.Instance.CurrentSession) != null
-                        && s.State == CsMatchState.WaitingOpponent && !string.IsNullOrEmpty(s.InviteCode), 30),
-                        "Alice opens a room: " + MatchCoordinator.Instance.StatusMessage + " | " + string.Join(" / ", Game.Dump(alice).Where(l => l.Contains("BtnAction") || l.Contains("LblStatus"))));
-                    bob.Send("click BtnAction");
-                    Assert.True(MatchFlowLeaveMapTests.RunReal(() => s.State == CsMatchState.Running, 60), "the race runs");
+                    MatchSession s = MatchFlowLeaveMapTests.RaceAgainst(bob, servers);
                     Assert.Equal(2, Photon.Pun.PhotonNetwork.PlayerList.Length);
 
                     Photon.Pun.PhotonNetwork.CurrentRoom.StandInSetRemotePlayers(new[]

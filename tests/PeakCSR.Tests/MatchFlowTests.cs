@@ -474,22 +474,10 @@ namespace PeakCSR.Tests
             using (var servers = new ServersFixture())
             using (var bob = new HostProcess("Bob", Duel.BobId, servers))
             {
-                bob.WaitFor(@"音效预热完成", 30);
-                MatchFlowSteps.OpenMenu(bob);
-                Host.GameHost alice = Game.Boot("Alice", servers);
+                int mark = bob.Mark;
                 try
                 {
-                    RunReal(() => false, 3);
-                    alice.Execute("key F10");
-                    RunReal(() => false, 1);
-                    alice.Execute("click BtnAction");
-                    MatchSession s = null;
-                    Assert.True(RunReal(() => (s = MatchCoordinator.Instance.CurrentSession) != null
-                        && s.State == CsMatchState.WaitingOpponent && !string.IsNullOrEmpty(s.InviteCode), 30),
-                        "Alice opens a room: " + MatchCoordinator.Instance.StatusMessage + " | " + string.Join(" / ", Game.Dump(alice).Where(l => l.Contains("BtnAction") || l.Contains("LblStatus"))));
-                    int mark = bob.Mark;
-                    bob.Send("click BtnAction");
-                    Assert.True(RunReal(() => s.State == CsMatchState.Running && s.EnteredMatchSceneOnce, 60), "the race runs on Alice's map");
+                    MatchSession s = RaceAgainst(bob, servers);
                     RunReal(() => false, 2);
 
                     SceneManager.LoadScene("Title");
@@ -504,6 +492,25 @@ namespace PeakCSR.Tests
                     Game.Shutdown();
                 }
             }
+        }
+
+        /// <summary>Alice boots in this process, opens a room, Bob (a host) joins it; returns Alice's running session.</summary>
+        internal static MatchSession RaceAgainst(HostProcess bob, ServersFixture servers)
+        {
+            bob.WaitFor(@"音效预热完成", 30);
+            MatchFlowSteps.OpenMenu(bob);
+            Host.GameHost alice = Game.Boot("Alice", servers);
+            RunReal(() => false, 3);
+            alice.Execute("key F10");
+            RunReal(() => false, 1);
+            alice.Execute("click BtnAction");
+            MatchSession s = null;
+            Assert.True(RunReal(() => (s = MatchCoordinator.Instance.CurrentSession) != null
+                && s.State == CsMatchState.WaitingOpponent && !string.IsNullOrEmpty(s.InviteCode), 30),
+                "Alice opens a room: " + MatchCoordinator.Instance.StatusMessage + " | " + string.Join(" / ", Game.Dump(alice).Where(l => l.Contains("BtnAction") || l.Contains("LblStatus"))));
+            bob.Send("click BtnAction");
+            Assert.True(RunReal(() => s.State == CsMatchState.Running && s.EnteredMatchSceneOnce, 60), "the race runs on Alice's map");
+            return s;
         }
 
         /// <summary>Frames on the real clock (the other player runs in real time too) until cond holds.</summary>
