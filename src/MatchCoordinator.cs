@@ -730,7 +730,7 @@ namespace PeakCSR
             NotifyStateChanged();
             Gateway.JoinRace(normalized,
                 race => OnRaceJoined(session, race),
-                err => Matchmaker.OnLobbyError(session, err, ""));
+                err => Matchmaker.OnLobbyError(session, err, "join"));
         }
 
         /// <summary>
@@ -2271,6 +2271,12 @@ namespace PeakCSR
             s.ModSetMismatch = false;
             s.ModSetBlockReason = "";
             PcsrLog.LogInfo("[PeakCSR] 对手端模组已恢复合规，解除对手侧拦截。");
+            // 与版本闸门解除时相同: 重置开赛流程, 让倒计时重新开始。
+            s.HostStartRequested = false;
+            s.StartCountdownUntil = -1f;
+            s.LastCountdownShown = -1f;
+            s.StartAttempts = 0;
+            s.StartAttemptAt = -1f;
             RecomputeBlockReason(s);
         }
 

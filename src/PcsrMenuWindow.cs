@@ -293,7 +293,7 @@ namespace PeakCSR
             btnProfile.onClick.AddListener(OnMyProfileClicked);
             LocalizedTextBinder.BindPill(btnProfile, "win.btn.profile");
 
-            var btnLang = PeakWindowStyle.CreatePill(_window.TitleBar, "BtnLang", "中文 / EN", Row2H, 20f, 110f, 42f, 19f);
+            var btnLang = PeakWindowStyle.CreatePill(_window.TitleBar, "BtnLang", CsrLoc.Current == CsrLanguage.ZhCn ? "中文 / EN" : "EN / 中文", Row2H, 20f, 110f, 42f, 19f);
             UiKit.TintOnBar(btnLang);
             btnLang.onClick.AddListener(OnLangClicked);
             _langBtn = btnLang;

@@ -377,14 +377,9 @@ namespace PeakCSR.Tests
             using (var servers = new ServersFixture("0.6.25"))
             using (var a = new HostProcess("Alice", Duel.AliceId, servers))
             {
-                a.WaitFor(@"音效预热完成", 30);
-                MatchFlowSteps.OpenMenu(a);
                 int mark = a.Mark;
-                a.Do("click BtnAction");
-                string room = servers.RaceUrl + "/rp/api/races/" + MatchFlowSteps.RoomCode(a, mark);
                 // An older plug-in joins the room and greets with its SYN.
-                MatchFlowSteps.Post(room + "/join", new JObject { ["steamId"] = oldId, ["name"] = "Oldie" });
-                MatchFlowSteps.Post(room + "/chat", new JObject { ["steamId"] = oldId, ["body"] = "__PCSR1V1|SYN|1000|0.6.20|0|1|p|2|||0" });
+                string room = QueueAgainstScripted(a, servers, oldId, "Oldie", "__PCSR1V1|SYN|1000|0.6.20|0|1|p|2|||0");
 
                 string gate = a.WaitFor(@"版本闸门拦截开赛", 30, mark);
                 Assert.Contains("无法开赛：双方模组版本不一致 (对手: 0.6.20 / 本机: 0.6.30)", gate);
@@ -395,6 +390,27 @@ namespace PeakCSR.Tests
                 Assert.Contains(ui, l => l.Contains("LblStatus") && l.Contains("无法开赛：双方模组版本不一致"));
                 var race = MatchFlowSteps.Post(room + "/live", new JObject { ["steamId"] = oldId, ["since"] = long.MaxValue })["race"];
                 Assert.Equal("lobby", (string)race["status"]);
+            }
+        }
+
+        [Fact]
+        public void OpponentModBlockLiftedByACleanHandshakeStartsTheCountdownAgain()
+        {
+            const string moddedId = "76561190000000078";
+            using (var servers = new ServersFixture())
+            using (var a = new HostProcess("Alice", Duel.AliceId, servers))
+            {
+                a.WaitFor(@"mod allowlist loaded", 30);
+                int mark = a.Mark;
+                string room = QueueAgainstScripted(a, servers, moddedId, "Modder", "__PCSR1V1|SYN|1000|0.6.30|0|1|p|2||" + ExtraGuid + "|0");
+                a.WaitFor(@"模组闸门拦截开赛", 30, mark);
+                a.Do("wait 2");
+                int lift = a.Mark;
+                // The opponent removed the plug-in and greets again, clean.
+                MatchFlowSteps.Post(room + "/chat", new JObject { ["steamId"] = moddedId, ["body"] = "__PCSR1V1|SYN|1000|0.6.30|0|1|p|2|||0" });
+                a.WaitFor(@"对手端模组已恢复合规", 30, lift);
+                a.WaitFor(@"开赛倒计时", 10, lift);
+                a.WaitFor(@"房主发起同步开赛", 15, lift);
             }
         }
 
@@ -444,6 +460,19 @@ namespace PeakCSR.Tests
                     a.WaitFor(@"开始搜索 PCSR 1v1", 10, mark);
                 }
             }
+        }
+
+        /// <summary>The host queues into a new room; a scripted opponent joins it and greets with the given SYN. Returns the room's URL.</summary>
+        private static string QueueAgainstScripted(HostProcess a, ServersFixture servers, string id, string name, string syn)
+        {
+            a.WaitFor(@"音效预热完成", 30);
+            MatchFlowSteps.OpenMenu(a);
+            int mark = a.Mark;
+            a.Do("click BtnAction");
+            string room = servers.RaceUrl + "/rp/api/races/" + MatchFlowSteps.RoomCode(a, mark);
+            MatchFlowSteps.Post(room + "/join", new JObject { ["steamId"] = id, ["name"] = name });
+            MatchFlowSteps.Post(room + "/chat", new JObject { ["steamId"] = id, ["body"] = syn });
+            return room;
         }
 
         /// <summary>A tiny BepInEx plug-in (own GUID, nothing else) written as a .dll.</summary>

@@ -19,7 +19,7 @@ namespace PeakCSR.Tests
         public string[] Hardcore, AscentUp, Unrated;   // A's rules box after each pick
         public string[] Searching, Waiting, MetA, MetB, AfterLeave;
         public string RoomA;
-        public string[] PunctCode, EmptyCode, CodeLines;
+        public string[] PunctCode, EmptyCode, CodeLines, UnknownCode, UnknownCodeLines;
         public string PrivateCode;
         public string[] PrivateWaiting, PrivateA, PrivateB;
         public string ConvergeLine;
@@ -83,6 +83,14 @@ namespace PeakCSR.Tests
             EmptyCode = Dumped(B, "type InputInvite", "click BtnJoin");
             B.Do("wait 0.5");
             CodeLines = B.Lines.Skip(b).ToArray();
+            // A code that no room has: the join fails as a room operation and no room is made.
+            b = B.Mark;
+            B.Do("type InputInvite ZZZZZ9");
+            B.Do("click BtnJoin");
+            B.WaitFor(@"房间操作失败 \(join\)", 20, b);
+            B.Do("wait 4");   // past the 2.5 s a failed lobby poll waits
+            UnknownCode = B.Dump();
+            UnknownCodeLines = B.Lines.Skip(b).ToArray();
 
             // B6: both queue in the same moment, each creates a room, and one moves into the other's.
             // When one happens to find the other's room first, both leave and try again.
@@ -219,6 +227,14 @@ namespace PeakCSR.Tests
             // Between the two mistakes only the private room (joined by its real code) was entered.
             Assert.Single(_m.CodeLines, l => l.Contains("joined race"));
             Assert.Single(_m.CodeLines, l => l.Contains("正在通过邀请码加入") || l.Contains("开始搜索"));
+        }
+
+        [Fact]
+        public void UnknownCodeShowsTheErrorAndCreatesNoRoom()
+        {
+            Assert.Contains("匹配出错: no race with code ZZZZZ9", Ui(_m.UnknownCode, "LblStatus"));
+            Assert.Contains("开始匹配 PCSR 1v1 排位", Ui(_m.UnknownCode, "BtnAction"));
+            Assert.DoesNotContain(_m.UnknownCodeLines, l => l.Contains("created race") || l.Contains("已进入排位房间"));
         }
 
         [Fact]

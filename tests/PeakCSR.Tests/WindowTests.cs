@@ -193,6 +193,17 @@ namespace PeakCSR.Tests
         }
 
         [Fact]
+        public void AfterARestartInEnglishThePillReadsEnglishFirst()
+        {
+            using (var g = new Solo(_servers, "[General]\nPreferChineseUi = false\n"))
+            {
+                g.Do("key F10");
+                Assert.DoesNotMatch(@"\p{IsCJKUnifiedIdeographs}", g.Text("TitleBar/Subtitle"));
+                Assert.Contains("\"EN / 中文\"", g.Text("BtnLang/Label"));
+            }
+        }
+
+        [Fact]
         public void HelpOpensTheHandbookEachTabShowsItsPageAndEscapeClosesOnlyIt()
         {
             using (var g = new Solo(_servers))
