@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine's audio (AudioClip, AudioSource, AudioListener, AudioMixer/AudioMixerGroup): no sound; each play is logged as "[Audio] play <clip> volume=.. pitch=..".
+// Stand-in for the Unity engine's audio (AudioClip, AudioSource, AudioListener, AudioMixerGroup): no sound; each play is logged as "[Audio] play <clip> volume=.. pitch=..".
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 
 namespace UnityEngine
@@ -10,18 +9,12 @@ namespace UnityEngine
         UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24,
     }
 
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
     public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioVelocityUpdateMode { Auto = 0, Fixed = 1, Dynamic = 2 }
-    public enum FFTWindow { Rectangular = 0, Triangle = 1, Hamming = 2, Hanning = 3, Blackman = 4, BlackmanHarris = 5 }
 
     public sealed class AudioClip : Object
     {
         public delegate void PCMReaderCallback(float[] data);
         public delegate void PCMSetPositionCallback(int position);
-
-        private float[] m_Data;
 
         internal AudioClip() { }
 
@@ -29,13 +22,7 @@ namespace UnityEngine
         public int samples { get; internal set; }
         public int channels { get; internal set; } = 2;
         public int frequency { get; internal set; } = 44100;
-        public AudioDataLoadState loadState { get; internal set; } = AudioDataLoadState.Loaded;
         public AudioClipLoadType loadType { get; internal set; } = AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData { get { return true; } }
-        public bool loadInBackground { get { return false; } }
-        public bool ambisonic { get { return false; } }
-        [Obsolete("Use AudioClip.loadState instead to get more detailed information about the loading process.")]
-        public bool isReadyToPlay { get { return loadState == AudioDataLoadState.Loaded; } }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -60,36 +47,12 @@ namespace UnityEngine
         {
             return new AudioClip { m_Name = name ?? "", samples = Math.Max(0, samples), channels = Math.Max(1, channels), frequency = Math.Max(1, frequency) };
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) return false;
-            if (m_Data == null) { Array.Clear(data, 0, data.Length); return true; }
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = start + i < m_Data.Length ? m_Data[start + i] : 0f;
-            return true;
-        }
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null) return false;
-            if (m_Data == null) m_Data = new float[samples * channels];
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length && start + i < m_Data.Length; i++) m_Data[start + i] = data[i];
-            return true;
-        }
-
-        public bool LoadAudioData() { loadState = AudioDataLoadState.Loaded; return true; }
-        public bool UnloadAudioData() { return true; }
     }
 
     public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
         public static bool pause { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
-        public static void GetOutputData(float[] samples, int channel) { Array.Clear(samples, 0, samples.Length); }
-        public static void GetSpectrumData(float[] samples, int channel, FFTWindow window) { Array.Clear(samples, 0, samples.Length); }
     }
 
     /// <summary>Plays nothing; tracks playing state on the real-time clock and logs every play.</summary>
@@ -106,25 +69,11 @@ namespace UnityEngine
         public float volume { get { return m_Volume; } set { m_Volume = Mathf.Clamp01(value); } }
         public float pitch { get { return m_Pitch; } set { m_Pitch = value; } }
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float dopplerLevel { get; set; } = 1f;
         public int priority { get; set; } = 128;
-        public float panStereo { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
-        public AudioRolloffMode rolloffMode { get; set; }
         public float spread { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool spatialize { get; set; }
-        public bool spatializePostEffects { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         private static double Now { get { return Time.unscaledTimeAsDouble; } }
@@ -150,8 +99,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isVirtual { get { return false; } }
-
         public float time
         {
             get
@@ -163,12 +110,6 @@ namespace UnityEngine
                 return (float)(elapsed * Math.Abs(m_Pitch));
             }
             set { m_Start = Now - value / (Math.Abs(m_Pitch) > 1e-4f ? Math.Abs(m_Pitch) : 1f); }
-        }
-
-        public int timeSamples
-        {
-            get { return clip != null ? (int)(time * clip.frequency) : 0; }
-            set { if (clip != null) time = (float)value / clip.frequency; }
         }
 
         internal override void Internal_OnEnable()
@@ -205,9 +146,6 @@ namespace UnityEngine
         [Obsolete("Delay argument is deprecated. Use PlayDelayed instead (delay is given in seconds).")]
         public void Play(ulong delay) { Play(); }
         public void PlayDelayed(float delay) { Play(); }
-        public void PlayScheduled(double time) { Play(); }
-        public void SetScheduledStartTime(double time) { }
-        public void SetScheduledEndTime(double time) { }
 
         public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
 
@@ -241,16 +179,6 @@ namespace UnityEngine
             m_PausedAt = Now;
         }
 
-        public void UnPause()
-        {
-            if (!m_Paused) return;
-            m_Start += Now - m_PausedAt;
-            m_Paused = false;
-        }
-
-        public void GetOutputData(float[] samples, int channel) { Array.Clear(samples, 0, samples.Length); }
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { Array.Clear(samples, 0, samples.Length); }
-
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { PlayClipAtPoint(clip, position, 1f); }
 
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
@@ -270,56 +198,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Audio
 {
-    /// <summary>Mixer asset: a name, groups and exposed float parameters. Public constructor so stand-ins can create one.</summary>
-    public class AudioMixer : Object
-    {
-        private readonly Dictionary<string, float> m_Params = new Dictionary<string, float>();
-        private readonly List<AudioMixerGroup> m_Groups = new List<AudioMixerGroup>();
-
-        public AudioMixer() { }
-        public AudioMixer(string name) { m_Name = name ?? ""; }
-
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public AudioMixerUpdateMode updateMode { get; set; }
-
-        /// <summary>Stand-in: a new group of this mixer.</summary>
-        public AudioMixerGroup StandInAddGroup(string name)
-        {
-            AudioMixerGroup g = new AudioMixerGroup(name) { audioMixer = this };
-            m_Groups.Add(g);
-            return g;
-        }
-
-        public AudioMixerGroup[] FindMatchingGroups(string subPath)
-        {
-            List<AudioMixerGroup> r = new List<AudioMixerGroup>();
-            foreach (AudioMixerGroup g in m_Groups)
-            {
-                if (g != null && (string.IsNullOrEmpty(subPath) || g.name.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0)) r.Add(g);
-            }
-            return r.ToArray();
-        }
-
-        public AudioMixerSnapshot FindSnapshot(string name) { return null; }
-        public bool SetFloat(string name, float value) { m_Params[name] = value; return true; }
-        public bool GetFloat(string name, out float value) { return m_Params.TryGetValue(name, out value); }
-        public bool ClearFloat(string name) { return m_Params.Remove(name); }
-        public void TransitionToSnapshots(AudioMixerSnapshot[] snapshots, float[] weights, float timeToReach) { }
-    }
-
-    public enum AudioMixerUpdateMode { Normal = 0, UnscaledTime = 1 }
-
     /// <summary>Mixer group: a name and its mixer. Public constructor so stand-ins can create one.</summary>
     public class AudioMixerGroup : Object
     {
         public AudioMixerGroup() { }
-        public AudioMixerGroup(string name) { m_Name = name ?? ""; }
-        public AudioMixer audioMixer { get; internal set; }
-    }
-
-    public class AudioMixerSnapshot : Object
-    {
-        public AudioMixer audioMixer { get; internal set; }
-        public void TransitionTo(float timeToReach) { }
     }
 }

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Threading;
 
 namespace UnityEngine
 {
@@ -118,7 +117,6 @@ namespace UnityEngine
         [NonSerialized] internal long m_Seq;
         [NonSerialized] internal bool m_Started;
         [NonSerialized] internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
-        [NonSerialized] private CancellationTokenSource m_DestroyCts;
 
         public MonoBehaviour() { }
 
@@ -130,32 +128,9 @@ namespace UnityEngine
         {
             Engine.InvokeScript(this, Methods.OnDestroy);
             Engine.CancelInvokes(this, null);
-            if (m_DestroyCts != null)
-            {
-                try { m_DestroyCts.Cancel(); } catch (Exception) { }
-            }
         }
 
         private ScriptMethods Methods { get { return m_Methods ?? (m_Methods = ScriptMethods.For(GetType())); } }
-
-        public bool useGUILayout { get; set; } = true;
-        public bool runInEditMode { get; set; }
-        public bool didAwake { get { return m_Awoken; } }
-        public bool didStart { get { return m_Started; } }
-
-        /// <summary>Cancelled when this behaviour is destroyed.</summary>
-        public CancellationToken destroyCancellationToken
-        {
-            get
-            {
-                if (m_DestroyCts == null)
-                {
-                    m_DestroyCts = new CancellationTokenSource();
-                    if (m_DestroyCalled || m_Destroyed) m_DestroyCts.Cancel();
-                }
-                return m_DestroyCts.Token;
-            }
-        }
 
         public static void print(object message) { Debug.Log(message); }
 
@@ -216,8 +191,6 @@ namespace UnityEngine
             }
         }
 
-        public void StopAllCoroutines() { Coroutines.StopAll(this); }
-
         // ------------------------------------------------------------ Invoke
 
         public void Invoke(string methodName, float time) { Engine.AddInvoke(this, methodName, time, -1f); }
@@ -229,8 +202,6 @@ namespace UnityEngine
             Engine.AddInvoke(this, methodName, time, repeatRate <= 0f ? -1f : repeatRate);
         }
 
-        public void CancelInvoke() { Engine.CancelInvokes(this, null); }
-        public void CancelInvoke(string methodName) { Engine.CancelInvokes(this, methodName); }
         public bool IsInvoking() { return Engine.IsInvoking(this, null); }
         public bool IsInvoking(string methodName) { return Engine.IsInvoking(this, methodName); }
     }

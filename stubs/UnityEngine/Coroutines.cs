@@ -17,9 +17,6 @@ namespace UnityEngine
     /// <summary>Resumes the coroutine at the end of the frame, after LateUpdate.</summary>
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    /// <summary>The stand-in has no fixed-step loop: resumes on the next frame.</summary>
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
     /// <summary>Base for waits written as an enumerator that keeps waiting while <see cref="keepWaiting"/> is true.</summary>
     public abstract class CustomYieldInstruction : IEnumerator
     {

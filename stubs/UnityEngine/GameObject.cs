@@ -6,8 +6,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
-
     public sealed class GameObject : Object
     {
         [NonSerialized] internal readonly List<Component> m_Components = new List<Component>();
@@ -121,8 +119,6 @@ namespace UnityEngine
                 return s != null ? new Scene(s.Handle) : default(Scene);
             }
         }
-
-        public ulong sceneCullingMask { get { return ulong.MaxValue; } }
 
         internal SceneData SceneDataOfRoot
         {
@@ -473,69 +469,6 @@ namespace UnityEngine
                 if (!(hit is null)) return hit;
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            GameObject[] all = FindGameObjectsWithTag(tag);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            List<GameObject> list = new List<GameObject>();
-            foreach (GameObject g in Engine.GameObjects.ToArray())
-            {
-                if (!g.m_Destroyed && g.activeInHierarchy && g.m_Tag == tag) list.Add(g);
-            }
-            return list.ToArray();
-        }
-
-        /// <summary>An object with the primitive's name; no mesh or collider is built.</summary>
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            GameObject go = new GameObject(type.ToString());
-            go.AddComponent<MeshRenderer>();
-            return go;
-        }
-    }
-
-    public struct LayerMask
-    {
-        private int m_Mask;
-
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-        public static implicit operator LayerMask(int intVal) { LayerMask m; m.m_Mask = intVal; return m; }
-
-        private static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
-
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < s_Names.Length && s_Names[layer] != null ? s_Names[layer] : "";
-        }
-
-        public static int NameToLayer(string layerName)
-        {
-            for (int i = 0; i < s_Names.Length; i++)
-            {
-                if (s_Names[i] == layerName) return i;
-            }
-            return -1;
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string n in layerNames)
-            {
-                int l = NameToLayer(n);
-                if (l >= 0) mask |= 1 << l;
-            }
-            return mask;
         }
     }
 }

@@ -25,21 +25,17 @@ namespace UnityEngine.Networking
         public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
         public const string kHttpVerbDELETE = "DELETE";
 
         private string m_Url;
         private string m_Method = kHttpVerbGET;
         private readonly Dictionary<string, string> m_RequestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        internal Dictionary<string, string> m_ResponseHeaders;
         internal bool m_Sent;
         internal bool m_Done;
         internal bool m_Disposed;
         internal Result m_Result = Result.InProgress;
         internal long m_ResponseCode;
         internal string m_Error;
-        internal ulong m_DownloadedBytes;
-        internal ulong m_UploadedBytes;
         internal CancellationTokenSource m_Cts;
         internal UnityWebRequestAsyncOperation m_Op;
 
@@ -98,10 +94,6 @@ namespace UnityEngine.Networking
 
         /// <summary>Seconds; 0 means no timeout.</summary>
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
-        public bool useHttpContinue { get; set; } = true;
-        [Obsolete("HTTP/2 and many HTTP/1.1 servers don't support this; we recommend leaving it set to false (default).", false)]
-        public bool chunkedTransfer { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public CertificateHandler certificateHandler { get; set; }
@@ -110,7 +102,6 @@ namespace UnityEngine.Networking
         public bool disposeCertificateHandlerOnDispose { get; set; } = true;
 
         public bool isDone { get { return m_Done; } }
-        public bool isModifiable { get { return !m_Sent; } }
         public Result result { get { return m_Result; } }
         public long responseCode { get { return m_ResponseCode; } }
         public string error { get { return m_Error; } }
@@ -118,10 +109,6 @@ namespace UnityEngine.Networking
         public bool isNetworkError { get { return m_Result == Result.ConnectionError; } }
         [Obsolete("UnityWebRequest.isHttpError is deprecated. Use (UnityWebRequest.result == UnityWebRequest.Result.ProtocolError) instead.", false)]
         public bool isHttpError { get { return m_Result == Result.ProtocolError; } }
-        public ulong downloadedBytes { get { return m_DownloadedBytes; } }
-        public ulong uploadedBytes { get { return m_UploadedBytes; } }
-        public float downloadProgress { get { return m_Done ? 1f : m_Sent ? 0f : -1f; } }
-        public float uploadProgress { get { return m_Done ? 1f : m_Sent ? 0f : -1f; } }
 
         public void SetRequestHeader(string name, string value)
         {
@@ -129,23 +116,6 @@ namespace UnityEngine.Networking
             if (value == null) throw new ArgumentException("Cannot set a Request header with a null");
             if (m_Sent) throw new InvalidOperationException("UnityWebRequest has already been sent; cannot modify headers");
             m_RequestHeaders[name] = value;
-        }
-
-        public string GetRequestHeader(string name)
-        {
-            string v;
-            return name != null && m_RequestHeaders.TryGetValue(name, out v) ? v : null;
-        }
-
-        public string GetResponseHeader(string name)
-        {
-            string v;
-            return name != null && m_ResponseHeaders != null && m_ResponseHeaders.TryGetValue(name, out v) ? v : null;
-        }
-
-        public Dictionary<string, string> GetResponseHeaders()
-        {
-            return m_ResponseHeaders != null ? new Dictionary<string, string>(m_ResponseHeaders, StringComparer.OrdinalIgnoreCase) : null;
         }
 
         internal Dictionary<string, string> RequestHeaders { get { return m_RequestHeaders; } }
@@ -241,12 +211,6 @@ namespace UnityEngine.Networking
             return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), up);
         }
 
-        public static UnityWebRequest PostWwwForm(string uri, string form)
-        {
-            UploadHandlerRaw up = new UploadHandlerRaw(Encoding.UTF8.GetBytes(form ?? "")) { contentType = "application/x-www-form-urlencoded" };
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), up);
-        }
-
         public static byte[] SerializeSimpleForm(Dictionary<string, string> formFields)
         {
             StringBuilder sb = new StringBuilder();
@@ -298,9 +262,6 @@ namespace UnityEngine.Networking
             }
             return e.GetString(bytes.ToArray());
         }
-
-        public static void ClearCookieCache() { }
-        public static void ClearCookieCache(Uri uri) { }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
@@ -311,7 +272,6 @@ namespace UnityEngine.Networking
 
     public class CertificateHandler : IDisposable
     {
-        protected virtual bool ValidateCertificate(byte[] certificateData) { return false; }
         public void Dispose() { }
     }
 
@@ -408,7 +368,6 @@ namespace UnityEngine.Networking
     {
         private readonly string m_Path;
         public DownloadHandlerFile(string path) { m_Path = path; }
-        public bool removeFileOnAbort { get; set; }
 
         internal override string StandInReceive(byte[] body, string contentType, string url)
         {
@@ -437,8 +396,6 @@ namespace UnityEngine.Networking
         public DownloadHandlerAudioClip(Uri uri, AudioType audioType) { m_Type = audioType; }
 
         public AudioClip audioClip { get { return m_Clip; } }
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
 
         internal override string StandInReceive(byte[] body, string contentType, string url)
         {
@@ -461,30 +418,6 @@ namespace UnityEngine.Networking
         public static AudioClip GetContent(UnityWebRequest www) { return GetCheckedDownloader<DownloadHandlerAudioClip>(www).audioClip; }
     }
 
-    public sealed class DownloadHandlerTexture : DownloadHandler
-    {
-        private readonly bool m_Readable = true;
-        private Texture2D m_Texture;
-
-        public DownloadHandlerTexture() { }
-        public DownloadHandlerTexture(bool readable) { m_Readable = readable; }
-
-        public Texture2D texture
-        {
-            get
-            {
-                if (m_Texture == null && m_Data != null)
-                {
-                    m_Texture = new Texture2D(2, 2);
-                    m_Texture.LoadImage(m_Data, !m_Readable);
-                }
-                return m_Texture;
-            }
-        }
-
-        public static Texture2D GetContent(UnityWebRequest www) { return GetCheckedDownloader<DownloadHandlerTexture>(www).texture; }
-    }
-
     public static class UnityWebRequestMultimedia
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
@@ -496,19 +429,6 @@ namespace UnityEngine.Networking
         {
             return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
         }
-    }
-
-    public static class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri) { return GetTexture(uri, false); }
-
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable)
-        {
-            return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(!nonReadable), null);
-        }
-
-        public static UnityWebRequest GetTexture(Uri uri) { return GetTexture(uri != null ? uri.AbsoluteUri : null, false); }
-        public static UnityWebRequest GetTexture(Uri uri, bool nonReadable) { return GetTexture(uri != null ? uri.AbsoluteUri : null, nonReadable); }
     }
 
     /// <summary>Reads sample count, channels and rate from WAV headers; estimates them for OGG Vorbis and MPEG.</summary>
@@ -623,8 +543,6 @@ namespace UnityEngine.Networking
             public string Error;
             public byte[] Body;
             public string ContentType;
-            public Dictionary<string, string> Headers;
-            public ulong Uploaded;
         }
 
         private static readonly HttpClient s_Client = CreateClient();
@@ -684,7 +602,7 @@ namespace UnityEngine.Networking
                 if (!File.Exists(path))
                     return new Outcome { Result = UnityWebRequest.Result.ConnectionError, Error = "Cannot connect to destination host" };
                 byte[] bytes = File.ReadAllBytes(path);
-                return new Outcome { Result = UnityWebRequest.Result.Success, Code = 0, Body = bytes, Headers = new Dictionary<string, string>() };
+                return new Outcome { Result = UnityWebRequest.Result.Success, Code = 0, Body = bytes };
             }
 
             if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
@@ -730,8 +648,6 @@ namespace UnityEngine.Networking
                                 Code = code,
                                 Body = bytes,
                                 ContentType = ctype,
-                                Headers = rh,
-                                Uploaded = body != null ? (ulong)body.Length : 0UL,
                             };
                             if (code >= 400)
                             {
@@ -774,13 +690,10 @@ namespace UnityEngine.Networking
                 UnityWebRequest r = o.Request;
                 if (r.m_Done || r.m_Disposed) continue;
                 r.m_ResponseCode = o.Code;
-                r.m_ResponseHeaders = o.Headers;
-                r.m_UploadedBytes = o.Uploaded;
                 r.m_Result = o.Result;
                 r.m_Error = o.Error;
                 if (o.Body != null && o.Result != UnityWebRequest.Result.ConnectionError)
                 {
-                    r.m_DownloadedBytes = (ulong)o.Body.Length;
                     if (r.downloadHandler != null)
                     {
                         string err;

@@ -147,9 +147,6 @@ namespace UnityEngine
             Engine.DestroyNow(obj);
         }
 
-        [Obsolete("use Object.Destroy instead.")]
-        public static void DestroyObject(Object obj) { Destroy(obj); }
-
         /// <summary>Moves the object's root GameObject into the "DontDestroyOnLoad" scene.</summary>
         public static void DontDestroyOnLoad(Object target)
         {
@@ -306,7 +303,5 @@ namespace UnityEngine
             Engine.InvokeScript(this, m.OnDisable);
             Engine.InvokeScript(this, m.OnDestroy);
         }
-
-        public void SetDirty() { }
     }
 }

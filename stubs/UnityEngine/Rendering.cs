@@ -4,12 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public enum TextureFormat
@@ -22,28 +18,9 @@ namespace UnityEngine
     [DisallowMultipleComponent]
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public float aspect { get; set; } = 16f / 9f;
-        public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public Rect pixelRect { get { return new Rect(0f, 0f, pixelWidth, pixelHeight); } set { } }
-        public int pixelWidth { get { return Screen.width; } }
-        public int pixelHeight { get { return Screen.height; } }
-        public bool useOcclusionCulling { get; set; } = true;
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public int targetDisplay { get; set; }
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
-        public Object targetTexture { get; set; }
 
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main
@@ -73,71 +50,7 @@ namespace UnityEngine
             }
         }
 
-        public static int allCamerasCount { get { return allCameras.Length; } }
-
-        public static int GetAllCameras(Camera[] cameras)
-        {
-            Camera[] all = allCameras;
-            int n = Math.Min(all.Length, cameras.Length);
-            Array.Copy(all, cameras, n);
-            return n;
-        }
-
         public void Render() { }
-        public void ResetAspect() { aspect = (float)Screen.width / Screen.height; }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            if (orthographic)
-            {
-                float h = orthographicSize, w = h * aspect;
-                return new Vector3((local.x / w + 1f) * 0.5f, (local.y / h + 1f) * 0.5f, local.z);
-            }
-            float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            float z = Math.Abs(local.z) < 1e-6f ? 1e-6f : local.z;
-            return new Vector3((local.x / (z * tan * aspect) + 1f) * 0.5f, (local.y / (z * tan) + 1f) * 0.5f, local.z);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float z = position.z;
-            float x = position.x * 2f - 1f, y = position.y * 2f - 1f;
-            Vector3 local;
-            if (orthographic)
-            {
-                local = new Vector3(x * orthographicSize * aspect, y * orthographicSize, z);
-            }
-            else
-            {
-                float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-                local = new Vector3(x * z * tan * aspect, y * z * tan, z);
-            }
-            return transform.position + transform.rotation * local;
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            return ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-        }
-
-        public Vector3 ScreenToViewportPoint(Vector3 position) { return new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z); }
-        public Vector3 ViewportToScreenPoint(Vector3 position) { return new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z); }
-
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            Vector3 far = ViewportToWorldPoint(new Vector3(pos.x, pos.y, 1f));
-            Vector3 origin = orthographic ? ViewportToWorldPoint(new Vector3(pos.x, pos.y, 0f)) : transform.position;
-            return new Ray(origin, far - (orthographic ? origin : transform.position));
-        }
-
-        public Ray ScreenPointToRay(Vector3 pos) { return ViewportPointToRay(ScreenToViewportPoint(pos)); }
     }
 
     public static class RenderSettings
@@ -149,7 +62,6 @@ namespace UnityEngine
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; }
         public static Color ambientLight { get; set; }
-        public static Color ambientSkyColor { get { return ambientLight; } set { ambientLight = value; } }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
         public static float ambientIntensity { get; set; }
@@ -189,14 +101,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
     }
 
     /// <summary>Shader handle by name plus the global shader properties.</summary>
@@ -206,7 +110,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
         private static readonly List<string> s_IdNames = new List<string>();
         private static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
-        private static readonly HashSet<string> s_GlobalKeywords = new HashSet<string>();
 
         internal Shader(string name) { m_Name = name ?? ""; }
 
@@ -226,25 +129,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isSupported { get { return true; } }
-        public int maximumLOD { get; set; } = -1;
         public int renderQueue { get { return 2000; } }
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
-
-        public static int PropertyToID(string name)
-        {
-            lock (s_Ids)
-            {
-                int id;
-                if (!s_Ids.TryGetValue(name, out id))
-                {
-                    id = s_IdNames.Count + 1;
-                    s_Ids[name] = id;
-                    s_IdNames.Add(name);
-                }
-                return id;
-            }
-        }
 
         internal static string NameOfId(int id)
         {
@@ -266,30 +151,10 @@ namespace UnityEngine
         public static void SetGlobalFloat(int nameID, float value) { SetGlobal(NameOfId(nameID), value); }
         public static float GetGlobalFloat(string name) { return GetGlobal(name, 0f); }
         public static float GetGlobalFloat(int nameID) { return GetGlobal(NameOfId(nameID), 0f); }
-        public static void SetGlobalInt(string name, int value) { SetGlobal(name, (float)value); }
-        public static void SetGlobalInt(int nameID, int value) { SetGlobal(NameOfId(nameID), (float)value); }
-        public static int GetGlobalInt(string name) { return (int)GetGlobal(name, 0f); }
-        public static int GetGlobalInt(int nameID) { return (int)GetGlobal(NameOfId(nameID), 0f); }
-        public static void SetGlobalColor(string name, Color value) { SetGlobal(name, value); }
-        public static void SetGlobalColor(int nameID, Color value) { SetGlobal(NameOfId(nameID), value); }
-        public static Color GetGlobalColor(string name) { return GetGlobal(name, new Color(0f, 0f, 0f, 0f)); }
-        public static Color GetGlobalColor(int nameID) { return GetGlobal(NameOfId(nameID), new Color(0f, 0f, 0f, 0f)); }
-        public static void SetGlobalVector(string name, Vector4 value) { SetGlobal(name, value); }
-        public static void SetGlobalVector(int nameID, Vector4 value) { SetGlobal(NameOfId(nameID), value); }
-        public static Vector4 GetGlobalVector(string name) { return GetGlobal(name, Vector4.zero); }
-        public static Vector4 GetGlobalVector(int nameID) { return GetGlobal(NameOfId(nameID), Vector4.zero); }
-        public static void SetGlobalTexture(string name, Texture value) { SetGlobal(name, value); }
-        public static void SetGlobalTexture(int nameID, Texture value) { SetGlobal(NameOfId(nameID), value); }
-        public static Texture GetGlobalTexture(string name) { return GetGlobal<Texture>(name, null); }
-        public static void EnableKeyword(string keyword) { lock (s_GlobalKeywords) s_GlobalKeywords.Add(keyword); }
-        public static void DisableKeyword(string keyword) { lock (s_GlobalKeywords) s_GlobalKeywords.Remove(keyword); }
-        public static bool IsKeywordEnabled(string keyword) { lock (s_GlobalKeywords) return s_GlobalKeywords.Contains(keyword); }
-        public static void WarmupAllShaders() { }
 
         internal static void ResetStandIn()
         {
             lock (s_Globals) s_Globals.Clear();
-            lock (s_GlobalKeywords) s_GlobalKeywords.Clear();
             lock (s_ByName) s_ByName.Clear();
         }
     }
@@ -298,7 +163,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private Dictionary<string, object> m_Props = new Dictionary<string, object>();
-        private HashSet<string> m_Keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -314,48 +178,25 @@ namespace UnityEngine
             m_Name = source.name;
             renderQueue = source.renderQueue;
             m_Props = new Dictionary<string, object>(source.m_Props);
-            m_Keywords = new HashSet<string>(source.m_Keywords);
         }
 
         internal override Object StandInCloneAsset()
         {
             Material m = (Material)base.StandInCloneAsset();
             m.m_Props = new Dictionary<string, object>(m_Props);
-            m.m_Keywords = new HashSet<string>(m_Keywords);
             return m;
         }
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
-        public int passCount { get { return 1; } }
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-        public Vector2 mainTextureOffset { get { return GetVector("_MainTex_ST_Offset"); } set { SetVector("_MainTex_ST_Offset", value); } }
-        public Vector2 mainTextureScale
-        {
-            get { return HasProperty("_MainTex_ST_Scale") ? (Vector2)GetVector("_MainTex_ST_Scale") : Vector2.one; }
-            set { SetVector("_MainTex_ST_Scale", value); }
-        }
-
-        public string[] shaderKeywords
-        {
-            get { return new List<string>(m_Keywords).ToArray(); }
-            set { m_Keywords = new HashSet<string>(value ?? new string[0]); }
-        }
-
         private T Get<T>(string name, T def)
         {
             object v;
             return name != null && m_Props.TryGetValue(name, out v) && v is T t ? t : def;
         }
-
-        public bool HasProperty(string name) { return name != null && (m_Props.ContainsKey(name) || name == "_MainTex"); }
-        public bool HasProperty(int nameID) { return HasProperty(Shader.NameOfId(nameID)); }
-        public bool HasFloat(string name) { return Get<object>(name, null) is float; }
-        public bool HasColor(string name) { return Get<object>(name, null) is Color; }
 
         public void SetFloat(string name, float value) { m_Props[name] = value; }
         public void SetFloat(int nameID, float value) { SetFloat(Shader.NameOfId(nameID), value); }
@@ -365,34 +206,16 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) { SetInt(Shader.NameOfId(nameID), value); }
         public int GetInt(string name) { return (int)Get(name, 0f); }
         public int GetInt(int nameID) { return GetInt(Shader.NameOfId(nameID)); }
-        public void SetInteger(string name, int value) { m_Props[name] = value; }
-        public int GetInteger(string name) { object v = Get<object>(name, null); return v is int i ? i : v is float f ? (int)f : 0; }
         public void SetColor(string name, Color value) { m_Props[name] = value; }
         public void SetColor(int nameID, Color value) { SetColor(Shader.NameOfId(nameID), value); }
         public Color GetColor(string name) { return Get(name, new Color(0f, 0f, 0f, 0f)); }
         public Color GetColor(int nameID) { return GetColor(Shader.NameOfId(nameID)); }
-        public void SetVector(string name, Vector4 value) { m_Props[name] = value; }
-        public void SetVector(int nameID, Vector4 value) { SetVector(Shader.NameOfId(nameID), value); }
-        public Vector4 GetVector(string name) { object v = Get<object>(name, null); return v is Vector4 x ? x : v is Color c ? (Vector4)c : Vector4.zero; }
-        public Vector4 GetVector(int nameID) { return GetVector(Shader.NameOfId(nameID)); }
         public void SetTexture(string name, Texture value) { m_Props[name] = value; }
         public void SetTexture(int nameID, Texture value) { SetTexture(Shader.NameOfId(nameID), value); }
         public Texture GetTexture(string name) { return Get<Texture>(name, null); }
         public Texture GetTexture(int nameID) { return GetTexture(Shader.NameOfId(nameID)); }
 
-        public void EnableKeyword(string keyword) { m_Keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat is null) return;
-            m_Props = new Dictionary<string, object>(mat.m_Props);
-            m_Keywords = new HashSet<string>(mat.m_Keywords);
-        }
-
         public void Lerp(Material start, Material end, float t) { }
-        public bool SetPass(int pass) { return true; }
     }
 
     /// <summary>Renderer state (enabled, materials); nothing is drawn.</summary>
@@ -404,15 +227,8 @@ namespace UnityEngine
 
         public bool enabled { get { return m_RendererEnabled; } set { m_RendererEnabled = value; } }
         public bool isVisible { get { return false; } }
-        public bool forceRenderingOff { get; set; }
-        public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
         public Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
-        public Bounds localBounds { get { return new Bounds(Vector3.zero, Vector3.zero); } set { } }
 
         public Material sharedMaterial
         {
@@ -459,23 +275,9 @@ namespace UnityEngine
             }
             set { sharedMaterials = value; m_InstanceMaterials = value != null ? (Material[])value.Clone() : null; }
         }
-
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_SharedMaterials); }
     }
 
     public class MeshRenderer : Renderer { }
-
-    public class SkinnedMeshRenderer : Renderer { }
-
-    public sealed class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public Vector2 size { get; set; } = Vector2.one;
-    }
 
     public class Texture : Object
     {
@@ -486,20 +288,14 @@ namespace UnityEngine
 
         public virtual int width { get { return m_Width; } set { m_Width = value; } }
         public virtual int height { get { return m_Height; } set { m_Height = value; } }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public int mipmapCount { get { return 1; } }
         public bool isReadable { get; internal set; } = true;
-        public Vector2 texelSize { get { return new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f); } }
     }
 
     /// <summary>Size and (optional) pixel storage; LoadImage reads the size from PNG/JPEG headers without decoding.</summary>
     public sealed class Texture2D : Texture
     {
         private Color32[] m_Pixels;
-        private static Texture2D s_White, s_Black, s_Red, s_Gray;
+        private static Texture2D s_White;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -526,9 +322,6 @@ namespace UnityEngine
         }
 
         public static Texture2D whiteTexture { get { return Solid(ref s_White, "UnityWhite", Color.white); } }
-        public static Texture2D blackTexture { get { return Solid(ref s_Black, "UnityBlack", Color.black); } }
-        public static Texture2D redTexture { get { return Solid(ref s_Red, "UnityRed", Color.red); } }
-        public static Texture2D grayTexture { get { return Solid(ref s_Gray, "UnityGrey", Color.gray); } }
 
         private void EnsurePixels()
         {
@@ -540,43 +333,11 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (m_Width == 0 || m_Height == 0) return Color.clear;
-            EnsurePixels();
-            x = Mathf.Clamp(x, 0, m_Width - 1);
-            y = Mathf.Clamp(y, 0, m_Height - 1);
-            return m_Pixels[y * m_Width + x];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            EnsurePixels();
-            m_Pixels[y * m_Width + x] = color;
-        }
-
-        public Color[] GetPixels()
-        {
-            EnsurePixels();
-            Color[] r = new Color[m_Pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i];
-            return r;
-        }
-
-        public Color32[] GetPixels32() { EnsurePixels(); return (Color32[])m_Pixels.Clone(); }
-
         public void SetPixels(Color[] colors)
         {
             EnsurePixels();
             int n = Math.Min(colors.Length, m_Pixels.Length);
             for (int i = 0; i < n; i++) m_Pixels[i] = colors[i];
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            EnsurePixels();
-            Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length));
         }
 
         public void Apply() { }
@@ -592,7 +353,6 @@ namespace UnityEngine
         }
 
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
-        public bool Resize(int width, int height) { return Reinitialize(width, height); }
 
         public bool LoadImage(byte[] data) { return ImageConversion.LoadImage(this, data, false); }
         public bool LoadImage(byte[] data, bool markNonReadable) { return ImageConversion.LoadImage(this, data, markNonReadable); }
@@ -650,9 +410,6 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public static byte[] EncodeToPNG(this Texture2D tex) { return new byte[0]; }
-        public static byte[] EncodeToJPG(this Texture2D tex) { return new byte[0]; }
     }
 
     public sealed class Sprite : Object
@@ -661,8 +418,6 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect { get { return rect; } }
-        public Vector2 textureRectOffset { get { return Vector2.zero; } }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
@@ -703,25 +458,15 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         public Font() { }
-        public Font(string name) { m_Name = name ?? ""; }
 
         public int fontSize { get; set; } = 16;
         public int lineHeight { get { return (int)Math.Round(fontSize * 1.2f); } }
         public bool dynamic { get { return true; } }
-        public string[] fontNames { get; set; } = new string[0];
         public Material material { get; set; }
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) { return new Font(fontname) { fontSize = size }; }
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) { return new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size }; }
-        public static string[] GetOSInstalledFontNames() { return new[] { "Arial", "Liberation Sans" }; }
-        public bool HasCharacter(char c) { return true; }
-        public void RequestCharactersInTexture(string characters) { }
-        public void RequestCharactersInTexture(string characters, int size) { }
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
 
     /// <summary>Play/stop state; no particles are simulated. Starts playing when enabled if playOnAwake.</summary>
     [DisallowMultipleComponent]
@@ -729,19 +474,12 @@ namespace UnityEngine
     {
         internal bool m_Playing;
         internal bool m_Paused;
-        internal bool m_Emitting;
         internal double m_PlayStart;
         internal float m_Duration = 5f;
         internal bool m_Loop = true;
         internal bool m_PlayOnAwake = true;
         internal float m_SimulationSpeed = 1f;
-        internal int m_MaxParticles = 1000;
         internal MinMaxCurve m_StartLifetime = 5f;
-        internal MinMaxCurve m_StartSpeed = 5f;
-        internal MinMaxCurve m_StartSize = 1f;
-        internal MinMaxGradient m_StartColor = Color.white;
-        internal bool m_EmissionEnabled = true;
-        internal MinMaxCurve m_RateOverTime = 10f;
         [NonSerialized] private bool m_AutoPlayed;
 
         public struct MinMaxCurve
@@ -757,18 +495,6 @@ namespace UnityEngine
             public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
         }
 
-        public struct MinMaxGradient
-        {
-            public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get; set; }
-            public Color colorMin { get; set; }
-            public Color colorMax { get; set; }
-            public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; colorMin = color; colorMax = color; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; color = max; }
-            public Color Evaluate(float time) { return color; }
-            public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
-        }
-
         public struct MainModule
         {
             private readonly ParticleSystem m_Ps;
@@ -776,26 +502,9 @@ namespace UnityEngine
             public float duration { get { return m_Ps.m_Duration; } set { m_Ps.m_Duration = value; } }
             public bool loop { get { return m_Ps.m_Loop; } set { m_Ps.m_Loop = value; } }
             public bool playOnAwake { get { return m_Ps.m_PlayOnAwake; } set { m_Ps.m_PlayOnAwake = value; } }
-            public float simulationSpeed { get { return m_Ps.m_SimulationSpeed; } set { m_Ps.m_SimulationSpeed = value; } }
-            public int maxParticles { get { return m_Ps.m_MaxParticles; } set { m_Ps.m_MaxParticles = value; } }
-            public MinMaxCurve startLifetime { get { return m_Ps.m_StartLifetime; } set { m_Ps.m_StartLifetime = value; } }
-            public MinMaxCurve startSpeed { get { return m_Ps.m_StartSpeed; } set { m_Ps.m_StartSpeed = value; } }
-            public MinMaxCurve startSize { get { return m_Ps.m_StartSize; } set { m_Ps.m_StartSize = value; } }
-            public MinMaxGradient startColor { get { return m_Ps.m_StartColor; } set { m_Ps.m_StartColor = value; } }
-            public bool prewarm { get; set; }
-        }
-
-        public struct EmissionModule
-        {
-            private readonly ParticleSystem m_Ps;
-            internal EmissionModule(ParticleSystem ps) { m_Ps = ps; }
-            public bool enabled { get { return m_Ps.m_EmissionEnabled; } set { m_Ps.m_EmissionEnabled = value; } }
-            public MinMaxCurve rateOverTime { get { return m_Ps.m_RateOverTime; } set { m_Ps.m_RateOverTime = value; } }
-            public float rateOverTimeMultiplier { get { return m_Ps.m_RateOverTime.constant; } set { m_Ps.m_RateOverTime = value; } }
         }
 
         public MainModule main { get { return new MainModule(this); } }
-        public EmissionModule emission { get { return new EmissionModule(this); } }
 
         private bool Finished
         {
@@ -808,14 +517,7 @@ namespace UnityEngine
         }
 
         public bool isPlaying { get { return m_Playing && !m_Paused && !Finished; } }
-        public bool isEmitting { get { return m_Emitting && isPlaying && m_EmissionEnabled; } }
-        public bool isStopped { get { return !m_Playing || Finished; } }
-        public bool isPaused { get { return m_Paused; } }
-        public int particleCount { get { return 0; } }
         public float time { get { return m_Playing ? (float)((Time.timeAsDouble - m_PlayStart) % Math.Max(0.0001, m_Duration)) : 0f; } set { } }
-        public float totalTime { get { return m_Playing ? (float)(Time.timeAsDouble - m_PlayStart) : 0f; } }
-        public bool useAutoRandomSeed { get; set; } = true;
-        public uint randomSeed { get; set; }
 
         internal override void Internal_OnEnable()
         {
@@ -833,7 +535,6 @@ namespace UnityEngine
             if (m_Paused) m_Paused = false;
             else if (!isPlaying) m_PlayStart = Time.timeAsDouble;
             m_Playing = true;
-            m_Emitting = true;
             if (withChildren) ForChildren(p => p.Play(false));
         }
 
@@ -844,7 +545,6 @@ namespace UnityEngine
         {
             m_Playing = false;
             m_Paused = false;
-            m_Emitting = false;
             if (withChildren) ForChildren(p => p.Stop(false, stopBehavior));
         }
 
@@ -852,12 +552,7 @@ namespace UnityEngine
         public void Pause(bool withChildren) { if (m_Playing) m_Paused = true; if (withChildren) ForChildren(p => p.Pause(false)); }
         public void Clear() { }
         public void Clear(bool withChildren) { }
-        public void Simulate(float t) { }
-        public void Simulate(float t, bool withChildren) { }
-        public void Simulate(float t, bool withChildren, bool restart) { }
         public void Emit(int count) { }
-        public bool IsAlive() { return isPlaying; }
-        public bool IsAlive(bool withChildren) { return isPlaying; }
 
         private void ForChildren(Action<ParticleSystem> a)
         {

@@ -10,8 +10,6 @@ namespace UnityEngine.SceneManagement
 
     public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
 
-    public enum UnloadSceneOptions { None = 0, UnloadAllEmbeddedSceneObjects = 1 }
-
     public struct LoadSceneParameters
     {
         public LoadSceneMode loadSceneMode { get; set; }
@@ -43,20 +41,9 @@ namespace UnityEngine.SceneManagement
         public string name { get { SceneData d = Data; return d != null ? d.Name : null; } set { SceneData d = Data; if (d != null) d.Name = value; } }
         public string path { get { SceneData d = Data; return d != null ? d.Path : ""; } }
         public int buildIndex { get { SceneData d = Data; return d != null ? d.BuildIndex : -1; } }
-        public bool isLoaded { get { SceneData d = Data; return d != null && d.IsLoaded; } }
-        public bool isDirty { get { return false; } }
-        public bool isSubScene { get; set; }
-        public int rootCount { get { SceneData d = Data; return d != null ? CountRoots(d) : 0; } }
 
         /// <summary>True for a scene that is loaded (or the DontDestroyOnLoad scene).</summary>
         public bool IsValid() { SceneData d = Data; return d != null && d.IsLoaded; }
-
-        private static int CountRoots(SceneData d)
-        {
-            int n = 0;
-            foreach (GameObject g in d.Roots) if (!g.m_Destroyed) n++;
-            return n;
-        }
 
         public GameObject[] GetRootGameObjects()
         {
@@ -171,46 +158,7 @@ namespace UnityEngine.SceneManagement
             s_DontDestroy.Roots.Add(r);
         }
 
-        public static int sceneCount { get { return s_Loaded.Count; } }
-        public static int loadedSceneCount { get { return s_Loaded.Count; } }
-        public static int sceneCountInBuildSettings { get { return s_BuildNames.Count; } }
-
         public static Scene GetActiveScene() { return new Scene(s_Active.Handle); }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData d = DataOf(scene.handle);
-            if (d == null || !d.IsLoaded || ReferenceEquals(d, s_DontDestroy)) return false;
-            if (ReferenceEquals(d, s_Active)) return true;
-            Scene old = new Scene(s_Active.Handle);
-            s_Active = d;
-            RaiseActiveChanged(old, scene);
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index)
-        {
-            if (index < 0 || index >= s_Loaded.Count) throw new ArgumentException("index is less than 0 or greater than or equal to the number of scenes.");
-            return new Scene(s_Loaded[index].Handle);
-        }
-
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (SceneData d in s_Loaded) if (d.Name == name) return new Scene(d.Handle);
-            return default(Scene);
-        }
-
-        public static Scene GetSceneByPath(string scenePath)
-        {
-            foreach (SceneData d in s_Loaded) if (d.Path == scenePath) return new Scene(d.Handle);
-            return default(Scene);
-        }
-
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (SceneData d in s_Loaded) if (d.BuildIndex == buildIndex) return new Scene(d.Handle);
-            return default(Scene);
-        }
 
         public static Scene CreateScene(string sceneName)
         {
@@ -221,25 +169,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static Scene CreateScene(string sceneName, CreateSceneParameters parameters) { return CreateScene(sceneName); }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            SceneData d = DataOf(scene.handle);
-            if (go is null || d == null || !d.IsLoaded) throw new ArgumentException("Scene or GameObject is invalid.");
-            if (!(go.transform.parent is null)) throw new ArgumentException("Gameobject is not a root in a scene");
-            if (go.m_Scene != null) go.m_Scene.Roots.Remove(go);
-            go.m_Scene = d;
-            d.Roots.Add(go);
-        }
-
-        public static void MergeScenes(Scene sourceScene, Scene destinationScene)
-        {
-            SceneData s = DataOf(sourceScene.handle), d = DataOf(destinationScene.handle);
-            if (s == null || d == null) return;
-            foreach (GameObject g in s.Roots.ToArray()) { g.m_Scene = d; d.Roots.Add(g); }
-            s.Roots.Clear();
-            UnloadNow(s);
-        }
 
         // ------------------------------------------------------------ loading
 
@@ -284,52 +213,6 @@ namespace UnityEngine.SceneManagement
             op.m_Progress = 0.9f;
             s_Pending.Add(new PendingLoad { Name = sceneName, Mode = mode, Op = op });
             return op;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) { return UnloadSceneAsync(GetSceneByName(sceneName)); }
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) { return UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex)); }
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) { return UnloadSceneAsync(scene); }
-
-        /// <summary>Unloads at once (objects destroyed, sceneUnloaded raised); the operation is done.</summary>
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            SceneData d = DataOf(scene.handle);
-            if (d == null || !d.IsLoaded || ReferenceEquals(d, s_DontDestroy))
-            {
-                Debug.LogError("Scene to unload is invalid");
-                return null;
-            }
-            if (s_Loaded.Count <= 1)
-            {
-                Debug.LogError("Unloading the last loaded scene " + d.Name + ", is not supported. Please use SceneManager.LoadScene()/EditorSceneManager.OpenScene() to switch to another scene.");
-                return null;
-            }
-            UnloadNow(d);
-            AsyncOperation op = new AsyncOperation();
-            op.StandInComplete();
-            return op;
-        }
-
-        [Obsolete("Use SceneManager.UnloadSceneAsync. This function is not safe to use during triggers and under other circumstances. See Scripting reference for more details.")]
-        public static bool UnloadScene(string sceneName) { return UnloadSceneAsync(sceneName) != null; }
-
-        private static void UnloadNow(SceneData d)
-        {
-            foreach (GameObject root in d.Roots.ToArray())
-            {
-                try { Engine.DestroyNow(root); }
-                catch (Exception e) { Debug.LogError(e); }
-            }
-            d.Roots.Clear();
-            d.IsLoaded = false;
-            s_Loaded.Remove(d);
-            if (ReferenceEquals(s_Active, d) && s_Loaded.Count > 0)
-            {
-                Scene old = new Scene(d.Handle);
-                s_Active = s_Loaded[0];
-                RaiseActiveChanged(old, new Scene(s_Active.Handle));
-            }
-            RaiseUnloaded(new Scene(d.Handle));
         }
 
         /// <summary>Runs queued loads whose operation allows scene activation (start of a frame).</summary>
@@ -379,7 +262,6 @@ namespace UnityEngine.SceneManagement
                     RaiseUnloaded(new Scene(d.Handle));
                 }
                 s_Active = fresh;
-                Time.MarkLevelLoaded();
                 Scene scene = new Scene(fresh.Handle);
                 s_Building = fresh;
                 try { StandInPlayerLoop.RaiseSceneBuilding(scene); }

@@ -16,12 +16,6 @@ namespace TMPro
         Superscript = 128, Subscript = 256, Highlight = 512,
     }
 
-    public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
-
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-
-    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
-
     public enum TextAlignmentOptions
     {
         TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, TopFlush = 272, TopGeoAligned = 288,
@@ -37,49 +31,15 @@ namespace TMPro
 
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
 
-    public enum TextRenderFlags { DontRender = 0, Render = 255 }
-
-    public enum TMP_TextElementType { Character = 0, Sprite = 1 }
-
     public abstract class TMP_Asset : ScriptableObject
     {
-        public int instanceID { get { return GetInstanceID(); } }
-        public int hashCode { get { return name.GetHashCode(); } }
         public Material material { get; set; }
     }
 
     /// <summary>Font asset: a name and a material; every character counts as present.</summary>
     public class TMP_FontAsset : TMP_Asset
     {
-        public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
-        public Font sourceFontFile { get; set; }
-        public bool isMultiAtlasTexturesEnabled { get; set; }
-
-        public static TMP_FontAsset CreateFontAsset(Font font)
-        {
-            TMP_FontAsset a = CreateInstance<TMP_FontAsset>();
-            a.name = font != null ? font.name + " SDF" : "Font SDF";
-            a.sourceFontFile = font;
-            a.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = a.name + " Material" };
-            return a;
-        }
-
-        public bool HasCharacter(char character) { return true; }
-        public bool HasCharacter(int character) { return true; }
-        public bool HasCharacter(char character, bool searchFallbacks, bool tryAddCharacter = false) { return true; }
-        public bool HasCharacters(string text) { return true; }
-        public bool HasCharacters(string text, out List<char> missingCharacters) { missingCharacters = new List<char>(); return true; }
-        public bool TryAddCharacters(string characters) { return true; }
-        public bool TryAddCharacters(string characters, out string missingCharacters) { missingCharacters = ""; return true; }
-        public void ClearFontAssetData(bool setAtlasSizeToZero = false) { }
     }
-
-    public class TMP_SpriteAsset : TMP_Asset
-    {
-        public List<TMP_SpriteAsset> fallbackSpriteAssets { get; set; } = new List<TMP_SpriteAsset>();
-    }
-
-    public class TMP_StyleSheet : ScriptableObject { }
 
     /// <summary>Project-wide TextMeshPro defaults (default font asset "LiberationSans SDF", size 36).</summary>
     public class TMP_Settings : ScriptableObject
@@ -111,44 +71,23 @@ namespace TMPro
             set { s_DefaultFont = value; }
         }
 
-        public static float defaultFontSize { get { return 36f; } }
-        public static bool enableWordWrapping { get { return true; } }
         public static TextWrappingModes textWrappingMode { get { return TextWrappingModes.Normal; } }
-        public static bool enableKerning { get { return true; } }
-        public static bool enableExtraPadding { get { return false; } }
-        public static bool enableTintAllSprites { get { return false; } }
-        public static bool enableParseEscapeCharacters { get { return true; } }
-        public static bool enableRaycastTarget { get { return true; } }
-        public static bool autoSizeTextContainer { get { return false; } }
-        public static bool isTextObjectScaleStatic { get { return false; } }
-        public static bool warningsDisabled { get { return true; } }
-        public static int missingGlyphCharacter { get { return 0; } }
-        public static bool matchMaterialPreset { get { return true; } }
-        public static TMP_SpriteAsset defaultSpriteAsset { get { return null; } }
-        public static TMP_StyleSheet defaultStyleSheet { get { return null; } }
-        public static List<TMP_FontAsset> fallbackFontAssets { get; } = new List<TMP_FontAsset>();
         public static Vector2 defaultTextMeshProUITextContainerSize { get { return new Vector2(200f, 50f); } }
-        public static Vector2 defaultTextMeshProTextContainerSize { get { return new Vector2(20f, 5f); } }
     }
 
     public struct TMP_CharacterInfo
     {
         public char character;
         public int index;
-        public TMP_TextElementType elementType;
         public bool isVisible;
-        public int lineNumber;
         public float pointSize;
     }
 
     public struct TMP_LineInfo
     {
         public int characterCount;
-        public int visibleCharacterCount;
         public int spaceCount;
         public int wordCount;
-        public int firstCharacterIndex;
-        public int lastCharacterIndex;
         public float lineHeight;
         public float width;
     }
@@ -192,36 +131,15 @@ namespace TMPro
         [SerializeField] protected float m_fontSizeMax = 72f;
         [SerializeField] protected bool m_enableAutoSizing;
         [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
-        [SerializeField] protected FontWeight m_fontWeight = FontWeight.Regular;
         [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
         [SerializeField] protected TextWrappingModes m_TextWrappingMode = TextWrappingModes.Normal;
         [SerializeField] protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
         [SerializeField] protected bool m_isRichText = true;
         [SerializeField] protected Vector4 m_margin = Vector4.zero;
         [SerializeField] protected float m_lineSpacing;
-        [SerializeField] protected float m_lineSpacingMax;
         [SerializeField] protected float m_characterSpacing;
-        [SerializeField] protected float m_wordSpacing;
         [SerializeField] protected float m_paragraphSpacing;
-        [SerializeField] protected float m_charWidthMaxAdj;
-        [SerializeField] protected int m_maxVisibleCharacters = 99999;
-        [SerializeField] protected int m_maxVisibleWords = 99999;
         [SerializeField] protected int m_maxVisibleLines = 99999;
-        [SerializeField] protected int m_firstVisibleCharacter;
-        [SerializeField] protected int m_pageToDisplay = 1;
-        [SerializeField] protected bool m_isRightToLeft;
-        [SerializeField] protected bool m_enableKerning = true;
-        [SerializeField] protected bool m_enableExtraPadding;
-        [SerializeField] protected bool m_parseCtrlCharacters = true;
-        [SerializeField] protected bool m_isOrthographic = true;
-        [SerializeField] protected bool m_tintAllSprites;
-        [SerializeField] protected bool m_enableVertexGradient;
-        [SerializeField] protected bool m_autoSizeTextContainer;
-        [SerializeField] protected Color32 m_faceColor = new Color32(255, 255, 255, 255);
-        [SerializeField] protected Color32 m_outlineColor = new Color32(0, 0, 0, 255);
-        [SerializeField] protected float m_outlineWidth;
-        [SerializeField] protected TMP_SpriteAsset m_spriteAsset;
-        [SerializeField] protected TMP_Text m_linkedTextComponent;
         [NonSerialized] protected TMP_TextInfo m_textInfo;
         [NonSerialized] protected bool m_havePropertiesChanged = true;
 
@@ -251,8 +169,6 @@ namespace TMPro
         public void SetText(StringBuilder sourceText) { text = sourceText != null ? sourceText.ToString() : ""; }
         public void SetText(char[] sourceText) { text = sourceText != null ? new string(sourceText) : ""; }
         public void SetText(char[] sourceText, int start, int length) { text = sourceText != null ? new string(sourceText, start, length) : ""; }
-        public void SetCharArray(char[] sourceText) { SetText(sourceText); }
-        public void SetCharArray(char[] sourceText, int start, int length) { SetText(sourceText, start, length); }
 
         private static readonly Regex s_Placeholder = new Regex(@"\{(\d)(?::(\d+))?\}", RegexOptions.Compiled);
 
@@ -269,9 +185,6 @@ namespace TMPro
                 return args[i].ToString(CultureInfo.InvariantCulture);
             });
         }
-
-        /// <summary>The text with rich-text tags removed and case styles applied.</summary>
-        public string GetParsedText() { return Visible(m_text); }
 
         private string Visible(string source)
         {
@@ -300,24 +213,6 @@ namespace TMPro
             set { m_sharedMaterial = value; }
         }
 
-        public virtual Material[] fontSharedMaterials { get { return new[] { fontSharedMaterial }; } set { fontSharedMaterial = value != null && value.Length > 0 ? value[0] : null; } }
-
-        public Material fontMaterial
-        {
-            get
-            {
-                Material shared = fontSharedMaterial;
-                if (shared != null && !shared.name.EndsWith("(Instance)", StringComparison.Ordinal))
-                {
-                    m_sharedMaterial = new Material(shared) { name = shared.name + " (Instance)" };
-                }
-                return m_sharedMaterial;
-            }
-            set { m_sharedMaterial = value; }
-        }
-
-        public virtual Material[] fontMaterials { get { return new[] { fontMaterial }; } set { fontMaterial = value != null && value.Length > 0 ? value[0] : null; } }
-
         public override Material material { get { return fontSharedMaterial; } set { fontSharedMaterial = value; } }
 
         public float fontSize { get { return m_fontSize; } set { m_fontSize = value; m_havePropertiesChanged = true; } }
@@ -325,64 +220,17 @@ namespace TMPro
         public float fontSizeMax { get { return m_fontSizeMax; } set { m_fontSizeMax = value; } }
         public bool enableAutoSizing { get { return m_enableAutoSizing; } set { m_enableAutoSizing = value; } }
         public FontStyles fontStyle { get { return m_fontStyle; } set { m_fontStyle = value; } }
-        public bool isUsingBold { get { return (m_fontStyle & FontStyles.Bold) != 0 || m_fontWeight >= FontWeight.Bold; } }
-        public FontWeight fontWeight { get { return m_fontWeight; } set { m_fontWeight = value; } }
         public float pixelsPerUnit { get { return 1f; } }
 
         public TextAlignmentOptions alignment { get { return m_textAlignment; } set { m_textAlignment = value; } }
 
-        public HorizontalAlignmentOptions horizontalAlignment
-        {
-            get { return (HorizontalAlignmentOptions)((int)m_textAlignment & 0xFF); }
-            set { m_textAlignment = (TextAlignmentOptions)((int)value | ((int)m_textAlignment & 0xFF00)); }
-        }
-
-        public VerticalAlignmentOptions verticalAlignment
-        {
-            get { return (VerticalAlignmentOptions)((int)m_textAlignment & 0xFF00); }
-            set { m_textAlignment = (TextAlignmentOptions)((int)value | ((int)m_textAlignment & 0xFF)); }
-        }
-
         public TextWrappingModes textWrappingMode { get { return m_TextWrappingMode; } set { m_TextWrappingMode = value; } }
-
-        public bool enableWordWrapping
-        {
-            get { return m_TextWrappingMode == TextWrappingModes.Normal || m_TextWrappingMode == TextWrappingModes.PreserveWhitespace; }
-            set { m_TextWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
-        }
 
         public TextOverflowModes overflowMode { get { return m_overflowMode; } set { m_overflowMode = value; } }
         public bool richText { get { return m_isRichText; } set { m_isRichText = value; } }
         public Vector4 margin { get { return m_margin; } set { m_margin = value; } }
         public float lineSpacing { get { return m_lineSpacing; } set { m_lineSpacing = value; } }
-        public float lineSpacingAdjustment { get { return m_lineSpacingMax; } set { m_lineSpacingMax = value; } }
-        public float characterSpacing { get { return m_characterSpacing; } set { m_characterSpacing = value; } }
-        public float wordSpacing { get { return m_wordSpacing; } set { m_wordSpacing = value; } }
         public float paragraphSpacing { get { return m_paragraphSpacing; } set { m_paragraphSpacing = value; } }
-        public float characterWidthAdjustment { get { return m_charWidthMaxAdj; } set { m_charWidthMaxAdj = value; } }
-        public int maxVisibleCharacters { get { return m_maxVisibleCharacters; } set { m_maxVisibleCharacters = value; } }
-        public int maxVisibleWords { get { return m_maxVisibleWords; } set { m_maxVisibleWords = value; } }
-        public int maxVisibleLines { get { return m_maxVisibleLines; } set { m_maxVisibleLines = value; } }
-        public int firstVisibleCharacter { get { return m_firstVisibleCharacter; } set { m_firstVisibleCharacter = value; } }
-        public int pageToDisplay { get { return m_pageToDisplay; } set { m_pageToDisplay = value; } }
-        public bool isRightToLeftText { get { return m_isRightToLeft; } set { m_isRightToLeft = value; } }
-        public bool enableKerning { get { return m_enableKerning; } set { m_enableKerning = value; } }
-        public bool extraPadding { get { return m_enableExtraPadding; } set { m_enableExtraPadding = value; } }
-        public bool parseCtrlCharacters { get { return m_parseCtrlCharacters; } set { m_parseCtrlCharacters = value; } }
-        public bool isOrthographic { get { return m_isOrthographic; } set { m_isOrthographic = value; } }
-        public bool tintAllSprites { get { return m_tintAllSprites; } set { m_tintAllSprites = value; } }
-        public bool enableVertexGradient { get { return m_enableVertexGradient; } set { m_enableVertexGradient = value; } }
-        public bool autoSizeTextContainer { get { return m_autoSizeTextContainer; } set { m_autoSizeTextContainer = value; } }
-        public Color32 faceColor { get { return m_faceColor; } set { m_faceColor = value; } }
-        public Color32 outlineColor { get { return m_outlineColor; } set { m_outlineColor = value; } }
-        public float outlineWidth { get { return m_outlineWidth; } set { m_outlineWidth = value; } }
-        public TMP_SpriteAsset spriteAsset { get { return m_spriteAsset; } set { m_spriteAsset = value; } }
-        public TMP_Text linkedTextComponent { get { return m_linkedTextComponent; } set { m_linkedTextComponent = value; } }
-        public bool havePropertiesChanged { get { return m_havePropertiesChanged; } set { m_havePropertiesChanged = value; } }
-        public bool isVolumetricText { get { return false; } }
-        public bool isTextOverflowing { get { return false; } }
-        public bool isTextTruncated { get { return false; } }
-        public int firstOverflowCharacterIndex { get { return -1; } }
 
         public float alpha
         {
@@ -432,20 +280,6 @@ namespace TMPro
         public virtual float minWidth { get { return 0f; } }
         public virtual float minHeight { get { return 0f; } }
         public virtual int layoutPriority { get { return 0; } }
-        public virtual float renderedWidth { get { return GetRenderedValues().x; } }
-        public virtual float renderedHeight { get { return GetRenderedValues().y; } }
-
-        public Vector2 GetRenderedValues() { return GetRenderedValues(true); }
-
-        public Vector2 GetRenderedValues(bool onlyVisibleCharacters)
-        {
-            int lines;
-            Vector2 s = MeasureRaw(m_text, Math.Max(0f, RectWidth - MarginH), out lines);
-            return s;
-        }
-
-        public Bounds bounds { get { Vector2 s = GetRenderedValues(); return new Bounds(Vector3.zero, new Vector3(s.x, s.y, 0f)); } }
-        public Bounds textBounds { get { return bounds; } }
 
         public TMP_TextInfo textInfo
         {
@@ -454,13 +288,6 @@ namespace TMPro
                 if (m_textInfo == null || m_havePropertiesChanged) ForceMeshUpdate();
                 return m_textInfo;
             }
-        }
-
-        public TMP_TextInfo GetTextInfo(string text)
-        {
-            TMP_TextInfo info = new TMP_TextInfo(this);
-            Fill(info, text);
-            return info;
         }
 
         private void Fill(TMP_TextInfo info, string source)
@@ -497,10 +324,6 @@ namespace TMPro
             if (h != null) h(m_textInfo);
         }
 
-        public virtual void UpdateMeshPadding() { }
-        public virtual void UpdateVertexData() { }
-        public virtual void ClearMesh() { }
-        public virtual void ComputeMarginSize() { }
         public void CalculateLayoutInputHorizontal() { }
         public void CalculateLayoutInputVertical() { }
     }
@@ -515,15 +338,12 @@ namespace TMPro
             RectTransform rt = rectTransform;
             if (rt != null && rt.sizeDelta == new Vector2(100f, 100f)) rt.sizeDelta = TMP_Settings.defaultTextMeshProUITextContainerSize;
         }
-
-        public override Material materialForRendering { get { return fontSharedMaterial; } }
     }
 
     /// <summary>World-space text; same values as the UI text.</summary>
     public class TextMeshPro : TMP_Text
     {
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public Renderer renderer { get { return GetComponent<Renderer>(); } }
     }
 }

@@ -9,10 +9,8 @@ namespace UnityEngine
         private static double s_Time;
         private static double s_UnscaledTime;
         private static double s_RealTime;
-        private static double s_LevelLoadTime;
         private static float s_DeltaTime;
         private static float s_UnscaledDeltaTime;
-        private static float s_SmoothDeltaTime;
         private static int s_FrameCount;
         private static float s_TimeScale = 1f;
 
@@ -22,23 +20,11 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble { get { return s_UnscaledTime; } }
         public static float deltaTime { get { return s_DeltaTime; } }
         public static float unscaledDeltaTime { get { return s_UnscaledDeltaTime; } }
-        public static float smoothDeltaTime { get { return s_SmoothDeltaTime; } }
         public static float realtimeSinceStartup { get { return (float)s_RealTime; } }
         public static double realtimeSinceStartupAsDouble { get { return s_RealTime; } }
-        public static float timeSinceLevelLoad { get { return (float)(s_Time - s_LevelLoadTime); } }
-        public static double timeSinceLevelLoadAsDouble { get { return s_Time - s_LevelLoadTime; } }
         public static int frameCount { get { return s_FrameCount; } }
-        public static int renderedFrameCount { get { return s_FrameCount; } }
-        public static float fixedTime { get { return (float)s_Time; } }
-        public static double fixedTimeAsDouble { get { return s_Time; } }
-        public static float fixedUnscaledTime { get { return (float)s_UnscaledTime; } }
-        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
-        public static bool inFixedTimeStep { get { return false; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.33333334f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
-        public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get; set; }
 
         public static float timeScale
         {
@@ -58,10 +44,7 @@ namespace UnityEngine
             s_RealTime += dt;
             s_DeltaTime = dt * s_TimeScale;
             s_Time += s_DeltaTime;
-            s_SmoothDeltaTime = s_FrameCount <= 1 ? s_DeltaTime : s_SmoothDeltaTime + (s_DeltaTime - s_SmoothDeltaTime) * 0.2f;
         }
-
-        internal static void MarkLevelLoaded() { s_LevelLoadTime = s_Time; }
 
         /// <summary>
         /// The clocks and the frame count keep running: they count since the process started, and
@@ -69,7 +52,7 @@ namespace UnityEngine
         /// </summary>
         internal static void ResetStandIn()
         {
-            s_DeltaTime = s_UnscaledDeltaTime = s_SmoothDeltaTime = 0f;
+            s_DeltaTime = s_UnscaledDeltaTime = 0f;
             s_TimeScale = 1f;
             fixedDeltaTime = 0.02f;
             maximumDeltaTime = 0.33333334f;

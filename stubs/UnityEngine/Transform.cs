@@ -50,12 +50,6 @@ namespace UnityEngine
             set { m_LocalScale = value; hasChanged = true; }
         }
 
-        public Vector3 localEulerAngles
-        {
-            get { return m_LocalRotation.eulerAngles; }
-            set { localRotation = Quaternion.Euler(value); }
-        }
-
         public Vector3 position
         {
             get { return m_Parent is null ? GetLocalPositionCore() : m_Parent.TransformPoint(GetLocalPositionCore()); }
@@ -87,24 +81,6 @@ namespace UnityEngine
         {
             this.position = position;
             this.rotation = rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
-        }
-
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation)
-        {
-            localPosition = this.localPosition;
-            localRotation = m_LocalRotation;
         }
 
         public Vector3 TransformPoint(Vector3 position)
@@ -178,13 +154,6 @@ namespace UnityEngine
             Quaternion q = Quaternion.AngleAxis(angle, axis);
             if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
             else rotation = q * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
         }
 
         public void LookAt(Transform target) { if (!(target is null)) LookAt(target.position, Vector3.up); }
@@ -279,9 +248,6 @@ namespace UnityEngine
             return m_Children[index];
         }
 
-        [Obsolete("warning use Transform.childCount instead (UnityUpgradable) -> Transform.childCount")]
-        public int GetChildCount() { return m_Children.Count; }
-
         /// <summary>Finds a child by name or by a path of names ("A/B/C"), inactive children included.</summary>
         public Transform Find(string n)
         {
@@ -315,25 +281,12 @@ namespace UnityEngine
             return false;
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
-        }
-
         private List<Transform> SiblingList(out List<GameObject> roots)
         {
             roots = null;
             if (!(m_Parent is null)) return m_Parent.m_Children;
             roots = m_GameObject.m_Scene != null ? m_GameObject.m_Scene.Roots : null;
             return null;
-        }
-
-        public int GetSiblingIndex()
-        {
-            List<GameObject> roots;
-            List<Transform> sib = SiblingList(out roots);
-            if (sib != null) return sib.IndexOf(this);
-            return roots != null ? roots.IndexOf(m_GameObject) : 0;
         }
 
         public void SetSiblingIndex(int index)
@@ -352,7 +305,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
         public IEnumerator GetEnumerator() { return m_Children.ToArray().GetEnumerator(); }
@@ -364,12 +316,6 @@ namespace UnityEngine
     /// </summary>
     public sealed class RectTransform : Transform
     {
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-
-        public delegate void ReapplyDrivenProperties(RectTransform driven);
-        public static event ReapplyDrivenProperties reapplyDrivenProperties;
-
         [NonSerialized] internal Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         [NonSerialized] internal Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
         [NonSerialized] internal Vector2 m_AnchoredPosition;
@@ -396,12 +342,6 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get { return m_AnchoredPosition; } set { m_AnchoredPosition = value; hasChanged = true; } }
         public Vector2 sizeDelta { get { return m_SizeDelta; } set { m_SizeDelta = value; hasChanged = true; } }
         public Vector2 pivot { get { return m_Pivot; } set { m_Pivot = value; hasChanged = true; } }
-
-        public Vector3 anchoredPosition3D
-        {
-            get { return new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z); }
-            set { m_AnchoredPosition = new Vector2(value.x, value.y); m_LocalPosition.z = value.z; hasChanged = true; }
-        }
 
         /// <summary>Lower-left corner relative to the lower-left anchor.</summary>
         public Vector2 offsetMin
@@ -497,29 +437,6 @@ namespace UnityEngine
             m_AnchoredPosition = new Vector2(v.x, v.y) - AnchorReference();
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            Rect pr = ParentRect();
-            Vector2 sd = m_SizeDelta;
-            sd[i] = size - pr.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            sizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = (edge == Edge.Top || edge == Edge.Bottom) ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            Vector2 amin = m_AnchorMin; amin[axis] = anchor; m_AnchorMin = amin;
-            Vector2 amax = m_AnchorMax; amax[axis] = anchor; m_AnchorMax = amax;
-            Vector2 sd = m_SizeDelta; sd[axis] = size; m_SizeDelta = sd;
-            Vector2 ap = m_AnchoredPosition;
-            ap[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            m_AnchoredPosition = ap;
-            hasChanged = true;
-        }
-
         /// <summary>Corners in local space: bottom-left, top-left, top-right, bottom-right.</summary>
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
@@ -545,10 +462,5 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
-
-        public Object drivenByObject { get { return null; } }
-
     }
 }

@@ -7,37 +7,17 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
-    [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
-
     /// <summary>A UI root. A root canvas that is not world space fills the 1920x1080 screen (divided by scaleFactor).</summary>
     [RequireComponent(typeof(RectTransform))]
     [DisallowMultipleComponent]
     public sealed class Canvas : Behaviour
     {
-        public delegate void WillRenderCanvases();
-        public static event WillRenderCanvases willRenderCanvases;
-        public static event WillRenderCanvases preWillRenderCanvases;
-
         private float m_ScaleFactor = 1f;
         private static Material s_DefaultMaterial;
 
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
-        public bool overridePixelPerfect { get; set; }
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int targetDisplay { get; set; }
-        public float normalizedSortingGridSize { get; set; } = 0.1f;
-        public bool vertexColorAlwaysGammaSpace { get; set; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public int renderOrder { get { return sortingOrder; } }
-        public int cachedSortingLayerValue { get { return 0; } }
 
         public float scaleFactor
         {
@@ -60,39 +40,11 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The topmost enabled canvas among this one and its parents.</summary>
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                for (Transform p = transform != null ? transform.parent : null; p != null; p = p.parent)
-                {
-                    Canvas c = p.GetComponent<Canvas>();
-                    if (c != null && c.enabled) root = c;
-                }
-                return root;
-            }
-        }
-
-        public Rect pixelRect { get { return new Rect(0f, 0f, Screen.width, Screen.height); } }
-        public Rect renderingDisplaySize { get { return pixelRect; } }
-
-        public static void ForceUpdateCanvases()
-        {
-            WillRenderCanvases pre = preWillRenderCanvases;
-            if (pre != null) pre();
-            WillRenderCanvases h = willRenderCanvases;
-            if (h != null) h();
-        }
-
         public static Material GetDefaultCanvasMaterial()
         {
             if (s_DefaultMaterial == null) s_DefaultMaterial = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
             return s_DefaultMaterial;
         }
-
-        public static Material GetETC1SupportedCanvasMaterial() { return GetDefaultCanvasMaterial(); }
     }
 
     /// <summary>Alpha and interaction switches for a UI subtree; Selectable.IsInteractable honours interactable.</summary>
@@ -104,8 +56,6 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
-
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) { return blocksRaycasts; }
 
         /// <summary>Whether every group from <paramref name="t"/> upwards (until one ignoring its parents) allows interaction.</summary>
         internal static bool AllowsInteraction(Transform t)
@@ -121,45 +71,19 @@ namespace UnityEngine
             }
             return true;
         }
-
-        /// <summary>Product of the alphas of the enabled groups from <paramref name="t"/> upwards.</summary>
-        internal static float AlphaOf(Transform t)
-        {
-            float a = 1f;
-            for (; t != null; t = t.parent)
-            {
-                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
-                {
-                    if (!g.isActiveAndEnabled) continue;
-                    a *= g.alpha;
-                    if (g.ignoreParentGroups) return a;
-                }
-            }
-            return a;
-        }
     }
 
     public sealed class CanvasRenderer : Component
     {
         private Color m_Color = Color.white;
 
-        public bool cull { get; set; }
-        public bool hasMoved { get { return false; } }
         public int materialCount { get; set; }
-        public int absoluteDepth { get { return 0; } }
-        public bool cullTransparentMesh { get; set; }
 
         public void SetColor(Color color) { m_Color = color; }
         public Color GetColor() { return m_Color; }
         public void SetAlpha(float alpha) { m_Color.a = alpha; }
-        public float GetAlpha() { return m_Color.a; }
-        public float GetInheritedAlpha() { return m_Color.a * CanvasGroup.AlphaOf(transform); }
-        public void SetMaterial(Material material, int index) { }
-        public void SetMaterial(Material material, Texture texture) { }
         public void SetTexture(Texture texture) { }
         public void Clear() { }
-        public void EnableRectClipping(Rect rect) { }
-        public void DisableRectClipping() { }
     }
 }
 
@@ -181,9 +105,6 @@ namespace UnityEngine.UI
         [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         [SerializeField] protected float m_MatchWidthOrHeight;
         [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
-        [SerializeField] protected float m_FallbackScreenDPI = 96f;
-        [SerializeField] protected float m_DefaultSpriteDPI = 96f;
-        [SerializeField] protected float m_DynamicPixelsPerUnit = 1f;
 
         public ScaleMode uiScaleMode { get { return m_UiScaleMode; } set { m_UiScaleMode = value; Handle(); } }
         public float referencePixelsPerUnit { get { return m_ReferencePixelsPerUnit; } set { m_ReferencePixelsPerUnit = value; } }
@@ -191,10 +112,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get { return m_ReferenceResolution; } set { m_ReferenceResolution = value; Handle(); } }
         public ScreenMatchMode screenMatchMode { get { return m_ScreenMatchMode; } set { m_ScreenMatchMode = value; Handle(); } }
         public float matchWidthOrHeight { get { return m_MatchWidthOrHeight; } set { m_MatchWidthOrHeight = value; Handle(); } }
-        public Unit physicalUnit { get { return m_PhysicalUnit; } set { m_PhysicalUnit = value; } }
-        public float fallbackScreenDPI { get { return m_FallbackScreenDPI; } set { m_FallbackScreenDPI = value; } }
-        public float defaultSpriteDPI { get { return m_DefaultSpriteDPI; } set { m_DefaultSpriteDPI = Mathf.Max(1f, value); } }
-        public float dynamicPixelsPerUnit { get { return m_DynamicPixelsPerUnit; } set { m_DynamicPixelsPerUnit = value; } }
 
         protected override void OnEnable()
         {
@@ -266,21 +183,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
-
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; } = BlockingObjects.None;
-        public LayerMask blockingMask { get; set; } = -1;
-
-        public override Camera eventCamera
-        {
-            get
-            {
-                Canvas c = GetComponent<Canvas>();
-                return c != null && c.renderMode != RenderMode.ScreenSpaceOverlay ? c.worldCamera : null;
-            }
-        }
-
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
     }
 }

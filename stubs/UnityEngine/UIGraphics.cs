@@ -15,7 +15,6 @@ namespace UnityEngine
 
     public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
     public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
 
     /// <summary>
     /// Text size estimate shared by the text components: rich-text tags stripped, 0.55 x font size per
@@ -163,10 +162,7 @@ namespace UnityEngine.UI
         bool IsDestroyed();
     }
 
-    public interface IMeshModifier { void ModifyMesh(VertexHelper verts); }
-    public interface IMaskable { void RecalculateMasking(); }
     public interface IClippable { void RecalculateClipping(); }
-    public interface IMaterialModifier { Material GetModifiedMaterial(Material baseMaterial); }
 
     public struct UIVertex
     {
@@ -176,16 +172,6 @@ namespace UnityEngine.UI
         public Color32 color;
         public Vector4 uv0;
         public Vector4 uv1;
-        public Vector4 uv2;
-        public Vector4 uv3;
-
-        public static UIVertex simpleVert
-        {
-            get
-            {
-                return new UIVertex { position = Vector3.zero, normal = Vector3.back, tangent = new Vector4(1f, 0f, 0f, -1f), color = new Color32(255, 255, 255, 255) };
-            }
-        }
     }
 
     /// <summary>Vertex/index lists a Graphic subclass can fill in OnPopulateMesh (never drawn).</summary>
@@ -196,47 +182,13 @@ namespace UnityEngine.UI
 
         public VertexHelper() { }
 
-        public int currentVertCount { get { return m_Verts.Count; } }
-        public int currentIndexCount { get { return m_Indices.Count; } }
-
         public void Clear() { m_Verts.Clear(); m_Indices.Clear(); }
         public void Dispose() { Clear(); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) { vertex = m_Verts[i]; }
-        public void SetUIVertex(UIVertex vertex, int i) { m_Verts[i] = vertex; }
 
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) { AddVert(new UIVertex { position = position, color = color, uv0 = uv0, normal = Vector3.back, tangent = new Vector4(1f, 0f, 0f, -1f) }); }
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) { AddVert(position, color, (Vector4)uv0); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector3 normal, Vector4 tangent) { AddVert(new UIVertex { position = position, color = color, uv0 = uv0, uv1 = uv1, normal = normal, tangent = tangent }); }
         public void AddVert(UIVertex v) { m_Verts.Add(v); }
-        public void AddTriangle(int idx0, int idx1, int idx2) { m_Indices.Add(idx0); m_Indices.Add(idx1); m_Indices.Add(idx2); }
-
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = m_Verts.Count;
-            for (int i = 0; i < 4; i++) AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
-        {
-            if (verts != null) m_Verts.AddRange(verts);
-            if (indices != null) m_Indices.AddRange(indices);
-        }
-
-        public void AddUIVertexTriangleStream(List<UIVertex> verts)
-        {
-            if (verts == null) return;
-            int start = m_Verts.Count;
-            m_Verts.AddRange(verts);
-            for (int i = 0; i < verts.Count; i++) m_Indices.Add(start + i);
-        }
-
-        public void GetUIVertexStream(List<UIVertex> stream)
-        {
-            stream.Clear();
-            foreach (int i in m_Indices) stream.Add(m_Verts[i]);
-        }
     }
 
     /// <summary>Base of visible UI elements: colour, material, raycast target; the canvas renderer holds the faded colour.</summary>
@@ -248,16 +200,13 @@ namespace UnityEngine.UI
         [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
-        [SerializeField] private Vector4 m_RaycastPadding;
 
         public static Material defaultGraphicMaterial { get { return Canvas.GetDefaultCanvasMaterial(); } }
 
         public virtual Color color { get { return m_Color; } set { m_Color = value; SetVerticesDirty(); } }
         public virtual bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
-        public Vector4 raycastPadding { get { return m_RaycastPadding; } set { m_RaycastPadding = value; } }
         public virtual Material defaultMaterial { get { return defaultGraphicMaterial; } }
         public virtual Material material { get { return m_Material != null ? m_Material : defaultMaterial; } set { m_Material = value; SetMaterialDirty(); } }
-        public virtual Material materialForRendering { get { return material; } }
         public virtual Texture mainTexture { get { return Texture2D.whiteTexture; } }
         public int depth { get { return -1; } }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
@@ -290,25 +239,11 @@ namespace UnityEngine.UI
         public virtual void SetLayoutDirty() { }
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
-        public void SetRaycastDirty() { }
         public virtual void Rebuild(CanvasUpdate update) { }
         public virtual void LayoutComplete() { }
         public virtual void GraphicUpdateComplete() { }
-        public virtual void OnCullingChanged() { }
-        public virtual void SetNativeSize() { }
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) { return isActiveAndEnabled; }
-        public Vector2 PixelAdjustPoint(Vector2 point) { return point; }
-        public Rect GetPixelAdjustedRect() { return rectTransform != null ? rectTransform.rect : Rect.zero; }
-        protected virtual void UpdateGeometry() { }
-        protected virtual void UpdateMaterial() { }
         protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
-
-        public void RegisterDirtyLayoutCallback(UnityAction action) { }
-        public void UnregisterDirtyLayoutCallback(UnityAction action) { }
-        public void RegisterDirtyVerticesCallback(UnityAction action) { }
-        public void UnregisterDirtyVerticesCallback(UnityAction action) { }
-        public void RegisterDirtyMaterialCallback(UnityAction action) { }
-        public void UnregisterDirtyMaterialCallback(UnityAction action) { }
 
         /// <summary>Sets the canvas renderer colour at once (there is no tween without rendering).</summary>
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true); }
@@ -330,64 +265,25 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract class MaskableGraphic : Graphic, IMaskable, IClippable, IMaterialModifier
+    public abstract class MaskableGraphic : Graphic, IClippable
     {
-        [Serializable]
-        public class CullStateChangedEvent : UnityEvent<bool> { }
-
-        [SerializeField] private bool m_Maskable = true;
-        [SerializeField] private CullStateChangedEvent m_OnCullStateChanged = new CullStateChangedEvent();
-
-        public bool maskable { get { return m_Maskable; } set { m_Maskable = value; } }
-        public bool isMaskingGraphic { get; set; }
-        public CullStateChangedEvent onCullStateChanged { get { return m_OnCullStateChanged; } set { m_OnCullStateChanged = value; } }
-
-        public virtual Material GetModifiedMaterial(Material baseMaterial) { return baseMaterial; }
         public virtual void RecalculateClipping() { }
-        public virtual void RecalculateMasking() { }
-        public virtual void Cull(Rect clipRect, bool validRect) { }
-        public virtual void SetClipRect(Rect clipRect, bool validRect) { }
-        public virtual void SetClipSoftness(Vector2 clipSoftness) { }
     }
 
     public class Image : MaskableGraphic, ILayoutElement
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-        public enum OriginHorizontal { Left = 0, Right = 1 }
-        public enum OriginVertical { Bottom = 0, Top = 1 }
-        public enum Origin90 { BottomLeft = 0, TopLeft = 1, TopRight = 2, BottomRight = 3 }
-        public enum Origin180 { Bottom = 0, Left = 1, Top = 2, Right = 3 }
-        public enum Origin360 { Bottom = 0, Right = 1, Top = 2, Left = 3 }
 
         [SerializeField] private Sprite m_Sprite;
-        [NonSerialized] private Sprite m_OverrideSprite;
         [SerializeField] private Type m_Type = Type.Simple;
         [SerializeField] private bool m_PreserveAspect;
-        [SerializeField] private bool m_FillCenter = true;
-        [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] private float m_FillAmount = 1f;
-        [SerializeField] private bool m_FillClockwise = true;
-        [SerializeField] private int m_FillOrigin;
-        [SerializeField] private bool m_UseSpriteMesh;
-        [SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
-        private float m_AlphaHitTestMinimumThreshold;
 
         public Sprite sprite { get { return m_Sprite; } set { m_Sprite = value; SetAllDirty(); } }
-        public Sprite overrideSprite { get { return activeSprite; } set { m_OverrideSprite = value; SetAllDirty(); } }
-        private Sprite activeSprite { get { return m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; } }
+        private Sprite activeSprite { get { return m_Sprite; } }
         public Type type { get { return m_Type; } set { m_Type = value; SetVerticesDirty(); } }
         public bool preserveAspect { get { return m_PreserveAspect; } set { m_PreserveAspect = value; } }
-        public bool fillCenter { get { return m_FillCenter; } set { m_FillCenter = value; } }
-        public FillMethod fillMethod { get { return m_FillMethod; } set { if (m_FillMethod != value) { m_FillMethod = value; m_FillOrigin = 0; } } }
         public float fillAmount { get { return m_FillAmount; } set { m_FillAmount = Mathf.Clamp01(value); } }
-        public bool fillClockwise { get { return m_FillClockwise; } set { m_FillClockwise = value; } }
-        public int fillOrigin { get { return m_FillOrigin; } set { m_FillOrigin = value; } }
-        public bool useSpriteMesh { get { return m_UseSpriteMesh; } set { m_UseSpriteMesh = value; } }
-        public float pixelsPerUnitMultiplier { get { return m_PixelsPerUnitMultiplier; } set { m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); } }
-        public float alphaHitTestMinimumThreshold { get { return m_AlphaHitTestMinimumThreshold; } set { m_AlphaHitTestMinimumThreshold = value; } }
-        public bool hasBorder { get { Sprite s = activeSprite; return s != null && s.border.sqrMagnitude > 0f; } }
-        public static Material defaultETC1GraphicMaterial { get { return defaultGraphicMaterial; } }
 
         public float pixelsPerUnit
         {
@@ -409,16 +305,6 @@ namespace UnityEngine.UI
                 if (s != null && s.texture != null) return s.texture;
                 return m_Material != null && m_Material.mainTexture != null ? m_Material.mainTexture : Texture2D.whiteTexture;
             }
-        }
-
-        public override void SetNativeSize()
-        {
-            Sprite s = activeSprite;
-            RectTransform rt = rectTransform;
-            if (s == null || rt == null) return;
-            float ppu = pixelsPerUnit > 0f ? pixelsPerUnit : 1f;
-            rt.anchorMax = rt.anchorMin;
-            rt.sizeDelta = new Vector2(s.rect.width / ppu, s.rect.height / ppu);
         }
 
         public virtual void CalculateLayoutInputHorizontal() { }
@@ -450,17 +336,13 @@ namespace UnityEngine.UI
                 return s.rect.height / pixelsPerUnit;
             }
         }
-
-        public virtual bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera) { return true; }
     }
 
     public class RawImage : MaskableGraphic
     {
         [SerializeField] private Texture m_Texture;
-        [SerializeField] private Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
 
         public Texture texture { get { return m_Texture; } set { m_Texture = value; SetMaterialDirty(); } }
-        public Rect uvRect { get { return m_UVRect; } set { m_UVRect = value; SetVerticesDirty(); } }
 
         public override Texture mainTexture
         {
@@ -469,15 +351,6 @@ namespace UnityEngine.UI
                 if (m_Texture != null) return m_Texture;
                 return m_Material != null && m_Material.mainTexture != null ? m_Material.mainTexture : Texture2D.whiteTexture;
             }
-        }
-
-        public override void SetNativeSize()
-        {
-            Texture t = mainTexture;
-            RectTransform rt = rectTransform;
-            if (t == null || rt == null) return;
-            rt.anchorMax = rt.anchorMin;
-            rt.sizeDelta = new Vector2(t.width * uvRect.width, t.height * uvRect.height);
         }
     }
 
@@ -491,26 +364,14 @@ namespace UnityEngine.UI
         [SerializeField] private float m_LineSpacing = 1f;
         [SerializeField] private bool m_RichText = true;
         [SerializeField] private TextAnchor m_Alignment = TextAnchor.UpperLeft;
-        [SerializeField] private bool m_AlignByGeometry;
-        [SerializeField] private bool m_BestFit;
-        [SerializeField] private int m_MinSize = 10;
-        [SerializeField] private int m_MaxSize = 40;
         [SerializeField] private HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
-        [SerializeField] private VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
 
         public virtual string text { get { return m_Text; } set { m_Text = value ?? ""; SetVerticesDirty(); } }
         public Font font { get { return m_Font; } set { m_Font = value; } }
         public int fontSize { get { return m_FontSize; } set { m_FontSize = value; } }
         public FontStyle fontStyle { get { return m_FontStyle; } set { m_FontStyle = value; } }
         public float lineSpacing { get { return m_LineSpacing; } set { m_LineSpacing = value; } }
-        public bool supportRichText { get { return m_RichText; } set { m_RichText = value; } }
         public TextAnchor alignment { get { return m_Alignment; } set { m_Alignment = value; } }
-        public bool alignByGeometry { get { return m_AlignByGeometry; } set { m_AlignByGeometry = value; } }
-        public bool resizeTextForBestFit { get { return m_BestFit; } set { m_BestFit = value; } }
-        public int resizeTextMinSize { get { return m_MinSize; } set { m_MinSize = value; } }
-        public int resizeTextMaxSize { get { return m_MaxSize; } set { m_MaxSize = value; } }
-        public HorizontalWrapMode horizontalOverflow { get { return m_HorizontalOverflow; } set { m_HorizontalOverflow = value; } }
-        public VerticalWrapMode verticalOverflow { get { return m_VerticalOverflow; } set { m_VerticalOverflow = value; } }
         public float pixelsPerUnit { get { return 1f; } }
 
         public override Texture mainTexture { get { return Texture2D.whiteTexture; } }
@@ -540,22 +401,13 @@ namespace UnityEngine.UI
                 return Measure(w).y;
             }
         }
-
-        public static void OnRebuildRequested() { }
     }
 
     [RequireComponent(typeof(RectTransform))]
     [DisallowMultipleComponent]
     public class Mask : UIBehaviour
     {
-        [SerializeField] private bool m_ShowMaskGraphic = true;
-
-        public bool showMaskGraphic { get { return m_ShowMaskGraphic; } set { m_ShowMaskGraphic = value; } }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
-        public Graphic graphic { get { return GetComponent<Graphic>(); } }
-        public virtual bool MaskEnabled() { return IsActive() && graphic != null; }
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) { return true; }
-        public virtual Material GetModifiedMaterial(Material baseMaterial) { return baseMaterial; }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -563,20 +415,13 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour
     {
         [SerializeField] private Vector4 m_Padding;
-        [SerializeField] private Vector2Int m_Softness;
 
         public Vector4 padding { get { return m_Padding; } set { m_Padding = value; } }
-        public Vector2Int softness { get { return m_Softness; } set { m_Softness = value; } }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
-        public Rect canvasRect { get { return rectTransform != null ? rectTransform.rect : Rect.zero; } }
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) { return true; }
-        public virtual void PerformClipping() { }
-        public void AddClippable(IClippable clippable) { }
-        public void RemoveClippable(IClippable clippable) { }
     }
 
     [ExecuteAlways]
-    public abstract class BaseMeshEffect : UIBehaviour, IMeshModifier
+    public abstract class BaseMeshEffect : UIBehaviour
     {
         public Graphic graphic { get { return GetComponent<Graphic>(); } }
         public abstract void ModifyMesh(VertexHelper vh);
@@ -584,20 +429,8 @@ namespace UnityEngine.UI
 
     public class Shadow : BaseMeshEffect
     {
-        [SerializeField] private Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
-        [SerializeField] private Vector2 m_EffectDistance = new Vector2(1f, -1f);
-        [SerializeField] private bool m_UseGraphicAlpha = true;
-
-        public Color effectColor { get { return m_EffectColor; } set { m_EffectColor = value; } }
-        public Vector2 effectDistance { get { return m_EffectDistance; } set { m_EffectDistance = value; } }
-        public bool useGraphicAlpha { get { return m_UseGraphicAlpha; } set { m_UseGraphicAlpha = value; } }
         public override void ModifyMesh(VertexHelper vh) { }
     }
 
     public class Outline : Shadow { }
-
-    public class PositionAsUV1 : BaseMeshEffect
-    {
-        public override void ModifyMesh(VertexHelper vh) { }
-    }
 }

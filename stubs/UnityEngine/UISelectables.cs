@@ -1,4 +1,4 @@
-// Stand-in for the uGUI controls (UnityEngine.UI.Selectable, Button, Toggle, ToggleGroup, Slider, Scrollbar): values, events and interactable state; Button.Press is the Harmony target a click goes through.
+// Stand-in for the uGUI controls (UnityEngine.UI.Selectable, Button, Toggle, ToggleGroup, Slider): values, events and interactable state; Button.Press is the Harmony target a click goes through.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -55,29 +55,6 @@ namespace UnityEngine.UI
     }
 
     [Serializable]
-    public struct SpriteState : IEquatable<SpriteState>
-    {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
-        public bool Equals(SpriteState other)
-        {
-            return highlightedSprite == other.highlightedSprite && pressedSprite == other.pressedSprite && selectedSprite == other.selectedSprite && disabledSprite == other.disabledSprite;
-        }
-    }
-
-    [Serializable]
-    public class AnimationTriggers
-    {
-        public string normalTrigger { get; set; } = "Normal";
-        public string highlightedTrigger { get; set; } = "Highlighted";
-        public string pressedTrigger { get; set; } = "Pressed";
-        public string selectedTrigger { get; set; } = "Selected";
-        public string disabledTrigger { get; set; } = "Disabled";
-    }
-
-    [Serializable]
     public struct Navigation : IEquatable<Navigation>
     {
         [Flags]
@@ -111,8 +88,6 @@ namespace UnityEngine.UI
         [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
         [SerializeField] private Transition m_Transition = Transition.ColorTint;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-        [SerializeField] private SpriteState m_SpriteState;
-        [SerializeField] private AnimationTriggers m_AnimationTriggers = new AnimationTriggers();
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private Graphic m_TargetGraphic;
         [NonSerialized] private bool m_PointerInside;
@@ -121,21 +96,8 @@ namespace UnityEngine.UI
 
         internal static void ResetStandIn() { s_Selectables.Clear(); }
 
-        public static Selectable[] allSelectablesArray { get { return s_Selectables.ToArray(); } }
-        public static int allSelectableCount { get { return s_Selectables.Count; } }
-
-        public static int AllSelectablesNoAlloc(Selectable[] selectables)
-        {
-            int n = Math.Min(selectables.Length, s_Selectables.Count);
-            s_Selectables.CopyTo(0, selectables, 0, n);
-            return n;
-        }
-
-        public Navigation navigation { get { return m_Navigation; } set { m_Navigation = value; } }
         public Transition transition { get { return m_Transition; } set { m_Transition = value; OnSetProperty(); } }
         public ColorBlock colors { get { return m_Colors; } set { m_Colors = value; OnSetProperty(); } }
-        public SpriteState spriteState { get { return m_SpriteState; } set { m_SpriteState = value; OnSetProperty(); } }
-        public AnimationTriggers animationTriggers { get { return m_AnimationTriggers; } set { m_AnimationTriggers = value; } }
         public Graphic targetGraphic { get { return m_TargetGraphic; } set { m_TargetGraphic = value; OnSetProperty(); } }
         public Image image { get { return m_TargetGraphic as Image; } set { m_TargetGraphic = value; } }
 
@@ -151,10 +113,6 @@ namespace UnityEngine.UI
                 OnSetProperty();
             }
         }
-
-        protected bool isPointerInside { get { return m_PointerInside; } set { m_PointerInside = value; } }
-        protected bool isPointerDown { get { return m_PointerDown; } set { m_PointerDown = value; } }
-        protected bool hasSelection { get { return m_HasSelection; } set { m_HasSelection = value; } }
 
         protected SelectionState currentSelectionState
         {
@@ -216,11 +174,6 @@ namespace UnityEngine.UI
             }
             m_TargetGraphic.CrossFadeColor(c * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
         }
-
-        protected bool IsHighlighted() { return IsActive() && IsInteractable() && m_PointerInside && !m_PointerDown && !m_HasSelection; }
-        protected bool IsPressed() { return IsActive() && IsInteractable() && m_PointerDown; }
-
-        public virtual Selectable FindSelectable(Vector3 dir) { return null; }
 
         public virtual Selectable FindSelectableOnLeft() { return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnLeft : null; }
         public virtual Selectable FindSelectableOnRight() { return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnRight : null; }
@@ -460,24 +413,6 @@ namespace UnityEngine.UI
             foreach (Toggle t in m_Toggles) if (t != null && t.isOn) l.Add(t);
             return l;
         }
-
-        public Toggle GetFirstActiveToggle()
-        {
-            foreach (Toggle t in ActiveToggles()) return t;
-            return null;
-        }
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (Toggle t in m_Toggles.ToArray())
-            {
-                if (sendCallback) t.isOn = false;
-                else t.SetIsOnWithoutNotify(false);
-            }
-            m_AllowSwitchOff = old;
-        }
     }
 
     public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler, ICanvasElement
@@ -568,8 +503,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public void SetDirection(Direction direction, bool includeRectLayouts) { this.direction = direction; }
-
         public virtual void OnDrag(PointerEventData eventData) { }
         public virtual void OnInitializePotentialDrag(PointerEventData eventData) { eventData.useDragThreshold = false; }
 
@@ -587,89 +520,6 @@ namespace UnityEngine.UI
             }
             base.OnMove(eventData);
         }
-
-        public virtual void Rebuild(CanvasUpdate executing) { }
-        public virtual void LayoutComplete() { }
-        public virtual void GraphicUpdateComplete() { }
-    }
-
-    public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, IInitializePotentialDragHandler, ICanvasElement
-    {
-        public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
-
-        [Serializable]
-        public class ScrollEvent : UnityEvent<float> { }
-
-        [SerializeField] private RectTransform m_HandleRect;
-        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
-        [SerializeField] private float m_Value;
-        [SerializeField] private float m_Size = 0.2f;
-        [SerializeField] private int m_NumberOfSteps;
-        [SerializeField] private ScrollEvent m_OnValueChanged = new ScrollEvent();
-
-        protected Scrollbar() { }
-
-        public RectTransform handleRect { get { return m_HandleRect; } set { m_HandleRect = value; UpdateVisuals(); } }
-        public Direction direction { get { return m_Direction; } set { m_Direction = value; UpdateVisuals(); } }
-        public float size { get { return m_Size; } set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public int numberOfSteps { get { return m_NumberOfSteps; } set { m_NumberOfSteps = value; Set(m_Value, true); UpdateVisuals(); } }
-        public ScrollEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
-
-        public float value
-        {
-            get
-            {
-                float v = m_Value;
-                if (m_NumberOfSteps > 1) v = Mathf.Round(v * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1);
-                return v;
-            }
-            set { Set(value, true); }
-        }
-
-        public virtual void SetValueWithoutNotify(float input) { Set(input, false); }
-
-        private void Set(float input, bool sendCallback)
-        {
-            float current = m_Value;
-            m_Value = Mathf.Clamp01(input);
-            if (current == value) return;
-            UpdateVisuals();
-            if (sendCallback) m_OnValueChanged.Invoke(value);
-        }
-
-        protected override void OnEnable()
-        {
-            base.OnEnable();
-            UpdateVisuals();
-        }
-
-        private int Axis { get { return m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1; } }
-        private bool Reverse { get { return m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom; } }
-
-        private void UpdateVisuals()
-        {
-            if (m_HandleRect == null) return;
-            Vector2 amin = Vector2.zero, amax = Vector2.one;
-            float movement = Mathf.Clamp01(value) * (1f - m_Size);
-            if (Reverse)
-            {
-                amin[Axis] = 1f - movement - m_Size;
-                amax[Axis] = 1f - movement;
-            }
-            else
-            {
-                amin[Axis] = movement;
-                amax[Axis] = movement + m_Size;
-            }
-            m_HandleRect.anchorMin = amin;
-            m_HandleRect.anchorMax = amax;
-        }
-
-        public void SetDirection(Direction direction, bool includeRectLayouts) { this.direction = direction; }
-
-        public virtual void OnBeginDrag(PointerEventData eventData) { }
-        public virtual void OnDrag(PointerEventData eventData) { }
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) { eventData.useDragThreshold = false; }
 
         public virtual void Rebuild(CanvasUpdate executing) { }
         public virtual void LayoutComplete() { }

@@ -10,7 +10,6 @@ using System.Linq;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace Photon.Pun
 {
@@ -50,8 +49,6 @@ namespace Photon.Pun
         /// <summary>Players of the current room by actor number (empty outside a room).</summary>
         public static Player[] PlayerList =>
             _room == null ? new Player[0] : _room.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
-
-        public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
 
         public static ClientState NetworkClientState
         {
@@ -270,16 +267,6 @@ namespace Photon.Pun
             return true;
         }
 
-        public static void LoadLevel(string levelName)
-        {
-            SceneManager.LoadScene(levelName);
-        }
-
-        public static void LoadLevel(int levelNumber)
-        {
-            SceneManager.LoadScene(levelNumber);
-        }
-
         public static void AddCallbackTarget(object target) { Callbacks.Add(target); }
         public static void RemoveCallbackTarget(object target) { Callbacks.Remove(target); }
 
@@ -383,8 +370,6 @@ namespace Photon.Pun
             internal static void PlayerEnteredRoom(Player p) { Each<IInRoomCallbacks>(t => t.OnPlayerEnteredRoom(p)); }
             internal static void PlayerLeftRoom(Player p) { Each<IInRoomCallbacks>(t => t.OnPlayerLeftRoom(p)); }
             internal static void MasterClientSwitched(Player p) { Each<IInRoomCallbacks>(t => t.OnMasterClientSwitched(p)); }
-            internal static void RoomPropertiesUpdate(Hashtable changed) { Each<IInRoomCallbacks>(t => t.OnRoomPropertiesUpdate(changed)); }
-            internal static void PlayerPropertiesUpdate(Player p, Hashtable changed) { Each<IInRoomCallbacks>(t => t.OnPlayerPropertiesUpdate(p, changed)); }
         }
     }
 }

@@ -29,21 +29,6 @@ namespace Photon.Pun
         public int OwnerActorNr { get; set; }
 
         public Player Owner => PhotonNetwork.CurrentRoom == null ? null : PhotonNetwork.CurrentRoom.GetPlayer(OwnerActorNr);
-        public bool IsRoomView => OwnerActorNr == 0;
-
-        /// <summary>
-        /// True offline and outside a room (this client then controls everything it has); in a room,
-        /// for views of the local player and, on the master client, room views.
-        /// </summary>
-        public bool IsMine
-        {
-            get
-            {
-                if (PhotonNetwork.OfflineMode || !PhotonNetwork.InRoom) return true;
-                if (OwnerActorNr == 0) return PhotonNetwork.IsMasterClient;
-                return OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
-            }
-        }
 
         public static PhotonView Get(Component component)
         {

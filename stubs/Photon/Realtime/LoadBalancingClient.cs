@@ -11,7 +11,6 @@ namespace Photon.Realtime
         public int DisconnectTimeout { get; set; } = 10000;
         /// <summary>Resends of an unacknowledged reliable command before the normal resend timing.</summary>
         public byte QuickResendAttempts { get; set; }
-        public int SentCountAllowance { get; set; } = 7;
     }
 
     public class LoadBalancingClient
@@ -24,7 +23,6 @@ namespace Photon.Realtime
         public bool InRoom => PhotonNetwork.InRoom;
         public Room CurrentRoom => PhotonNetwork.CurrentRoom;
         public Player LocalPlayer => PhotonNetwork.LocalPlayer;
-        public DisconnectCause DisconnectedCause => PhotonNetwork.LastDisconnectCause;
         public string UserId => PhotonNetwork.LocalPlayer.UserId;
 
         public AuthenticationValues AuthValues

@@ -14,7 +14,6 @@ namespace Photon.Realtime
         public int PlayerTtl;
         /// <summary>Milliseconds an empty room is kept.</summary>
         public int EmptyRoomTtl;
-        public bool CleanupCacheOnLeave { get; set; } = true;
         public Hashtable CustomRoomProperties;
         public string[] CustomRoomPropertiesForLobby = new string[0];
         public bool PublishUserId;
@@ -29,8 +28,6 @@ namespace Photon.Realtime
 
         public TypedLobby() { Name = string.Empty; Type = LobbyType.Default; }
         public TypedLobby(string name, LobbyType type) { Name = name; Type = type; }
-
-        public bool IsDefault => string.IsNullOrEmpty(Name) && Type == LobbyType.Default;
 
         public override string ToString() { return "lobby '" + Name + "'[" + Type + "]"; }
     }

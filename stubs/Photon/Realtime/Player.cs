@@ -15,7 +15,6 @@ namespace Photon.Realtime
         public string NickName { get; set; }
         public bool IsInactive { get; internal set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
-        public object TagObject;
 
         /// <summary>The room this player is in (null outside a room).</summary>
         internal Room RoomReference { get; set; }
@@ -39,20 +38,6 @@ namespace Photon.Realtime
             ActorNumber = actorNumber;
             IsLocal = isLocal;
             _userId = userId;
-        }
-
-        /// <summary>Merges the properties (a null value removes a key) and raises OnPlayerPropertiesUpdate.</summary>
-        public bool SetCustomProperties(Hashtable propertiesToSet)
-        {
-            if (propertiesToSet == null) return false;
-            foreach (var kv in propertiesToSet)
-            {
-                if (kv.Value == null) CustomProperties.Remove(kv.Key);
-                else CustomProperties[kv.Key] = kv.Value;
-            }
-            if (RoomReference != null && RoomReference == PhotonNetwork.CurrentRoom)
-                PhotonNetwork.Callbacks.PlayerPropertiesUpdate(this, propertiesToSet);
-            return true;
         }
 
         public override string ToString()

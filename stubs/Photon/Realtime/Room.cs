@@ -51,19 +51,6 @@ namespace Photon.Realtime
             return Players.TryGetValue(id, out player) ? player : null;
         }
 
-        /// <summary>Merges the properties (a null value removes a key) and raises OnRoomPropertiesUpdate.</summary>
-        public bool SetCustomProperties(Hashtable propertiesToSet)
-        {
-            if (propertiesToSet == null) return false;
-            foreach (var kv in propertiesToSet)
-            {
-                if (kv.Value == null) CustomProperties.Remove(kv.Key);
-                else CustomProperties[kv.Key] = kv.Value;
-            }
-            if (this == PhotonNetwork.CurrentRoom) PhotonNetwork.Callbacks.RoomPropertiesUpdate(propertiesToSet);
-            return true;
-        }
-
         /// <summary>Adds the player under a new actor number (or its kept one when it is above zero).</summary>
         internal void AddPlayer(Player player)
         {

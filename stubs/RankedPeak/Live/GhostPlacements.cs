@@ -13,9 +13,6 @@ namespace RankedPeak.Live
 
         private readonly List<GameObject> _markers = new List<GameObject>();
 
-        /// <summary>Markers now in the level.</summary>
-        public int MarkerCount => _markers.Count;
-
         private void Awake()
         {
             Instance = this;

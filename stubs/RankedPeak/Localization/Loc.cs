@@ -29,21 +29,6 @@ namespace RankedPeak.Localization
             }
         }
 
-        public static void SetLanguage(ModLanguage language)
-        {
-            if (!_loaded) Load();
-            if (_current == language) return;
-            _current = language;
-            try
-            {
-                string path = FilePath();
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path, language.ToString());
-            }
-            catch (Exception e) { RankedPeakPlugin.Log?.LogWarning("language not saved: " + e.Message); }
-            LanguageChanged?.Invoke();
-        }
-
         private static void Load()
         {
             _loaded = true;

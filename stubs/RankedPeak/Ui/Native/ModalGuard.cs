@@ -28,9 +28,6 @@ namespace RankedPeak.Ui.Native
         /// <summary>True while a key-binding prompt waits for the next key press.</summary>
         public static bool CapturingKey { get; set; }
 
-        /// <summary>True when hotkeys must be ignored: a modal is open or text/key capture is running.</summary>
-        public static bool BlocksHotkeys => AnyOpen || TextInputActive || CapturingKey;
-
         /// <summary>Called by a modal window when it becomes visible.</summary>
         public static void NotifyOpened(UnityEngine.Object window)
         {

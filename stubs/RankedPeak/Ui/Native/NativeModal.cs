@@ -11,8 +11,6 @@ namespace RankedPeak.Ui.Native
         protected PeakWindowStyle.WindowParts Window;
         private bool _shown;
 
-        public bool IsShown => _shown;
-
         /// <summary>Creates the modal's root (named rootName, stretched over the shared canvas) with component T on it, hidden.</summary>
         protected static T CreateRoot<T>(string rootName) where T : NativeModal
         {

@@ -53,11 +53,6 @@ namespace RankedPeak.Ui.Native
             _instance.Show();
         }
 
-        public static void CloseIfOpen()
-        {
-            if (_instance != null) _instance.Hide();
-        }
-
         private void Build()
         {
             BuildFrame("LobbyWindow", WinW, WinH, TitleH, "Live races", "Join an open race or create your own", "LobbyClose");
