@@ -275,6 +275,8 @@ public sealed class LadderBoardView : MonoBehaviour
 
         // The row binder builds widgets lazily per slot, and scrolling refills rows from the local
         // snapshot without rereading the service.
+        _rows.Clear();
+        _dirtySeen = false;
         _list = PcsrScrollList.Create(body, "BoardList",
             26f, 82f, bodyW, 726f, RowH, Mathf.RoundToInt(VisibleRows));
         _list.SetRowBinder((idx, rowRt) =>
