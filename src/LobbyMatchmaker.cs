@@ -267,7 +267,8 @@ namespace PeakCSR
             }
 
             // 创建自己的新房前先确保没有残留的外部房间。
-            EnsureNoForeignRaceContext(session, null);
+            if (!EnsureNoForeignRaceContext(session, null))
+                return;
 
             // 没有可用房间，自己创建一个
             PcsrLog.LogInfo("[PeakCSR] 当前没有符合赛制的大厅，创建新的 PCSR 1v1 房间。");

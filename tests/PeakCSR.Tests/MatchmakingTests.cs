@@ -19,7 +19,7 @@ namespace PeakCSR.Tests
         public string[] Hardcore, AscentUp, Unrated;   // A's rules box after each pick
         public string[] Searching, Waiting, MetA, MetB, AfterLeave;
         public string RoomA;
-        public string[] PunctCode, EmptyCode, CodeLines, UnknownCode, UnknownCodeLines;
+        public string[] PunctCode, EmptyCode, CodeLines, UnknownCode, UnknownCodeLines, ForeignRoom, ForeignRoomLines;
         public string PrivateCode;
         public string[] PrivateWaiting, PrivateA, PrivateB;
         public string ConvergeLine;
@@ -113,6 +113,23 @@ namespace PeakCSR.Tests
             A.Do("wait 0.3");
             ConvergedA = A.Dump();
             ConvergedB = B.Dump();
+
+            // Both leave; Bob queues while he still sits in a race he made in the race add-on's own window.
+            a = A.Mark;
+            A.Do("click BtnAction");
+            A.WaitFor(Left, 10, a);
+            LeaveAfter(B, 0);
+            b = B.Mark;
+            B.Do("click RankedSign_Settings");
+            B.Do("click RunConfirm");
+            B.WaitFor(@"created race", 20, b);
+            MatchFlowSteps.OpenMenu(B);
+            Thread.Sleep(1600);   // the action button's click guard
+            B.Do("click BtnAction");
+            B.WaitFor(@"已发现本机停留在外部房间", 20, b);
+            B.Do("wait 4");
+            ForeignRoom = B.Dump();
+            ForeignRoomLines = B.Lines.Skip(b).ToArray();
         }
 
         /// <summary>Runs the commands and a dump in one frame; returns that dump.</summary>
@@ -235,6 +252,14 @@ namespace PeakCSR.Tests
             Assert.Contains("匹配出错: no race with code ZZZZZ9", Ui(_m.UnknownCode, "LblStatus"));
             Assert.Contains("开始匹配 PCSR 1v1 排位", Ui(_m.UnknownCode, "BtnAction"));
             Assert.DoesNotContain(_m.UnknownCodeLines, l => l.Contains("created race") || l.Contains("已进入排位房间"));
+        }
+
+        [Fact]
+        public void QueueingFromAnotherRaceRoomLeavesItAndCreatesNoRoom()
+        {
+            Assert.Contains("检测到本机仍停留在原版实时竞速的房间里", Ui(_m.ForeignRoom, "LblStatus"));
+            Assert.Single(_m.ForeignRoomLines, l => l.Contains("created race"));
+            Assert.DoesNotContain(_m.ForeignRoomLines, l => l.Contains("创建新的 PCSR 1v1 房间") || l.Contains("已进入排位房间"));
         }
 
         [Fact]
