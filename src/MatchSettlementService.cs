@@ -221,6 +221,8 @@ namespace PeakCSR
                     _owner.Guardian.BeginDisconnectObservation(session, "opponent dnf without live evidence", true);
                     return;
                 }
+                // 我方已登顶 -> 交由 ArbitratePeak 按登顶成绩结算, 不作废。
+                if (session.SelfPeaked) return;
                 // 曾连上实时通道, 对手报输但无阵亡证据且心跳已停止 -> 判定为对手掉线。
                 PcsrLog.LogWarning("[PeakCSR] 对手 dnf 但无阵亡证据且心跳已停止，判定为对手掉线，本局作废。");
                 // The match is voided rather than won, because neither side has a finish time to
@@ -254,6 +256,11 @@ namespace PeakCSR
                     PcsrLog.LogWarning("[PeakCSR] 对手已离开但本局已结束 (race=" + race.Status + ", died=" + session.OppDiedReceived + ")，判我方胜。");
                     session.AnnounceOpponentDnf(null);
                     ConcludeMatch(session, true, CsrLoc.T("status.win.opp_left", session.OpponentName));
+                }
+                else if (session.OppPeakMs > 0)
+                {
+                    // 对手已有登顶成绩 -> 交由 ArbitratePeak 在窗口满后结算。
+                    return;
                 }
                 else
                 {

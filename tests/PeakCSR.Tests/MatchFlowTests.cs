@@ -365,7 +365,7 @@ namespace PeakCSR.Tests
         }
     }
 
-    /// <summary>Start gates: the opponent's plug-in version and the local mod set.</summary>
+    /// <summary>Start gates (the opponent's plug-in version and the local mod set), and an opponent that summits and leaves.</summary>
     public class MatchFlowGateTests
     {
         private const string ExtraGuid = "com.example.extramod";
@@ -411,6 +411,28 @@ namespace PeakCSR.Tests
                 a.WaitFor(@"对手端模组已恢复合规", 30, lift);
                 a.WaitFor(@"开赛倒计时", 10, lift);
                 a.WaitFor(@"房主发起同步开赛", 15, lift);
+            }
+        }
+
+        [Fact]
+        public void OpponentThatSummitsAndLeavesAtOnceStillWinsTheMatch()
+        {
+            const string quickId = "76561190000000079";
+            using (var servers = new ServersFixture())
+            using (var a = new HostProcess("Alice", Duel.AliceId, servers))
+            {
+                int mark = a.Mark;
+                string room = QueueAgainstScripted(a, servers, quickId, "Quick", "__PCSR1V1|SYN|1000|0.6.30|0|1|p|2|||0");
+                a.WaitFor(@"started: timer running", 60, mark);
+                a.Do("climb 100");
+                int peak = a.Mark;
+                // The opponent announces its summit and leaves the room before the 1.5 s wait window ends.
+                MatchFlowSteps.Post(room + "/chat", new JObject { ["steamId"] = quickId, ["body"] = "__PCSR1V1|PEAK|95000" });
+                MatchFlowSteps.Post(room + "/leave", new JObject { ["steamId"] = quickId });
+                a.WaitFor(@"收到对手登顶宣告: Quick", 10, peak);
+                string result = a.WaitFor(@"对局结算完成", 20, peak);
+                Assert.Contains("落败", result);
+                Assert.False(a.Has(@"本局作废", peak));
             }
         }
 
