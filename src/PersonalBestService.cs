@@ -682,7 +682,7 @@ namespace PeakCSR
                 if (target.TryGet(pb.Key, out oldPb) && oldPb != null && oldPb.TimeMs > 0)
                 {
                     // Equal or slower remote times are ignored, and the stored record stays.
-                    if (oldPb.TimeMs <= pb.TimeMs) continue;
+                    if (!pb.IsValid || oldPb.TimeMs <= pb.TimeMs) continue;
                     // 旧 AchievedAtMs 优先保留, 避免云端清空本地时间; 统计沿用本地。
                     if (pb.AchievedAtMs <= 0 && oldPb.AchievedAtMs > 0) pb.AchievedAtMs = oldPb.AchievedAtMs;
                     // Local statistics are copied onto the incoming record before Restore, so the
