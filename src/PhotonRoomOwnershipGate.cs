@@ -256,6 +256,7 @@ namespace PeakCSR
                 if (!MatchCoordinator.IsCurrentCsrRun()) return true; // 作用域: 仅 CSR 排位
                 var ch = ResolveCharacter(__instance);
                 if (ch == null || ch.data == null) return true;
+                if (!ch.IsLocal) return true; // 仅处理本机角色
                 if (!ch.data.isClimbingAnything) return true; // 非攀爬时装死 → 原样放行
                 ExploitGuard.ReportHard("playdead_while_climbing", ch.Center, "已剥夺布娃娃");
                 return false;
