@@ -511,7 +511,7 @@ namespace PeakCSR.Practice
 
         /// <summary>
         /// Phase 1 waits for the menu, phase 2 waits for the handoff result, and phase 3 covers
-        /// reconnecting and validation, including the overall timeout.
+        /// reconnecting and validation; phases 1 and 3 check the overall timeout.
         /// </summary>
         private void TickSwitching()
         {
@@ -520,7 +520,15 @@ namespace PeakCSR.Practice
             {
                 // Waits for the navigator's menu check; without it the reconnect would fail with a
                 // not-in-menu error.
-                if (!_navigator.IsInMainMenu()) return;
+                if (!_navigator.IsInMainMenu())
+                {
+                    if (Time.realtimeSinceStartup - _session.SwitchStartedAt > SwitchTimeoutSeconds)
+                    {
+                        PcsrLog.LogWarning("[PeakCSR] 接续排位超时, 回到练习模式。");
+                        RecoverFromFailedHandoff(CsrLoc.T("practice.status.switch_timeout"));
+                    }
+                    return;
+                }
                 _session.SwitchPhase = SwitchStep.Reconnecting;
                 // Captured now so the callback uses this candidate even if the session changes
                 // before the reconnect finishes.
@@ -604,8 +612,8 @@ namespace PeakCSR.Practice
             PcsrLog.LogInfo("[PeakCSR] 练习局开始, 赛制=" + _session.Ruleset.DisplayName + ", 后台探针已启动。");
             Notify();
 
-            // The notifier is not null-checked here, unlike in Fail and Notify.
-            _notifier.PushChat(CsrLoc.T("practice.chat.started", _session.Ruleset.DisplayName));
+            // The notifier is null-checked here, as in Fail and Notify.
+            if (_notifier != null) _notifier.PushChat(CsrLoc.T("practice.chat.started", _session.Ruleset.DisplayName));
         }
 
         private void OnLaunchFailed(string reason)
@@ -635,7 +643,7 @@ namespace PeakCSR.Practice
                 + "], " + MatchFoundCountdownSeconds + " 秒后返回主菜单接续排位。");
             Notify();
 
-            _notifier.PushChat(CsrLoc.T("practice.chat.match_found", MatchFoundCountdownSeconds));
+            if (_notifier != null) _notifier.PushChat(CsrLoc.T("practice.chat.match_found", MatchFoundCountdownSeconds));
         }
 
         private void BeginSwitch()
