@@ -1,7 +1,7 @@
-// Jobs of the cloud ladder (issue 8) as two players meet them: live queue numbers, the full board and
+// Jobs of the cloud ladder as two players meet them: live queue numbers, the full board and
 // its rows, past reports, profile cards, preferences and nicknames; the retry queue for reports the
 // ladder could not take; endpoint resolution with failover; the outdated-version gate. The match
-// report upload itself (E4) and the menu boxes are in RatedMatchTests.
+// report upload itself and the menu boxes are in RatedMatchTests.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -241,7 +241,7 @@ namespace PeakCSR.Tests
         }
     }
 
-    /// <summary>E5: reports the ladder cannot take wait on disk and go out once it is back.</summary>
+    /// <summary>Reports the ladder cannot take wait on disk and go out once it is back.</summary>
     public class CloudPendingReportTests
     {
         [Fact]

@@ -1,8 +1,7 @@
-// Guards around a match (issue: guards F6-F15, G1-G3): the local profile's signature check, the move
+// Guards around a match: the local profile's signature check, the move
 // of data files out of the old plug-in folder, the relay for the race add-on, live-race isolation, the
-// item database check, the item spawn audit, the summit height gate and the play-dead block.
-// Not here: a third player joining the match room (F11). The race server admits no third runner to a
-// two-player room, later joiners are spectators, and spectators stay out of the Photon room.
+// item database check, the item spawn audit, the summit height gate, the play-dead block and a third
+// player in the match room.
 using System;
 using System.IO;
 using System.Linq;
@@ -267,7 +266,7 @@ namespace PeakCSR.Tests
         }
     }
 
-    /// <summary>F11: a third player in the Photon room of a running match voids it (Alice in this process, Bob a host).</summary>
+    /// <summary>A third player in the Photon room of a running match voids it (Alice in this process, Bob a host).</summary>
     public class GuardIntruderTests
     {
         [Fact]

@@ -1,6 +1,7 @@
-// Jobs B1-B6 (issue 4) played by two hosts in one recorded flow: pick format, ascent and rated; queue
+// Jobs of matchmaking played by two hosts in one recorded flow: pick format, ascent and rated; queue
 // (searching, then waiting in a new room with a code); the second player joins; leave back to ready;
-// a mistyped invite code; a private room joined by its typed code; two waiting rooms converging.
+// a mistyped invite code; a private room joined by its typed code; two waiting rooms converging;
+// queueing while still in a race made in the race add-on.
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -27,14 +28,14 @@ namespace PeakCSR.Tests
 
         public MatchmakingFixture()
         {
-            // B1: Alice tries hardcore, one ascent up and unrated, then settles on rated sprint.
+            // Alice tries hardcore, one ascent up and unrated, then settles on rated sprint.
             Hardcore = Dumped(A, "click BtnHardcore");
             AscentUp = Dumped(A, "click BtnAscentPlus");
             Unrated = Dumped(A, "click BtnRated");
             A.Do("click BtnRated");
             A.Do("click BtnSprint");
 
-            // B2: she queues and presses a format pill in the same frame; the box is dumped at once.
+            // She queues and presses a format pill in the same frame; the box is dumped at once.
             int a = A.Mark;
             Searching = Dumped(A, "click BtnAction", "click BtnStandard");
             RoomA = Code(A.WaitFor(Entered, 30, a));
@@ -52,17 +53,17 @@ namespace PeakCSR.Tests
             MetA = A.Dump();
             MetB = B.Dump();
 
-            // B3: Alice leaves during the pre-start countdown; Bob, left alone, cancels too.
+            // Alice leaves during the pre-start countdown; Bob, left alone, cancels too.
             a = A.Mark;
             AfterLeave = Dumped(A, "click BtnAction");
             A.WaitFor(Left, 10, a);
             LeaveAfter(B, 1);
 
-            // B5 mistakes: a code of punctuation only, then (after the private room) an empty one.
+            // Mistakes: a code of punctuation only, then (after the private room) an empty one.
             b = B.Mark;
             PunctCode = Dumped(B, "type InputInvite -#!?.", "click BtnJoin");
 
-            // B4 + B5: Alice opens a private room, Bob types its code in lower case with a dash.
+            // Alice opens a private room, Bob types its code in lower case with a dash.
             a = A.Mark;
             A.Do("click BtnHost");
             PrivateCode = Code(A.WaitFor(Entered, 30, a));
@@ -92,7 +93,7 @@ namespace PeakCSR.Tests
             UnknownCode = B.Dump();
             UnknownCodeLines = B.Lines.Skip(b).ToArray();
 
-            // B6: both queue in the same moment, each creates a room, and one moves into the other's.
+            // Both queue in the same moment, each creates a room, and one moves into the other's.
             // When one happens to find the other's room first, both leave and try again.
             for (int attempt = 0; attempt < 3 && ConvergeLine == null; attempt++)
             {

@@ -1,4 +1,4 @@
-// Jobs of personal bests (issue 9: E6 with the Bests tab of A10/A11). The ledger rejects a full-peak
+// Jobs of personal bests, with the Bests tab of the profile card. The ledger rejects a full-peak
 // time under 5 minutes and a segment under 1 minute, so a played race would have to last that long in
 // real time. Alice therefore plays in this process, and her settled results are handed to the two
 // calls settlement makes with its report data (MatchSettlementService.PersistPostMatch, then

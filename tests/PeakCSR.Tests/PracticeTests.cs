@@ -1,4 +1,4 @@
-// Jobs of practice mode, played by two hosts (issue: practice C1, C2, C4): with unrated selected Alice
+// Jobs of practice mode, played by two hosts: with unrated selected Alice
 // practises offline; the finished practice run is kept out of the race add-on's records; stopping
 // practice brings her back online; a rated sprint room that Bob opens is found while she practises and
 // she is handed into it as a rated match.

@@ -1,4 +1,4 @@
-// Job D15 (issue 7) played by two hosts in one recorded flow: a reroll asked too early, a vote Bob
+// Jobs of the map reroll played by two hosts in one recorded flow: a reroll asked too early, a vote Bob
 // accepts (rematch on another map), then in the rematch a vote Alice declines and one nobody answers.
 using System.Diagnostics;
 using System.Linq;

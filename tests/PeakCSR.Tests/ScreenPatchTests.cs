@@ -1,4 +1,4 @@
-// Jobs H1-H9 (issue 12): what the plug-in changes in the race add-on's and the game's screens, seen by
+// What the plug-in changes in the race add-on's and the game's screens, seen by
 // two racers (Alice, Bob with streamer mode on in his .cfg) and a spectator (Carol, in this process).
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Jobs of the plug-in's sounds (issue 13): loading and counting the files, the window open/close and
+// Jobs of the plug-in's sounds: loading and counting the files, the window open/close and
 // button click sounds, the chat notification for another player's line, the on/off switch and the
 // volume, and a missing file. Countdown, go and result sounds are covered by RatedMatchTests.
 using System.IO;

@@ -1,4 +1,4 @@
-// Job: the plug-in starts in the host as the mod loader starts it (issue: build, host and start class).
+// Job: the plug-in starts in the host as the mod loader starts it.
 using System.IO;
 using System.Linq;
 using Xunit;

@@ -1,4 +1,4 @@
-// Jobs of the plug-in's own windows (issue 3): the menu by hotkey and sign, closing when a game begins,
+// Jobs of the plug-in's own windows: the menu by hotkey and sign, closing when a game begins,
 // the language pill, the handbook and its tabs, the settings page writing the .cfg, rebinding the menu
 // key, the endpoint choice, the developer lock and the practice queue card.
 using System;
@@ -329,7 +329,7 @@ namespace PeakCSR.Tests
         }
     }
 
-    /// <summary>The match side of closing the window (A3), on the chat duel of SoundTests.</summary>
+    /// <summary>The match side of closing the window, on the chat duel of SoundTests.</summary>
     [Collection("chat duel")]
     public class WindowMatchTests
     {
