@@ -1111,8 +1111,8 @@ namespace PeakCSR
                 ["guardedCommands"] = s.GuardedCommands,
                 ["exploitKinds"] = BuildExploitKindsArray(s.ExploitKinds),
                 ["foreignItemSamples"] = BuildForeignItemArray(s.ForeignItemSamples),
-                ["minTimeScale"] = System.Math.Round((double)s.MinTimeScale, 4),
-                ["maxTimeScale"] = System.Math.Round((double)s.MaxTimeScale, 4),
+                ["minTimeScale"] = System.Math.Round(s.MinTimeScale, 4),
+                ["maxTimeScale"] = System.Math.Round(s.MaxTimeScale, 4),
                 ["timeScaleFrames"] = s.TimeScaleFrames,
                 ["pausedFrames"] = s.PausedFrames
             };

@@ -136,7 +136,7 @@ internal static class HudAlias
 
         // For example, a hash of 123456789 gives 123456789 % 10000 = 6789, shown as prefix#6789. A
         // remainder of 42 prints as prefix#0042 because of D4.
-        int number = (int)(hash % (uint)AliasNumbers);
+        int number = (int)(hash % AliasNumbers);
         string prefix = CsrLoc.T(PrefixKey);
         if (string.IsNullOrEmpty(prefix))
         {

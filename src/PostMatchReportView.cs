@@ -473,8 +473,8 @@ namespace PeakCSR
             // 1030 shows round(1026.25) = 1026.
             float eased = 1f - Mathf.Pow(1f - t, 3f);
             int displayElo = Mathf.RoundToInt(Mathf.Lerp(
-                (float)_eloAnimFrom,
-                (float)_eloAnimTo,
+                _eloAnimFrom,
+                _eloAnimTo,
                 eased));
 
             if (_postEloBig != null)

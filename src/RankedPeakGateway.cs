@@ -358,7 +358,7 @@ namespace PeakCSR
         public bool TryGetCampfirePoint(int boundaryIdx, out SegmentPoint point)
         {
             point = default(SegmentPoint);
-            int scene = (int)SceneManager.GetActiveScene().handle;
+            int scene = SceneManager.GetActiveScene().handle;
             if (scene != _campfireScene)
             {
                 _campfires.Clear();

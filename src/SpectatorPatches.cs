@@ -125,7 +125,7 @@ internal static class SpectatorLighting
         float now = Time.realtimeSinceStartup;
         // A change of scene handle bypasses the one-second throttle, so the managers of a newly
         // loaded scene are clamped at once.
-        int scene = (int)UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
+        int scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
         if (scene == _ambienceScene && now < _nextAmbienceScan)
         {
             return;

@@ -213,7 +213,7 @@ namespace PeakCSR.Practice
                     {
                         // Converts milliseconds to seconds before formatting; for example 83500 ms
                         // becomes 83.5.
-                        core = CsrFormat.FormatClock((double)timer.CurrentElapsedMs / 1000.0);
+                        core = CsrFormat.FormatClock(timer.CurrentElapsedMs / 1000.0);
                     }
                 }
                 catch

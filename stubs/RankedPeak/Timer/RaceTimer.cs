@@ -115,7 +115,7 @@ namespace RankedPeak.Timer
             MountainProgressHandler handler = Singleton<MountainProgressHandler>.Instance;
             if (ch == null || handler == null || handler.progressPoints == null || handler.progressPoints.Length == 0) return;
             // A level scene loaded anew (even the same level again) starts a new run.
-            if (_runScene != (int)active.handle) BeginRun(scene, (int)active.handle);
+            if (_runScene != active.handle) BeginRun(scene, active.handle);
             if (State == TimerState.Idle) return;
 
             if (RaceCode.Length > 0) FollowRace();
