@@ -445,8 +445,7 @@ namespace PeakCSR
             // The new generation is not kept here; JoinConvergeTarget reads it from
             // session.RoomOpGeneration, which holds the same value.
             BeginRoomOp(session, "converge");
-            string target2 = target.InviteCode;
-            JoinConvergeTarget(session, target2, 0);
+            JoinConvergeTarget(session, target.InviteCode, 0);
             session.Notify();
         }
 

@@ -197,23 +197,23 @@ namespace PeakCSR
                 return;
             }
 
-            float lineSpacing2 = 6f;
-            float paragraphSpacing2 = 8f;
+            float cardLineSpacing = 6f;
+            float cardParagraphSpacing = 8f;
             // The card variant wraps inside the card's horizontal padding on both sides. For
             // example, usable 796 gives innerW 764, and the card adds ParagraphPadY 12 above and
             // below the measured text.
             float innerW = usable - ParagraphPadX * 2f;
-            float textHeight2 = MeasureText(safe, size, innerW, lineSpacing2, paragraphSpacing2);
-            float cardH = textHeight2 + ParagraphPadY * 2f;
+            float cardTextHeight = MeasureText(safe, size, innerW, cardLineSpacing, cardParagraphSpacing);
+            float cardH = cardTextHeight + ParagraphPadY * 2f;
             var card = UiKit.CreateCard(_host, "FlowCard" + Mathf.RoundToInt(_y),
                 "", SidePad, _y, usable, cardH);
             // The body is parented to the card, so its position is relative to the card, offset by
             // the paddings.
             var body = UiKit.CreateText(card, "FlowBody" + Mathf.RoundToInt(_y), safe,
                 size, color ?? PeakWindowStyle.TextPrimary,
-                ParagraphPadX, ParagraphPadY, innerW, textHeight2, true);
-            body.lineSpacing = lineSpacing2;
-            body.paragraphSpacing = paragraphSpacing2;
+                ParagraphPadX, ParagraphPadY, innerW, cardTextHeight, true);
+            body.lineSpacing = cardLineSpacing;
+            body.paragraphSpacing = cardParagraphSpacing;
             body.alignment = TextAlignmentOptions.TopLeft;
             _y += cardH + bottomGap;
         }

@@ -139,7 +139,7 @@ namespace PeakCSR
             catch (Exception e) { PcsrLog.LogWarning($"[PeakCSR] 房间异常作废失败: {e.Message}"); }
             // Notifies even when the void failed or was skipped, so listeners read the new state
             // either way.
-            try { var coord2 = MatchCoordinator.Instance; if (coord2 != null) coord2.NotifyStateChanged(); } catch { }
+            try { var coord = MatchCoordinator.Instance; if (coord != null) coord.NotifyStateChanged(); } catch { }
             // Always returns true.
             return true;
         }
