@@ -169,9 +169,9 @@ namespace PeakCSR
             bool phaseChanged = phase != _lastSentPhase;
             // A change into idle does not take the branch below; it falls through and sends a full
             // idle push.
-            bool shouldSendOffline = phase == "idle";
+            bool isIdle = phase == "idle";
 
-            if (!phaseChanged && shouldSendOffline)
+            if (!phaseChanged && isIdle)
             {
                 // Already reported idle: only refresh the presence summary,
                 // and only while the panel is open.

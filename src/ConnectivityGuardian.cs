@@ -166,7 +166,7 @@ namespace PeakCSR
         /// </summary>
         public bool IsLocalConnectivityHealthy(MatchSession session)
         {
-            bool liveOk = PhotonConnectivityProbe.IsPhotonHealthy();
+            bool photonOk = PhotonConnectivityProbe.IsPhotonHealthy();
 
             bool wsOk = true;
             if (_gw.LiveConnected)
@@ -174,7 +174,7 @@ namespace PeakCSR
             else if (_gw.LiveActive && session.LiveEverConnected)
                 wsOk = false;
 
-            return liveOk && wsOk;
+            return photonOk && wsOk;
         }
 
         /// <summary>

@@ -143,20 +143,20 @@ namespace PeakCSR
                 if (dbType == null) return found;
 
                 // 先读单例上的 itemLookup, 取不到再读 Objects 列表。
-                FieldInfo fInstFields = dbType.GetField("itemLookup",
+                FieldInfo lookupField = dbType.GetField("itemLookup",
                     BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                 // FlattenHierarchy lets a static Instance property declared on a base type be
                 // found as well.
                 object singleton = GetSingletonInstance(dbType);
-                if (fInstFields != null && singleton != null)
+                if (lookupField != null && singleton != null)
                 {
-                    IDictionary dict = fInstFields.GetValue(singleton) as IDictionary;
+                    IDictionary dict = lookupField.GetValue(singleton) as IDictionary;
                     if (dict != null && dict.Count > 0)
                     {
                         // Names come from the dictionary's values; the keys are not read.
-                        foreach (object key in dict.Values)
+                        foreach (object item in dict.Values)
                         {
-                            string nm = ReadItemName(key);
+                            string nm = ReadItemName(item);
                             if (nm.Length > 0) found.Add(nm);
                         }
                         // Returns early only if at least one name was read; otherwise it falls

@@ -95,7 +95,7 @@ public sealed class LadderBoardView : MonoBehaviour
     /// When false, the next Refresh skips its unchanged-state check; _boundCount and _boundClock
     /// start at -1, so no real ladder state matches them.
     /// </summary>
-    private bool _dirtySeen;
+    private bool _bound;
     private int _boundCount = -1;
     private long _boundClock = -1L;
     /// <summary>
@@ -157,8 +157,8 @@ public sealed class LadderBoardView : MonoBehaviour
         if (!_open) return;
         LocalizedTextBinder.RefreshAll();
         RefreshHeaderText();
-        // Clearing _dirtySeen makes the following Refresh rewrite every row in the new language.
-        _dirtySeen = false;
+        // Clearing _bound makes the following Refresh rewrite every row in the new language.
+        _bound = false;
         Refresh();
     }
 
@@ -276,7 +276,7 @@ public sealed class LadderBoardView : MonoBehaviour
         // The row binder builds widgets lazily per slot, and scrolling refills rows from the local
         // snapshot without rereading the service.
         _rows.Clear();
-        _dirtySeen = false;
+        _bound = false;
         _list = PcsrScrollList.Create(body, "BoardList",
             26f, 82f, bodyW, 726f, RowH, Mathf.RoundToInt(VisibleRows));
         _list.SetRowBinder((idx, rowRt) =>
@@ -414,10 +414,10 @@ public sealed class LadderBoardView : MonoBehaviour
             // Skips rebinding when nothing shown could have changed; for example, if the service
             // still reports 120 entries with the same clock and language, a half-second poll costs
             // only these comparisons. A new clock with the same count still rebinds.
-            if (_dirtySeen && ladderCount == _boundCount && ladderClock == _boundClock && CsrLoc.Current == _boundLang
+            if (_bound && ladderCount == _boundCount && ladderClock == _boundClock && CsrLoc.Current == _boundLang
                 && !_emptyVisibleDirty)
                 return;
-            _dirtySeen = true;
+            _bound = true;
             _boundCount = ladderCount;
             _boundClock = ladderClock;
             _boundLang = CsrLoc.Current;

@@ -1865,15 +1865,15 @@ namespace PeakCSR
             PlayerProfileBridge profile = mc.Profile;
             if (profile == null) return;
 
-            int a = profile.FavoriteAscent;
-            int f = profile.FavoriteFormat;
-            if (a <= -900 && f < 0)
+            int favoriteAscent = profile.FavoriteAscent;
+            int favoriteFormat = profile.FavoriteFormat;
+            if (favoriteAscent <= -900 && favoriteFormat < 0)
             {
                 return;
             }
 
             CloudProfile cached = MyProfile;
-            if (cached != null && cached.FavoriteAscent == a && cached.FavoriteFormat == f)
+            if (cached != null && cached.FavoriteAscent == favoriteAscent && cached.FavoriteFormat == favoriteFormat)
             {
                 return;
             }
@@ -1881,7 +1881,7 @@ namespace PeakCSR
             int map = profile.FavoriteMap;
             if (map < 0 && cached != null) map = cached.FavoriteMap;
 
-            PushFavoriteProfile(map, a, f);
+            PushFavoriteProfile(map, favoriteAscent, favoriteFormat);
         }
 
         /// <summary>

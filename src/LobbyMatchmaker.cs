@@ -323,10 +323,10 @@ namespace PeakCSR
                 return true;
 
             // 非 CSR 房间或不是目标房间即视为外部房间。
-            bool foreignCsrRace = currentRace == null
+            bool foreignRace = currentRace == null
                 || !RoomMagicCodec.IsCurrentCsrMagicMs(currentRace.AutoEndMs)
                 || (!string.IsNullOrEmpty(targetInviteCode) && !string.Equals(currentRace.InviteCode, targetInviteCode, StringComparison.OrdinalIgnoreCase));
-            if (foreignCsrRace)
+            if (foreignRace)
                 PcsrLog.LogWarning("[PeakCSR] 匹配前检测到本机仍挂在外部房间 [" + (currentRace != null ? currentRace.InviteCode : "?")
                     + "]，autoEnd=" + (currentRace != null ? currentRace.AutoEndMs.ToString() : "?") + "，先退出该房间再继续。");
             else
@@ -352,7 +352,7 @@ namespace PeakCSR
             }
 
             // 外部房间：退队回待机并回到主菜单。
-            if (foreignCsrRace)
+            if (foreignRace)
             {
                 session.StatusMessage = CsrLoc.T("status.blocked_foreign_race");
                 PcsrLog.LogWarning("[PeakCSR] 已发现本机停留在外部房间，本局不再继续加入，退回待机并清理场景。");

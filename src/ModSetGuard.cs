@@ -122,14 +122,14 @@ namespace PeakCSR
             // than max guids.
             if (violations == null || violations.Count == 0) return "";
             if (max < 1) max = 1;
-            var dedup = new List<string>();
+            var guids = new List<string>();
             for (int i = 0; i < violations.Count && i < max; i++)
             {
                 var g = SanitizeGuid(violations[i].Guid);
                 if (g.Length == 0) continue;
-                dedup.Add(g);
+                guids.Add(g);
             }
-            return string.Join(",", dedup.ToArray());
+            return string.Join(",", guids.ToArray());
         }
 
         /// <summary>

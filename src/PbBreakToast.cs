@@ -161,7 +161,7 @@ public sealed class PbBreakToast : MonoBehaviour
     private float _phaseStartedAt;
     private PbBreakage _current;
     /// <summary>
-    /// Not readonly, because RequoteFront replaces the whole queue after a failed build.
+    /// Not readonly, because RequeueFront replaces the whole queue after a failed build.
     /// </summary>
     private Queue<PbBreakage> _queue = new();
     /// <summary>Unscaled time before which <see cref="Advance"/> stays idle
@@ -396,7 +396,7 @@ public sealed class PbBreakToast : MonoBehaviour
         // Update retries after BuildRetryInterval.
         if (!_built && !Build())
         {
-            _queue = RequoteFront(_queue, next);
+            _queue = RequeueFront(_queue, next);
             _phase = Phase.Idle;
             _nextBuildTryAt = Time.unscaledTime + BuildRetryInterval;
             return;
@@ -463,7 +463,7 @@ public sealed class PbBreakToast : MonoBehaviour
     /// Drains src completely and returns a new queue with head first. For example, [B, C] with head
     /// A gives [A, B, C], and src is left empty.
     /// </summary>
-    private static Queue<PbBreakage> RequoteFront(Queue<PbBreakage> src, PbBreakage head)
+    private static Queue<PbBreakage> RequeueFront(Queue<PbBreakage> src, PbBreakage head)
     {
         var tail = new List<PbBreakage>(src.Count);
         while (src.Count > 0)

@@ -765,7 +765,7 @@ namespace PeakCSR
             {
                 if (!__state || __instance == null) return;
                 int revived;
-                GameObjects(out revived, __instance);
+                ReviveGhostItems(out revived, __instance);
                 if (revived > 0 && !_logged)
                 {
                     _logged = true;
@@ -779,7 +779,7 @@ namespace PeakCSR
         /// Reads the private _ghosts map by reflection. If it is not an IDictionary, nothing is
         /// done. Each view's ItemObject that is inactive is turned back on and counted.
         /// </summary>
-        private static void GameObjects(out int revived, LiveGhostManager mgr)
+        private static void ReviveGhostItems(out int revived, LiveGhostManager mgr)
         {
             revived = 0;
             System.Collections.IDictionary ghosts =

@@ -188,11 +188,11 @@ namespace PeakCSR
                 // The bold variant is measured at the full usable width because it has no card
                 // padding around it.
                 float textHeight = MeasureText(safe, size, usable, lineSpacing, paragraphSpacing);
-                var hit = UiKit.CreateText(_host, "FlowBody" + Mathf.RoundToInt(_y), safe,
+                var boldText = UiKit.CreateText(_host, "FlowBody" + Mathf.RoundToInt(_y), safe,
                     size, color ?? PeakWindowStyle.TextPrimary, SidePad, _y, usable, textHeight, true);
-                hit.lineSpacing = lineSpacing;
-                hit.paragraphSpacing = paragraphSpacing;
-                hit.fontStyle = FontStyles.Bold;
+                boldText.lineSpacing = lineSpacing;
+                boldText.paragraphSpacing = paragraphSpacing;
+                boldText.fontStyle = FontStyles.Bold;
                 _y += textHeight + bottomGap;
                 return;
             }

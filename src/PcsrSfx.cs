@@ -341,10 +341,10 @@ namespace PeakCSR
                 string self = typeof(PcsrSfx).Assembly.Location;
                 if (!string.IsNullOrEmpty(self))
                 {
-                    string dll = Path.GetDirectoryName(self);
-                    if (!string.IsNullOrEmpty(dll))
+                    string dllDir = Path.GetDirectoryName(self);
+                    if (!string.IsNullOrEmpty(dllDir))
                     {
-                        return Path.Combine(dll, "audio");
+                        return Path.Combine(dllDir, "audio");
                     }
                 }
             }

@@ -352,14 +352,14 @@ namespace PeakCSR
         /// <summary>改写 PB 时记一条破纪录事件, 上层取走用。</summary>
         private void RecordBreakage(PersonalBest pb, long oldMs)
         {
-            PbBreakage file = new PbBreakage();
-            file.Key = pb.Key;
-            file.OldTimeMs = oldMs;
-            file.NewTimeMs = pb.TimeMs;
+            PbBreakage breakage = new PbBreakage();
+            breakage.Key = pb.Key;
+            breakage.OldTimeMs = oldMs;
+            breakage.NewTimeMs = pb.TimeMs;
             // The biome is set only for segment and sprint keys; other categories get -1.
-            file.BiomeIndex = ResolveBreakageBiome(pb.Key);
+            breakage.BiomeIndex = ResolveBreakageBiome(pb.Key);
             // Ascent keys keep their tier in SubKey; every other category reports 0.
-            file.Ascent = pb.Key.Category == PbCategory.Ascent ? pb.Key.SubKey : 0;
+            breakage.Ascent = pb.Key.Category == PbCategory.Ascent ? pb.Key.SubKey : 0;
             for (int i = 0; i < _lastBreakages.Count; i++)
             {
                 PbBreakage prev = _lastBreakages[i];
@@ -369,12 +369,12 @@ namespace PeakCSR
                 if (prev.Key.Equals(pb.Key))
                 {
                     // 同一 PB 多次改写时, 只保留用时最短的一条。
-                    if (file.NewTimeMs >= _lastBreakages[i].NewTimeMs) return;
-                    _lastBreakages[i] = file;
+                    if (breakage.NewTimeMs >= _lastBreakages[i].NewTimeMs) return;
+                    _lastBreakages[i] = breakage;
                     return;
                 }
             }
-            _lastBreakages.Add(file);
+            _lastBreakages.Add(breakage);
         }
 
         private static int ResolveBreakageBiome(PbKey key)

@@ -396,14 +396,14 @@ namespace PeakCSR
         {
             if (_barOldFillRt == null || _barNewFillRt == null) return;
 
-            int _oldMin, _oldMax;
-            float oldProg = TierCatalog.GetTierProgress01(data.OldElo, out _oldMin, out _oldMax);
+            int oldMin, oldMax;
+            float oldProg = TierCatalog.GetTierProgress01(data.OldElo, out oldMin, out oldMax);
 
-            int _newMin, _newMax;
-            float newProg = TierCatalog.GetTierProgress01(data.NewElo, out _newMin, out _newMax);
+            int newMin, newMax;
+            float newProg = TierCatalog.GetTierProgress01(data.NewElo, out newMin, out newMax);
 
             // A tier change is detected by comparing tier bounds, not names.
-            _barCrossedTier = (_oldMin != _newMin || _oldMax != _newMax);
+            _barCrossedTier = (oldMin != newMin || oldMax != newMax);
 
             _barFromOld = 0f;
             _barFromNew = 0f;

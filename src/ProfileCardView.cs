@@ -262,8 +262,8 @@ namespace PeakCSR
             }
             if (_profileOpen && _profileRoot != null && _profileSteamId != "")
             {
-                LadderSyncService sync0 = LadderSyncService.Instance;
-                CloudProfile cached = sync0 != null ? sync0.CachedProfile(_profileSteamId) : null;
+                LadderSyncService sync = LadderSyncService.Instance;
+                CloudProfile cached = sync != null ? sync.CachedProfile(_profileSteamId) : null;
                 if (cached != null)
                 {
                     RenderProfile(_profileSteamId, cached);
@@ -437,10 +437,10 @@ namespace PeakCSR
                 // 4 and local 6 displays 6.
                 if (isSelf)
                 {
-                    MatchCoordinator self0 = MatchCoordinator.Instance;
-                    if (self0 != null && self0.Profile.BestStreak > bestStreak)
+                    MatchCoordinator coordinator = MatchCoordinator.Instance;
+                    if (coordinator != null && coordinator.Profile.BestStreak > bestStreak)
                     {
-                        bestStreak = self0.Profile.BestStreak;
+                        bestStreak = coordinator.Profile.BestStreak;
                     }
                 }
                 _profileBody.text = CsrLoc.T("profile.body", p.Wins, p.Losses, p.WinRatePercent, streakColor, p.Streak, bestStreak, p.TotalGames);
@@ -993,12 +993,12 @@ namespace PeakCSR
             {
                 return;
             }
-            CloudProfile fake = new CloudProfile();
-            fake.FavoriteMap = me.Profile.FavoriteMap;
-            fake.DislikedMap = me.Profile.DislikedMap;
-            fake.FavoriteAscent = me.Profile.FavoriteAscent;
-            fake.FavoriteFormat = me.Profile.FavoriteFormat;
-            _profileFav.text = BuildFavoriteLine(fake, true);
+            CloudProfile preview = new CloudProfile();
+            preview.FavoriteMap = me.Profile.FavoriteMap;
+            preview.DislikedMap = me.Profile.DislikedMap;
+            preview.FavoriteAscent = me.Profile.FavoriteAscent;
+            preview.FavoriteFormat = me.Profile.FavoriteFormat;
+            _profileFav.text = BuildFavoriteLine(preview, true);
             if (_profilePrefHint != null)
             {
                 _profilePrefHint.text = CsrLoc.T("profile.pref.saved");
@@ -1029,18 +1029,18 @@ namespace PeakCSR
             PeakWindowStyle.CreateBackdrop(_profileRoot, "ProfileBackdrop");
 
             _profileWindow = PeakWindowStyle.CreateWindow(_profileRoot, "PcsrProfile", 840f, 760f, 74f, CsrLoc.T("profile.window.title"), "");
-            TextMeshProUGUI title0 = _profileWindow.Title;
-            if (title0 != null)
+            TextMeshProUGUI title = _profileWindow.Title;
+            if (title != null)
             {
-                RectTransform titleRt = title0.transform as RectTransform;
+                RectTransform titleRt = title.transform as RectTransform;
                 if (titleRt != null)
                 {
                     NativeUiFactory.Place(titleRt, PbRowHeight, 0f, 200f, 74f);
                 }
-                title0.textWrappingMode = TextWrappingModes.NoWrap;
-                title0.overflowMode = TextOverflowModes.Overflow;
-                title0.alignment = TextAlignmentOptions.Left;
-                LocalizedTextBinder.Bind(title0, "profile.window.title");
+                title.textWrappingMode = TextWrappingModes.NoWrap;
+                title.overflowMode = TextOverflowModes.Overflow;
+                title.alignment = TextAlignmentOptions.Left;
+                LocalizedTextBinder.Bind(title, "profile.window.title");
             }
 
             // The tab pills reuse PbColSprintAt (240) and PbColSegment (400) as their x positions,

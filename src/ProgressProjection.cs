@@ -153,12 +153,12 @@ public static class ProgressProjection
         // The sample starts as default, so every failure path returns Valid false; Axis and
         // DroppedAnchors are set first so a later failure still reports them. X is only
         // NaN-checked, since the cost ignores it.
-        var bad = default(ProgressSample);
-        if (chain == null || chain.Count < 2) return bad;
-        if (float.IsNaN(px) || float.IsNaN(py) || float.IsNaN(pz)) return bad;
+        var sample = default(ProgressSample);
+        if (chain == null || chain.Count < 2) return sample;
+        if (float.IsNaN(px) || float.IsNaN(py) || float.IsNaN(pz)) return sample;
 
-        bad.Axis = chain.Axis;
-        bad.DroppedAnchors = chain.Dropped;
+        sample.Axis = chain.Axis;
+        sample.DroppedAnchors = chain.Dropped;
 
         float playerAxis = (chain.Axis == AxisZ) ? pz : py;
         int seg = LocateSegmentIn(chain.AxisPos, chain.Count, playerAxis);
@@ -169,17 +169,17 @@ public static class ProgressProjection
         // 100, local = (25 + 10*5) / 200 = 0.375, travelled = 100 + 0.375*200 = 175, progress =
         // 175 / 300 ≈ 0.58.
         float progress = travelled / chain.Total;
-        if (float.IsNaN(progress) || float.IsInfinity(progress)) return bad;
+        if (float.IsNaN(progress) || float.IsInfinity(progress)) return sample;
         if (progress < 0f) progress = 0f;
         if (progress > 1f) progress = 1f;
 
-        bad.Valid = true;
-        bad.Progress = progress;
-        bad.Travelled = travelled;
-        bad.Total = chain.Total;
-        bad.SegmentIndex = seg;
-        bad.SegmentT = local;
-        return bad;
+        sample.Valid = true;
+        sample.Progress = progress;
+        sample.Travelled = travelled;
+        sample.Total = chain.Total;
+        sample.SegmentIndex = seg;
+        sample.SegmentT = local;
+        return sample;
     }
 
 
@@ -203,22 +203,22 @@ public static class ProgressProjection
         // Same result as ComputeByPrepared, but the chain is rebuilt in the static buffers on each
         // call, so nothing is allocated and any call to ChainSummary or TotalLength in between
         // replaces the buffer contents.
-        var bad = default(ProgressSample);
-        if (anchors == null || anchors.Length < 2) return bad;
-        if (float.IsNaN(px) || float.IsNaN(py) || float.IsNaN(pz)) return bad;
+        var sample = default(ProgressSample);
+        if (anchors == null || anchors.Length < 2) return sample;
+        if (float.IsNaN(px) || float.IsNaN(py) || float.IsNaN(pz)) return sample;
 
         // (1) 选主轴
         int axis = ChooseAxis(anchors);
-        bad.Axis = axis;
+        sample.Axis = axis;
 
         // (2) 单调化
         if (!BuildMonotonicChain(anchors, axis, out int count, out int dropped))
-            return bad;
-        bad.DroppedAnchors = dropped;
+            return sample;
+        sample.DroppedAnchors = dropped;
 
         // (3) 总长度
         float total = _cumBuf[count - 1] + _ownBuf[count - 1];
-        if (total <= 1f) return bad; // 全段都没距离 → 无意义
+        if (total <= 1f) return sample; // 全段都没距离 → 无意义
 
         // (4) 玩家主轴值
         float playerAxis = (axis == AxisZ) ? pz : py;
@@ -232,17 +232,17 @@ public static class ProgressProjection
         float travelled = _cumBuf[seg] + local * _ownBuf[seg];
         float progress = travelled / total;
 
-        if (float.IsNaN(progress) || float.IsInfinity(progress)) return bad;
+        if (float.IsNaN(progress) || float.IsInfinity(progress)) return sample;
         if (progress < 0f) progress = 0f;
         if (progress > 1f) progress = 1f;
 
-        bad.Valid = true;
-        bad.Progress = progress;
-        bad.Travelled = travelled;
-        bad.Total = total;
-        bad.SegmentIndex = seg;
-        bad.SegmentT = local;
-        return bad;
+        sample.Valid = true;
+        sample.Progress = progress;
+        sample.Travelled = travelled;
+        sample.Total = total;
+        sample.SegmentIndex = seg;
+        sample.SegmentT = local;
+        return sample;
     }
 
     // ---- 内部管线 ----

@@ -37,11 +37,11 @@ namespace PeakCSR
 
                 var slot = Slot(__instance);
                 var text = label.text;
-                string biome = null;
-                // If the catalog lookup throws, biome stays null and the next replacement is still
+                string sceneName = null;
+                // If the catalog lookup throws, sceneName stays null and the next replacement is still
                 // attempted.
-                try { biome = MapCatalog.GetSceneName(slot); } catch { }
-                text = MapRevealMask.ReplaceToken(text, biome, MapRevealGate.HiddenText);
+                try { sceneName = MapCatalog.GetSceneName(slot); } catch { }
+                text = MapRevealMask.ReplaceToken(text, sceneName, MapRevealGate.HiddenText);
                 // The biome label is replaced as well, because the summary may show the level
                 // under that name rather than the scene name.
                 text = MapRevealMask.ReplaceToken(text, MapRevealMask.SafeBiomeLabel(slot), MapRevealGate.HiddenText);

@@ -153,13 +153,13 @@ namespace PeakCSR
             ascent = 0;
             rated = true;
             if (offset < 0 || offset >= MagicSpan) return false;
-            // Example: offset 44 is unrated, room 14 gives format code 1 and ascent code 4, so
+            // Example: offset 44 is unrated, rule code 14 gives format code 1 and ascent code 4, so
             // ascent is 3; this is accepted only if that format's ascent range allows 3.
             rated = offset < RatedOffsetSpan;
-            int room = rated ? offset : offset - RatedOffsetSpan;
-            if (room < 0 || room >= RatedOffsetSpan) return false;
-            int formatCode = room / 10;
-            int ascentCode = room % 10;
+            int ruleCode = rated ? offset : offset - RatedOffsetSpan;
+            if (ruleCode < 0 || ruleCode >= RatedOffsetSpan) return false;
+            int formatCode = ruleCode / 10;
+            int ascentCode = ruleCode % 10;
             if (formatCode < 0 || formatCode > 2) return false;
             PcsrRuleFormat decoded = (PcsrRuleFormat)formatCode;
             ascent = DecodeAscent(ascentCode);

@@ -100,14 +100,14 @@ public sealed class RulesetPanel
         _inputInvite = PeakWindowStyle.CreateInputField(Box, "InputInvite", "", BoxPad, 310, 200, 40, 19);
         UiKit.ConfigurePlainInput(_inputInvite, 12, true);
         float invRowY = 310;
-        const float joinHostGap = 10f, joinBtnW = 200f, btnX = BoxPad;
+        const float joinHostGap = 10f, inputW = 200f, inputX = BoxPad;
         // Join and host split the width left after the 200-wide input and two gaps; for iw = 552
         // each is (552 - 200 - 20) / 2 = 166, so join starts at x 234 and host at x 410.
-        float hostBtnW = (iw - joinBtnW - joinHostGap * 2) / 2f;
-        float hostX = btnX + joinBtnW + joinHostGap;
-        var btnJoin = PeakWindowStyle.CreatePill(Box, "BtnJoin", CsrLoc.T("hud.invite.join"), hostX, invRowY, hostBtnW, 40, 17);
+        float btnW = (iw - inputW - joinHostGap * 2) / 2f;
+        float joinX = inputX + inputW + joinHostGap;
+        var btnJoin = PeakWindowStyle.CreatePill(Box, "BtnJoin", CsrLoc.T("hud.invite.join"), joinX, invRowY, btnW, 40, 17);
         btnJoin.onClick.AddListener(OnJoinClicked);
-        var btnHost = PeakWindowStyle.CreatePill(Box, "BtnHost", CsrLoc.T("hud.invite.host"), hostX + hostBtnW + joinHostGap, invRowY, hostBtnW, 40, 17);
+        var btnHost = PeakWindowStyle.CreatePill(Box, "BtnHost", CsrLoc.T("hud.invite.host"), joinX + btnW + joinHostGap, invRowY, btnW, 40, 17);
         btnHost.onClick.AddListener(OnHostClicked);
         LocalizedTextBinder.BindPill(btnJoin, "hud.invite.join");
         LocalizedTextBinder.BindPill(btnHost, "hud.invite.host");
@@ -264,8 +264,8 @@ public sealed class RulesetPanel
         {
             // When no session runs, the button can be clicked only in Idle or Finished, or when
             // there is no coordinator, which matches the start guard in OnPracticeClicked.
-            bool canStart = Mc != null && Mc.State != CsMatchState.Idle && Mc.State != CsMatchState.Finished;
-            _btnPractice.interactable = !canStart;
+            bool startBlocked = Mc != null && Mc.State != CsMatchState.Idle && Mc.State != CsMatchState.Finished;
+            _btnPractice.interactable = !startBlocked;
             PeakWindowStyle.SetPillSelected(_btnPractice, false);
         }
     }

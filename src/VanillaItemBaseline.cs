@@ -142,24 +142,24 @@ namespace PeakCSR
                         if (names != null && names.Count > 0)
                         {
                             // 桶键按规格化后的版本号建, 规格化为空时用原键。
-                            string b = SanitizeGameVersion(kv.Key);
+                            string key = SanitizeGameVersion(kv.Key);
                             // When two keys sanitize to the same version, such as 1.2.3 and
                             // 1.2.3-fix, the later bucket overwrites the earlier one.
-                            if (string.IsNullOrEmpty(b)) b = kv.Key;
-                            _buckets[b] = names;
+                            if (string.IsNullOrEmpty(key)) key = kv.Key;
+                            _buckets[key] = names;
                         }
                     }
                 }
                 else
                 {
                     // 兼容扁平结构: { "gameVersion": "3.4.1-camp-fix", "names": ["..."] }
-                    string gv0 = (string)root["gameVersion"];
-                    HashSet<string> names0 = ReadNames(root);
-                    if (!string.IsNullOrEmpty(gv0) && names0 != null && names0.Count > 0)
+                    string gameVersion = (string)root["gameVersion"];
+                    HashSet<string> names = ReadNames(root);
+                    if (!string.IsNullOrEmpty(gameVersion) && names != null && names.Count > 0)
                     {
-                        string b0 = SanitizeGameVersion(gv0);
-                        if (string.IsNullOrEmpty(b0)) b0 = gv0;
-                        _buckets[b0] = names0;
+                        string key = SanitizeGameVersion(gameVersion);
+                        if (string.IsNullOrEmpty(key)) key = gameVersion;
+                        _buckets[key] = names;
                     }
                 }
             }

@@ -802,7 +802,7 @@ namespace PeakCSR.Practice
             string rejected = _session.Candidate.InviteCode;
             // The ruleset is read before Reset; the restart uses only its format and ascent, so a
             // sprint route is rolled again.
-            PracticeRuleset format = _session.Ruleset;
+            PracticeRuleset ruleset = _session.Ruleset;
             if (_launcher != null) _launcher.Abort();
             PracticeRunFlag.Release();
             PracticeRunGate.Disarm();
@@ -817,7 +817,7 @@ namespace PeakCSR.Practice
             }
 
             // 用保存的赛制/海拔立刻重启; 失败时标记失败。
-            RestartPracticeAfterHandoffFailure(format.Format, format.Ascent);
+            RestartPracticeAfterHandoffFailure(ruleset.Format, ruleset.Ascent);
         }
 
         /// <summary>
