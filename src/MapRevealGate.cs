@@ -8,7 +8,7 @@ using RankedPeak.Services;
 
 namespace PeakCSR;
 
-/// <summary>RP §4.15：有比赛时「已隐藏」按钮的统一展示门。</summary>
+/// <summary>有比赛时「已隐藏」按钮的统一展示门。</summary>
 public static class MapRevealGate
 {
     private const string HiddenKey = "hud.map.hidden";

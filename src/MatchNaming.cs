@@ -30,13 +30,13 @@ namespace PeakCSR
             if (formatFull != null) _formatFull = formatFull;
         }
 
-        /// <summary>原版阿斯岑逻辑名。</summary>
+        /// <summary>原版天阶 (Ascent) 逻辑名。</summary>
         public static string GetAscentDisplayName(int ascent)
         {
             return _ascentName(ascent);
         }
 
-        /// <summary>原版阿斯岑短名。</summary>
+        /// <summary>原版天阶 (Ascent) 短名。</summary>
         public static string GetAscentShortName(int ascent)
         {
             return _ascentShort(ascent);

@@ -147,7 +147,7 @@ namespace PeakCSR
             if (PreferChineseUi.Value != chinese) PreferChineseUi.Value = chinese;
         }
 
-        // 阿斯岑: -1 = 菜鸟新人, 0 = 标准顶峰, 1..8 = 天阶 N.
+        // 天阶 (Ascent): -1 = 菜鸟新人, 0 = 标准顶峰, 1..8 = 天阶 N.
         private static string AscentName(int ascent)
         {
             if (ascent < 0) return CsrLoc.T("ascent.name.tenderfoot");
