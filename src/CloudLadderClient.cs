@@ -445,8 +445,7 @@ namespace PeakCSR
                 // downloadHandler 也可能为 null
                 if (req.downloadHandler != null)
                 {
-                    var raw = req.downloadHandler.text;
-                    r.Text = raw ?? "";
+                    r.Text = req.downloadHandler.text ?? "";
                 }
             }
             catch (System.Exception e)
@@ -677,8 +676,8 @@ namespace PeakCSR
                 if (pb == null) continue;
                 // Accept valid PBs AND zero-PB rows that have at least one
                 // recorded finish.
-                var hasFinshButNoPb = pb.Finishes > 0 && pb.TotalMs > 0;
-                if (!pb.IsValid && !hasFinshButNoPb) continue;
+                var hasFinishButNoPb = pb.Finishes > 0 && pb.TotalMs > 0;
+                if (!pb.IsValid && !hasFinishButNoPb) continue;
                 var ci = (int)pb.Key.Category;
                 if (ci < 0 || ci > 3 || pb.Key.SubKey < 0 || pb.Key.SubKey > 15) continue;
                 var upTimeMs = pb.IsValid ? pb.TimeMs : (pb.TotalMs / pb.Finishes);

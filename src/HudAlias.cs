@@ -668,8 +668,7 @@ public static class RaceBoardNamePatch
             {
                 return;
             }
-            object rowsObject = _rowsField.GetValue(__instance);
-            System.Collections.IEnumerable rows = rowsObject as System.Collections.IEnumerable;
+            System.Collections.IEnumerable rows = _rowsField.GetValue(__instance) as System.Collections.IEnumerable;
             if (rows == null)
             {
                 return;

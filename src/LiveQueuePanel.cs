@@ -28,8 +28,7 @@ namespace PeakCSR
         private const float QueueCellW = 200f;
         private const float QueueBarX = 318f;
         /// <summary>
-        /// Summary rows sit 32 apart; the constructor adds the literals 32 and 64 to RowTopY, which
-        /// match RowH.
+        /// Summary rows sit RowH (32) apart below RowTopY.
         /// </summary>
         private const float HeadY = 54f, TotalY = 80f, MineY = 108f, RowTopY = 142f, RowH = 32f;
         private const float DetailTopY = 84f, DetailRowH = 22f;
@@ -112,9 +111,9 @@ namespace PeakCSR
             _lblQueueStd = BuildQueueRow(_summaryRoot, "QueueStd", CsrLoc.T("win.queue.mode.std"),
                 BoxPad, RowTopY, _queueBarW, out _barQueueStd);
             _lblQueueAsc = BuildQueueRow(_summaryRoot, "QueueAsc", CsrLoc.T("win.queue.mode.asc"),
-                BoxPad, RowTopY + 32f, _queueBarW, out _barQueueAsc);
+                BoxPad, RowTopY + RowH, _queueBarW, out _barQueueAsc);
             _lblQueueSpr = BuildQueueRow(_summaryRoot, "QueueSpr", CsrLoc.T("win.queue.mode.spr"),
-                BoxPad, RowTopY + 64f, _queueBarW, out _barQueueSpr);
+                BoxPad, RowTopY + RowH * 2f, _queueBarW, out _barQueueSpr);
             // These lookups depend on BuildQueueRow naming each label name + "_Label"; renaming
             // either side breaks the Find.
             LocalizedTextBinder.Bind(_summaryRoot.Find("QueueStd_Label").GetComponent<TMP_Text>(), "win.queue.mode.std");
@@ -400,12 +399,11 @@ namespace PeakCSR
         {
             if (bar == null)
                 return;
-            float maxW = _queueBarW;
             RectTransform rt = (RectTransform)bar.transform;
             Vector2 size = rt.sizeDelta;
             // The ratio is clamped to 0..1 and scaled to the bar width. For example, 0.5 of 234
             // gives a fill 117 wide.
-            size.x = Mathf.Clamp01(ratio) * maxW;
+            size.x = Mathf.Clamp01(ratio) * _queueBarW;
             rt.sizeDelta = size;
         }
     }

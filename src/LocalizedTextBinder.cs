@@ -85,8 +85,7 @@ namespace PeakCSR
             // Find with a plain name looks only at direct children of box.
             var headingTr = box.Find("Heading");
             if (headingTr == null) return;
-            var tmp = headingTr.GetComponent<TMP_Text>();
-            Bind(tmp, locKey);
+            Bind(headingTr.GetComponent<TMP_Text>(), locKey);
         }
 
         public static void UnbindAll(GameObjectScope scope)

@@ -343,7 +343,7 @@ namespace PeakCSR
             rw.Verdict = RowCell(rowRt, "Verdict", ColVerdictX, ColVerdictW, false);
             rw.Mode = RowCell(rowRt, "Mode", ColModeX, ColModeW, false);
             rw.Opponent = RowCell(rowRt, "Opp", ColOppX, ColOppW, false);
-            rw.Delta = RowCell(rowRt, "Delta", ColDeltaX, 50f, true);
+            rw.Delta = RowCell(rowRt, "Delta", ColDeltaX, ColDeltaW, true);
             rw.Elo = RowCell(rowRt, "Elo", ColEloX, ColEloW, true);
             rw.Time = RowCell(rowRt, "Time", ColTimeX, ColTimeW, true);
             _rows[idx] = rw;

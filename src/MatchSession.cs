@@ -1131,8 +1131,7 @@ namespace PeakCSR
                     if (ems < MinPlausibleSplitMs) ems = 0L;
                     if (ems > 0L)
                     {
-                        IRankedPeakGateway gw = _gw;
-                        ProgressPointInfo[] pts = gw.GetProgressPoints();
+                        ProgressPointInfo[] pts = _gw.GetProgressPoints();
                         int spanStart = Splits.RouteStartIndex;
                         int spanEnd = Splits.RouteEndIndex;
                         // Maps a progress-point index to its normalized biome title, or an empty

@@ -162,7 +162,7 @@ namespace PeakCSR
                 ConcludeMatch(session, true, CsrLoc.T("status.win.opp_left", session.OpponentName));
                 return;
             }
-            // 未确认链路健康前绝不结算胜负 (见 MatchGuardian.IsLocalConnectivityHealthy)。
+            // 未确认链路健康前绝不结算胜负 (见 ConnectivityGuardian.IsLocalConnectivityHealthy)。
             if (!_owner.Guardian.IsLocalConnectivityHealthy(session)) return;
             if (self.State == "finished")
             {
@@ -192,8 +192,8 @@ namespace PeakCSR
                 }
                 // The flag passed on is true only when the snapshot shows zero deaths. For
                 // example, Deaths 2 passes false and Deaths 0 passes true.
-                bool announceOnlySelf = self.Deaths > 0;
-                session.AnnounceSelfDnf(!announceOnlySelf);
+                bool hasDeaths = self.Deaths > 0;
+                session.AnnounceSelfDnf(!hasDeaths);
                 ConcludeMatch(session, false, CsrLoc.T("status.loss.dnf"));
                 return;
             }
@@ -508,9 +508,9 @@ namespace PeakCSR
             if (!isVoid)
             {
                 // The latest reported progress can only raise the best; a summit pins it to 1.
-                float ocrNow = ProgressMonotonicState.ReportedProgress;
-                if (ocrNow > session.MyBestProgress)
-                    session.MyBestProgress = ocrNow;
+                float reportedProgress = ProgressMonotonicState.ReportedProgress;
+                if (reportedProgress > session.MyBestProgress)
+                    session.MyBestProgress = reportedProgress;
                 if (selfSummited)
                     session.MyBestProgress = 1f;
             }
@@ -848,10 +848,9 @@ namespace PeakCSR
                     session.RetireLobbyAt = Time.realtimeSinceStartup + 3f;
                     return;
                 }
-                string curStatus = race.Status;
                 // This is an exact, case-sensitive match, unlike the status checks in
                 // EvaluateWinCondition.
-                if (curStatus == "finished")
+                if (race.Status == "finished")
                 {
                     session.RetireLobbyAt = -1f;  // RANKED 已自行收尾
                     return;

@@ -166,9 +166,7 @@ namespace PeakCSR
 
                 // Ready once any Tick has seen a non-empty allowlist, even if the latest count is
                 // 0.
-                bool allowlistEverLoaded = _allowlistEverLoaded;
-
-                ModAllowlistState state = allowlistEverLoaded
+                ModAllowlistState state = _allowlistEverLoaded
                     ? ModAllowlistState.Loaded
                     : ModAllowlistState.NotReady;
 

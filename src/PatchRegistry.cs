@@ -60,8 +60,7 @@ namespace PeakCSR
         {
             // Only attributes declared on the type itself count (inherit is false). Any
             // HarmonyPatch attribute qualifies, whatever its arguments.
-            var attrs = type.GetCustomAttributes(false);
-            foreach (var attr in attrs)
+            foreach (var attr in type.GetCustomAttributes(false))
                 if (attr is HarmonyPatch) return true;
             return false;
         }

@@ -98,8 +98,8 @@ namespace PeakCSR
                 // cap=4 gives HijackedMultiplayerRoom, and n=2 gives IntruderPresent.
                 if (strict && IsRatingRoomPatchActive())
                 {
-                    if (n > 1) return Verdict.IntruderPresent;
-                    if (cap > 1) return Verdict.HijackedMultiplayerRoom;
+                    if (n > OwnRoomPlayers) return Verdict.IntruderPresent;
+                    if (cap > OwnRoomCapacity) return Verdict.HijackedMultiplayerRoom;
                     return Verdict.Clean;
                 }
 

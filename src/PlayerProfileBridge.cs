@@ -53,7 +53,7 @@ public sealed class PlayerProfileBridge : IEncounterLedger
     public int FavoriteMap => _record.FavoriteMap;
     public int DislikedMap => _record.DislikedMap;
 
-    /// <summary>RP §4.13 UI 选国（可空）；变更直接落盘。</summary>
+    /// <summary>UI 选国（可空）；变更直接落盘。</summary>
     public string Country
     {
         get => _record.Country;
@@ -209,8 +209,7 @@ public sealed class PlayerProfileBridge : IEncounterLedger
         if (isRated)
         {
             totalDelta = EloEngine.ComputeDelta(record.Elo, opponentElo, actualScore, baseKFactor, combined, antiBoostWeight,
-                                                minWinDelta, minLoseDelta, progressBonus, out int b);
-            baseDelta = b;
+                                                minWinDelta, minLoseDelta, progressBonus, out baseDelta);
         }
         else
         {
