@@ -49,7 +49,7 @@ namespace PeakCSR
             catch (Exception ex)
             {
                 PcsrLog.LogWarning("[PeakCSR] 作废局退出房间失败（多半已断网，可忽略）: " + ex.Message);
-                session.RetireLobbyAt = Time.realtimeSinceStartup + 3f;
+                session.RetireLobbyAt = Time.realtimeSinceStartup + MatchSession.VoidRetryIntervalSeconds;
             }
         }
 
@@ -80,7 +80,7 @@ namespace PeakCSR
 
             // Example: entering Running at t=100 allows no judgement before t=104. LoadingLevel
             // entered at t=100 waits until t=125.
-            float graceSeconds = session.State == CsMatchState.LoadingLevel ? 25f : 4f;
+            float graceSeconds = session.State == CsMatchState.LoadingLevel ? MatchSession.ConnectivitySettleLoadingSeconds : MatchSession.ConnectivitySettleRunningSeconds;
             if (Time.realtimeSinceStartup - session.PhaseEnteredAt < graceSeconds)
                 return;
 
@@ -112,7 +112,7 @@ namespace PeakCSR
             // probes at once.
             if (Time.realtimeSinceStartup < session.NextConnectivityCheck)
                 return;
-            session.NextConnectivityCheck = Time.realtimeSinceStartup + 1f;
+            session.NextConnectivityCheck = Time.realtimeSinceStartup + MatchSession.ConnectivityCheckIntervalSeconds;
 
             if (IsLocalConnectivityHealthy(session))
             {
@@ -129,15 +129,15 @@ namespace PeakCSR
             if (session.ConnectivityDownSince < 0f)
             {
                 session.ConnectivityDownSince = Time.realtimeSinceStartup;
-                PcsrLog.LogWarning("[PeakCSR] 检测到本机对局连接异常，先观察 " + 8f.ToString() + " 秒。");
+                PcsrLog.LogWarning("[PeakCSR] 检测到本机对局连接异常，先观察 " + MatchSession.ConnectivityDownGraceSeconds.ToString() + " 秒。");
                 return;
             }
-            if (Time.realtimeSinceStartup - session.ConnectivityDownSince < 8f)
+            if (Time.realtimeSinceStartup - session.ConnectivityDownSince < MatchSession.ConnectivityDownGraceSeconds)
                 return;
 
             if (session.DisconnectConfirmed) return;
             session.DisconnectConfirmed = true;
-            PcsrLog.LogWarning("[PeakCSR] 本机连接中断超过 " + 8f.ToString() + "s，冻结胜负判定并进入观察窗。");
+            PcsrLog.LogWarning("[PeakCSR] 本机连接中断超过 " + MatchSession.ConnectivityDownGraceSeconds.ToString() + "s，冻结胜负判定并进入观察窗。");
             _gw.PushSystemChat(CsrLoc.T("chat.void.announced"));
             BeginDisconnectObservation(session, "local connection lost");
         }
@@ -190,7 +190,7 @@ namespace PeakCSR
             float now = Time.realtimeSinceStartup;
             if (now > session.VoidResendUntil) { return; }
             if (now < session.NextVoidResendAt) { return; }
-            session.NextVoidResendAt = now + 0.5f;
+            session.NextVoidResendAt = now + MatchSession.VoidResendIntervalSeconds;
             try
             {
                 if (_gw.SendChat(PcsrProtocol.EncodeVoid()))
@@ -280,7 +280,7 @@ namespace PeakCSR
                 session.OpponentHeartbeatStaleSince = -1f;
                 return;
             }
-            if (Time.realtimeSinceStartup - session.PhaseEnteredAt < 4f)
+            if (Time.realtimeSinceStartup - session.PhaseEnteredAt < MatchSession.ConnectivitySettleRunningSeconds)
             {
                 session.OpponentHeartbeatStaleSince = -1f;
                 return;
@@ -303,7 +303,7 @@ namespace PeakCSR
             }
 
             if (session.OpponentPingCapable && session.OpponentLastPacketAt > 0f
-                && Time.realtimeSinceStartup - session.OpponentLastPacketAt < 6f)
+                && Time.realtimeSinceStartup - session.OpponentLastPacketAt < MatchSession.OpponentPingStaleSeconds)
             {
                 session.OpponentHeartbeatStaleSince = -1f;
                 session.OpponentHeartbeatStaleProbeCount = 0;
@@ -322,20 +322,20 @@ namespace PeakCSR
             }
 
             if (Time.realtimeSinceStartup - session.OpponentHeartbeatStaleSince
-                < 15f)
+                < MatchSession.OpponentHeartbeatStaleSeconds)
             {
                 return;
             }
 
             if (Time.realtimeSinceStartup < session.NextHeartbeatStaleCheck) { return; }
-            session.NextHeartbeatStaleCheck = Time.realtimeSinceStartup + 2f;
+            session.NextHeartbeatStaleCheck = Time.realtimeSinceStartup + MatchSession.OpponentHeartbeatStaleProbeIntervalSeconds;
 
             // 需要连续三次探测（每 2s 一次）都看到心跳过期，避免单次抖动被误判成掉线。
             session.OpponentHeartbeatStaleProbeCount++;
-            if (session.OpponentHeartbeatStaleProbeCount < 3) { return; }
+            if (session.OpponentHeartbeatStaleProbeCount < MatchSession.OpponentHeartbeatStaleProbes) { return; }
 
             if (session.OpponentPingCapable && session.OpponentLastPacketAt > 0f
-                && Time.realtimeSinceStartup - session.OpponentLastPacketAt < 6f)
+                && Time.realtimeSinceStartup - session.OpponentLastPacketAt < MatchSession.OpponentPingStaleSeconds)
             {
                 session.OpponentHeartbeatStaleSince = -1f;
                 session.OpponentHeartbeatStaleProbeCount = 0;
@@ -354,7 +354,7 @@ namespace PeakCSR
             // after one verdict.
             session.DisconnectConfirmed = true;
             PcsrLog.LogWarning("[PeakCSR] 对手实时心跳与 PING 通道同时停滞超过"
-                + 15f.ToString() + "s 且服务端仍显示 running，判定为对手掉线，冻结胜负判定并进入观察窗。");
+                + MatchSession.OpponentHeartbeatStaleSeconds.ToString() + "s 且服务端仍显示 running，判定为对手掉线，冻结胜负判定并进入观察窗。");
             BeginDisconnectObservation(session, "opponent heartbeat stale");
         }
 
@@ -390,7 +390,7 @@ namespace PeakCSR
                 return;
 
             if (session.OpponentLastPacketAt > 0f
-                && now - session.OpponentLastPacketAt < 6f)
+                && now - session.OpponentLastPacketAt < MatchSession.OpponentPingStaleSeconds)
                 return;
             if (!string.IsNullOrEmpty(session.OpponentSteamId)
                 && _gw.IsOpponentHeartbeatFresh(session.OpponentSteamId))
@@ -433,12 +433,12 @@ namespace PeakCSR
             if (session.ObservingDisconnect) { return; }
             session.ObservingDisconnect = true;
             session.ObservationNeedsLiveEvidence = requireLiveEvidence;
-            session.DisconnectObserveUntil = Time.realtimeSinceStartup + 30f;
+            session.DisconnectObserveUntil = Time.realtimeSinceStartup + MatchSession.DisconnectObserveSeconds;
             session.DisconnectReason = reason ?? "";
-            session.StatusMessage = CsrLoc.T("status.reconnecting", Mathf.CeilToInt(30f));
+            session.StatusMessage = CsrLoc.T("status.reconnecting", Mathf.CeilToInt(MatchSession.DisconnectObserveSeconds));
             PcsrLog.LogWarning("[PeakCSR] 对局连接疑似中断 ("
                 + PlayerFacingReason.Describe(session.DisconnectReason) + ")，进入 "
-                + 30f.ToString()
+                + MatchSession.DisconnectObserveSeconds.ToString()
                 + " 秒观察窗，暂不结算。");
             session.Notify();
         }
@@ -515,7 +515,7 @@ namespace PeakCSR
             }
             // Once the count reaches 3, any later window can only end by expiry in
             // TickDisconnectObserver.
-            if (session.DisconnectRecoverCount >= 3)
+            if (session.DisconnectRecoverCount >= MatchSession.MaxDisconnectRecovers)
             {
                 PcsrLog.LogWarning("[PeakCSR] 观察窗已撤销 " + session.DisconnectRecoverCount
                     + " 次仍反复中断，不再撤销，交由观察窗到期收场。");
@@ -549,7 +549,7 @@ namespace PeakCSR
             if (IsHeartbeatFreshWithSlot(session, slot)) { return true; }
             if (session.OpponentLastPacketAt > 0f
                 && Time.realtimeSinceStartup - session.OpponentLastPacketAt
-                < 6f)
+                < MatchSession.OpponentPingStaleSeconds)
                 return true;
             return false;
         }
@@ -612,7 +612,7 @@ namespace PeakCSR
             if (!session.ObservationNeedsLiveEvidence) { return true; }
             if (session.LiveEverConnected || _gw.LiveConnected) { return true; }
             return session.OpponentLastPacketAt > 0f
-                && Time.realtimeSinceStartup - session.OpponentLastPacketAt < 6f;
+                && Time.realtimeSinceStartup - session.OpponentLastPacketAt < MatchSession.OpponentPingStaleSeconds;
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ namespace PeakCSR
             {
                 if (!_gw.LiveConnected) { return; }
                 float enteredAtGuest = session.RoomEnteredAt;
-                if (enteredAtGuest <= 0f || Time.realtimeSinceStartup - enteredAtGuest < 30f) { return; }
+                if (enteredAtGuest <= 0f || Time.realtimeSinceStartup - enteredAtGuest < MatchSession.HandshakeGraceSeconds) { return; }
                 if (IsOpponentChannelAlive(session)) { return; }
                 if (!session.EverReceivedPcsrPacket) { return; }
                 PcsrLog.LogWarning("[PeakCSR] 加入方握手宽限已满, 房主始终未发出任何 PCSR 包, 判定为原版房间, 主动退出 (房间=" + session.InviteCode + ")。");
@@ -72,7 +72,7 @@ namespace PeakCSR
             // Removal cannot happen before t=48, and it needs no opponent packet after t=42.
             bool liveUpLongEnough = liveUpNow
                 && handshakeAnchor > 0f
-                && Time.realtimeSinceStartup - handshakeAnchor > 30f;
+                && Time.realtimeSinceStartup - handshakeAnchor > MatchSession.HandshakeGraceSeconds;
 
             bool channelDown = !IsOpponentChannelAlive(session);
             if (!(liveUpNow && joinedLongEnough && opponentStillJoined && liveUpLongEnough && channelDown))
@@ -95,7 +95,7 @@ namespace PeakCSR
                 return;
             }
 
-            PcsrLog.LogWarning("[PeakCSR] 握手宽限 " + 30f.ToString()
+            PcsrLog.LogWarning("[PeakCSR] 握手宽限 " + MatchSession.HandshakeGraceSeconds.ToString()
                 + "s 内未收到对手任何 PCSR 包，移出房间。对手=" + PcsrDisplayName.ForLog(session.OpponentSteamId, session.OpponentName)
                 + " 已重发SYN=" + session.HandshakeSendCount + "次 其中成功交给实时连接=" + session.HandshakeSendOkCount
                 + "次 本机Live=" + (_gw.LiveConnected ? "已连" : "未连")
@@ -121,7 +121,7 @@ namespace PeakCSR
         private static bool IsOpponentChannelAlive(MatchSession session)
         {
             return session.OpponentLastPacketAt > 0f
-                && Time.realtimeSinceStartup - session.OpponentLastPacketAt < 6f;
+                && Time.realtimeSinceStartup - session.OpponentLastPacketAt < MatchSession.OpponentPingStaleSeconds;
         }
 
 

@@ -58,7 +58,7 @@ namespace PeakCSR
 
             // 大厅拉取飞行超时：解锁，让轮询继续。
             if (session.LobbyFetchInFlight && session.LobbyFetchStartedAt > 0f
-                && now - session.LobbyFetchStartedAt > 12f)
+                && now - session.LobbyFetchStartedAt > MatchSession.LobbyFetchTimeoutSeconds)
             {
                 // Lobby fetches have no generation, so unlocking only frees the slot; a late
                 // callback just clears the flags again and is filtered by IsStillCurrent and the
@@ -73,7 +73,7 @@ namespace PeakCSR
 
             // 建房 / 进房 飞行超时：解锁并作废本代请求；若仍处排队则尽快重试。
             if (session.RoomOpInFlight && session.RoomOpStartedAt > 0f
-                && now - session.RoomOpStartedAt > 15f)
+                && now - session.RoomOpStartedAt > MatchSession.RoomOpTimeoutSeconds)
             {
                 session.RoomOpInFlight = false;
                 session.RoomOpStartedAt = -1f;
@@ -154,7 +154,7 @@ namespace PeakCSR
             session.LobbyFetchStartedAt = Time.realtimeSinceStartup;
             // The next poll time is set before the request, so even a fast reply cannot cause
             // another fetch within 2.5 seconds.
-            session.NextLobbyPollTime = Time.realtimeSinceStartup + 2.5f;
+            session.NextLobbyPollTime = Time.realtimeSinceStartup + MatchSession.LobbyPollIntervalSeconds;
 
             _gw.FetchLobbies(
                 (entries, total) => {
@@ -262,7 +262,7 @@ namespace PeakCSR
                 session.Notify();
                 // The search state is kept and the next poll is pushed back 2.5 seconds, so the
                 // check repeats until a compatible room appears.
-                session.NextLobbyPollTime = Time.realtimeSinceStartup + 2.5f; // 稍后再试
+                session.NextLobbyPollTime = Time.realtimeSinceStartup + MatchSession.LobbyPollIntervalSeconds; // 稍后再试
                 return;
             }
 
@@ -340,7 +340,7 @@ namespace PeakCSR
             session.InviteCode = "";
             // A 5 second window is stored in SuppressRaceClosedUntil before LeaveRace, so it
             // already covers the leave that follows.
-            session.SuppressRaceClosedUntil = Time.realtimeSinceStartup + 5f;
+            session.SuppressRaceClosedUntil = Time.realtimeSinceStartup + MatchSession.SuppressRaceClosedWindowSeconds;
             try
             {
                 // A failed leave is only logged; the code proceeds as if the room were left.
@@ -392,13 +392,13 @@ namespace PeakCSR
             if (session.StartCountdownUntil > 0f) return;                                            // 倒计时中不迁
             // For example, a room entered at 100.0 s is not polled until 104.0 s, which gives the
             // room time to receive a joining opponent first.
-            if (session.RoomEnteredAt > 0f && Time.realtimeSinceStartup - session.RoomEnteredAt < 4f) return; // 刚进房先稳定
+            if (session.RoomEnteredAt > 0f && Time.realtimeSinceStartup - session.RoomEnteredAt < MatchSession.ConvergeMinRoomAgeSeconds) return; // 刚进房先稳定
             if (Time.realtimeSinceStartup < session.NextConvergePollTime) return;
             if (session.RoomOpInFlight) return; // 上个操作未结算
 
             session.ConvergeFetchInFlight = true;
             // Polls run at most every 3 seconds, whether the fetch succeeds or fails.
-            session.NextConvergePollTime = Time.realtimeSinceStartup + 3f;
+            session.NextConvergePollTime = Time.realtimeSinceStartup + MatchSession.ConvergePollIntervalSeconds;
 
             _gw.FetchLobbies(
                 (entries, total) => {
@@ -823,7 +823,7 @@ namespace PeakCSR
                     PcsrLog.LogWarning("[PeakCSR] 房间操作失败 (" + opKind + "): " + err);
                     _owner.TearDownSession("room_op_failed");
                 }
-                session.NextLobbyPollTime = Time.realtimeSinceStartup + 2.5f;
+                session.NextLobbyPollTime = Time.realtimeSinceStartup + MatchSession.LobbyPollIntervalSeconds;
                 session.Notify();
                 return;
             }
@@ -835,7 +835,7 @@ namespace PeakCSR
                 // Transient errors get five retries with a linear backoff: 2, 4, 6, 8 and 10
                 // seconds for tries one to five. The sixth error falls through to teardown.
                 session.LobbyErrorRetries++;
-                if (session.LobbyErrorRetries <= 5)
+                if (session.LobbyErrorRetries <= MatchSession.MaxTransientLobbyRetries)
                 {
                     float backoff = Mathf.Min(2f * session.LobbyErrorRetries, 10f);
                     session.NextLobbyRetryAt = Time.realtimeSinceStartup + backoff;
@@ -848,7 +848,7 @@ namespace PeakCSR
 
                     session.StatusMessage = CsrLoc.T("status.network_retrying", Mathf.CeilToInt(backoff));
                     PcsrLog.LogWarning("[PeakCSR] 开赛请求遇到瞬态网络错误，" + Mathf.CeilToInt(backoff) + "s 后重试 ("
-                        + session.LobbyErrorRetries + "/" + 5 + "): " + err);
+                        + session.LobbyErrorRetries + "/" + MatchSession.MaxTransientLobbyRetries + "): " + err);
                     session.Notify();
                     return;
                 }

@@ -1105,7 +1105,7 @@ namespace PeakCSR
             _rematchExpectFormat = format;
             _rematchExpectAscent = ascent;
             _rematchExpectRated = rated;
-            _rematchExpectUntil = Time.realtimeSinceStartup + 120f; // 2 分钟保留期, 覆盖换图全链路。
+            _rematchExpectUntil = Time.realtimeSinceStartup + MatchSession.RematchExpectWindowSeconds; // 2 分钟保留期, 覆盖换图全链路。
         }
 
         /// <summary>
@@ -1207,9 +1207,9 @@ namespace PeakCSR
             // return true and the room is dropped each time; the fourth raises the count to 4,
             // which exceeds 3, so the constraint is lifted and that opponent is accepted.
             session.RematchMismatchDrops++;
-            if (session.RematchMismatchDrops > 3)
+            if (session.RematchMismatchDrops > MatchSession.MaxRematchMismatchDrops)
             {
-                PcsrLog.LogWarning("[PeakCSR] 换图重开已放弃 " + 3
+                PcsrLog.LogWarning("[PeakCSR] 换图重开已放弃 " + MatchSession.MaxRematchMismatchDrops
                     + " 次不符的对手，解除约束按普通匹配继续。");
                 // Giving up clears both the session expectation and any coordinator copy, and
                 // removes the timed lock.
@@ -1222,7 +1222,7 @@ namespace PeakCSR
             PcsrLog.LogWarning("[PeakCSR] 换图重开: 本次撞到的不是原对手"
                 + " (期望 " + PcsrDisplayName.ForLog(session.ExpectedOpponentSteamId, "")
                 + ", 实际 " + PcsrDisplayName.ForLog(opponentSteamId, "")
-                + ")，退房重排 (第 " + session.RematchMismatchDrops + "/" + 3 + " 次)。");
+                + ")，退房重排 (第 " + session.RematchMismatchDrops + "/" + MatchSession.MaxRematchMismatchDrops + " 次)。");
             return true;
         }
 
@@ -1440,7 +1440,7 @@ namespace PeakCSR
         {
             // The window is measured from session start, so 30 s after queueing it ends even if
             // the session still exists.
-            _queueIntentUntil = Time.realtimeSinceStartup + 30f;
+            _queueIntentUntil = Time.realtimeSinceStartup + MatchSession.QueueIntentHideSeconds;
         }
 
         private void PublishIdleStatus(string msg)
@@ -1603,7 +1603,7 @@ namespace PeakCSR
             // t=116; a transition counts only until its deadline.
             if (s == null) return false;
             if (s.TransitionInFlight && Time.realtimeSinceStartup < s.TransitionDeadline) return true;
-            if (s.RoomOpInFlight && s.RoomOpStartedAt > 0f && Time.realtimeSinceStartup - s.RoomOpStartedAt < 15f) return true;
+            if (s.RoomOpInFlight && s.RoomOpStartedAt > 0f && Time.realtimeSinceStartup - s.RoomOpStartedAt < MatchSession.RoomOpTimeoutSeconds) return true;
             return false;
         }
 
@@ -1623,7 +1623,7 @@ namespace PeakCSR
             {
                 if (s.SettledAt < 0f) return;
                 float sinceSettled = Time.realtimeSinceStartup - s.SettledAt;
-                if (sinceSettled < 30f) return;
+                if (sinceSettled < MatchSession.AutoReturnAfterSettleSeconds) return;
                 // A player watching others with no pending queue intent is left in the room to
                 // keep watching.
                 if (PcsrLiveRaceGate.IsWatchingOthers() && !HasPendingMatchIntent()) return;
@@ -1796,8 +1796,8 @@ namespace PeakCSR
                 s.OppRerollVoteActive = true;
                 // The opponent's vote runs 30 s, and the config lock is extended to at least the
                 // same moment.
-                s.RerollVoteDeadline = Time.realtimeSinceStartup + 30f;
-                LockRerollFlow(30f);
+                s.RerollVoteDeadline = Time.realtimeSinceStartup + MatchSession.RerollVoteTimeoutSeconds;
+                LockRerollFlow(MatchSession.RerollVoteTimeoutSeconds);
                 PcsrLog.LogInfo("[PeakCSR] 收到对手的换图投票请求。");
                 Gateway.PushSystemChat(CsrLoc.T("chat.reroll.req_recv", s.OpponentName));
                 PcsrSfx.Play(PcsrSfxId.VoteStart, 1f, 1f);
@@ -2082,7 +2082,7 @@ namespace PeakCSR
             // force bypasses the 2 s spacing; the next regular ping is still scheduled 2 s after
             // this one.
             if (!force && now < s.NextPingSendAt) return;
-            s.NextPingSendAt = now + 2f;
+            s.NextPingSendAt = now + MatchSession.PingIntervalSeconds;
             try { Gateway.SendChat(PcsrProtocol.EncodePing()); } catch { }
         }
 
@@ -2321,9 +2321,9 @@ namespace PeakCSR
             if (!string.IsNullOrEmpty(s.BlockReason)) return;
             if (s.NextLobbyRetryAt > 0f && Time.realtimeSinceStartup < s.NextLobbyRetryAt) return;
             // The countdown end is set 5 s ahead; TickStartCountdown reads it every frame.
-            s.StartCountdownUntil = Time.realtimeSinceStartup + 5f;
-            PcsrLog.LogInfo("[PeakCSR] 双方就绪，开始 " + 5f.ToString() + " 秒开赛倒计时。");
-            Gateway.PushSystemChat(CsrLoc.T("chat.start_countdown", Mathf.RoundToInt(5f)));
+            s.StartCountdownUntil = Time.realtimeSinceStartup + MatchSession.StartCountdownSeconds;
+            PcsrLog.LogInfo("[PeakCSR] 双方就绪，开始 " + MatchSession.StartCountdownSeconds.ToString() + " 秒开赛倒计时。");
+            Gateway.PushSystemChat(CsrLoc.T("chat.start_countdown", Mathf.RoundToInt(MatchSession.StartCountdownSeconds)));
             PcsrSfx.Play(PcsrSfxId.MatchReady, 1f, 1f);
             NotifyStateChanged();
         }
@@ -2394,13 +2394,13 @@ namespace PeakCSR
             if (s.StartCountdownUntil > 0f) return false;
             if (s.StartAttemptAt < 0f) return false;
             // Example: an attempt at t=50 times out at 62 or later.
-            if (Time.realtimeSinceStartup - s.StartAttemptAt < 12f) return false;
+            if (Time.realtimeSinceStartup - s.StartAttemptAt < MatchSession.StartRetryGraceSeconds) return false;
             if (!s.OpponentVerified || string.IsNullOrEmpty(s.OpponentSteamId)) return false;
             s.StartAttempts++;
             s.StartAttemptAt = -1f;
             // Attempts 1 and 2 retry; the third leaves the room. The true return makes
             // TickActiveSession stop the current tick.
-            if (s.StartAttempts >= 3)
+            if (s.StartAttempts >= MatchSession.MaxStartAttempts)
             {
                 PcsrLog.LogWarning("[PeakCSR] 开赛连续 " + s.StartAttempts + " 次未生效，放弃本房间并返回匹配队列。");
                 s.StatusMessage = CsrLoc.T("status.start_failed");
@@ -2408,8 +2408,8 @@ namespace PeakCSR
                 LeaveMatch();
                 return true;
             }
-            PcsrLog.LogWarning("[PeakCSR] 开赛请求未生效 (" + s.StartAttempts + "/" + 3 + ")，重新握手并重试开赛。");
-            s.StatusMessage = CsrLoc.T("status.start_retrying", s.StartAttempts, 3);
+            PcsrLog.LogWarning("[PeakCSR] 开赛请求未生效 (" + s.StartAttempts + "/" + MatchSession.MaxStartAttempts + ")，重新握手并重试开赛。");
+            s.StatusMessage = CsrLoc.T("status.start_retrying", s.StartAttempts, MatchSession.MaxStartAttempts);
             // Clearing the start request lets TickActiveSession arm a new countdown on a later
             // tick.
             s.HostStartRequested = false;
@@ -2443,11 +2443,11 @@ namespace PeakCSR
             }
             // After more than 45 s of loading without entering the map, the match is voided with
             // the left-map reason.
-            if (Time.realtimeSinceStartup - s.LoadingSince > 45f)
+            if (Time.realtimeSinceStartup - s.LoadingSince > MatchSession.LoadingWatchdogSeconds)
             {
                 s.LoadingSince = -1f;
-                s.StatusMessage = CsrLoc.T("status.loading_stuck", Mathf.RoundToInt(45f));
-                PcsrLog.LogWarning("[PeakCSR] 加载超时 " + 45f.ToString() + "s 仍未进入对局场景，本局无法续接。");
+                s.StatusMessage = CsrLoc.T("status.loading_stuck", Mathf.RoundToInt(MatchSession.LoadingWatchdogSeconds));
+                PcsrLog.LogWarning("[PeakCSR] 加载超时 " + MatchSession.LoadingWatchdogSeconds.ToString() + "s 仍未进入对局场景，本局无法续接。");
                 NotifyStateChanged();
                 Settlement.ConcludeVoid(s, CsrLoc.T("status.void_left_map"));
             }

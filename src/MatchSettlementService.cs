@@ -453,8 +453,8 @@ namespace PeakCSR
             {
                 session.VoidBroadcasted = false;
             }
-            session.VoidResendUntil = Time.realtimeSinceStartup + 15f;
-            session.NextVoidResendAt = Time.realtimeSinceStartup + 0.5f;
+            session.VoidResendUntil = Time.realtimeSinceStartup + MatchSession.VoidResendSeconds;
+            session.NextVoidResendAt = Time.realtimeSinceStartup + MatchSession.VoidResendIntervalSeconds;
 
             // 作废局的本地结算与战报展示先于任何网络动作。
             ConcludeMatchInternal(session, false, reason, true, false);
@@ -838,14 +838,14 @@ namespace PeakCSR
                 if (!_gw.ServiceAvailable)
                 {
                     PcsrLog.LogWarning("[PeakCSR] 作废局收尾暂不可用 (服务未就绪)，稍后重试。");
-                    session.RetireLobbyAt = Time.realtimeSinceStartup + 3f;
+                    session.RetireLobbyAt = Time.realtimeSinceStartup + MatchSession.VoidRetryIntervalSeconds;
                     return;
                 }
                 RaceInfo race = _gw.CurrentRace;
                 if (race == null)
                 {
                     PcsrLog.LogWarning("[PeakCSR] 作废局收尾时拿不到房间快照，稍后重试。");
-                    session.RetireLobbyAt = Time.realtimeSinceStartup + 3f;
+                    session.RetireLobbyAt = Time.realtimeSinceStartup + MatchSession.VoidRetryIntervalSeconds;
                     return;
                 }
                 // This is an exact, case-sensitive match, unlike the status checks in
