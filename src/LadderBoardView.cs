@@ -235,8 +235,8 @@ public sealed class LadderBoardView : MonoBehaviour
 
         // 1300 by 920 window with an 82-pixel title bar; the body coordinates below assume a
         // usable width of 1248.
-        _window = PeakWindowStyle.CreateWindow(_root, "PcsrBoard", 1300f, 920f,
-            82f, CsrLoc.T("win.board.window.title"), "");
+        _window = PeakWindowStyle.CreateWindow(_root, "PcsrBoard", MenuLayout.BoardWindowWidth, MenuLayout.BoardWindowHeight,
+            MenuLayout.BoardTitleBarHeight, CsrLoc.T("win.board.window.title"), "");
 
         var title = _window.Title;
         if (title != null)

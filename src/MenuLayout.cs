@@ -1,6 +1,7 @@
 /*
  * Holds the pixel geometry of the main menu window and the standalone board window as constants,
- * which PcsrMenuWindow copies to place its title bar and panels.
+ * which PcsrMenuWindow copies to place its title bar and panels and LadderBoardView reads to size
+ * its window.
  */
 namespace PeakCSR
 {

@@ -46,7 +46,7 @@ namespace PeakCSR
 
                 // Example: peakY = 1200 gives a threshold of 950. Center.y = 960 passes, and 940
                 // fails.
-                bool heightOk = c.Center.y >= peakY - 250f;
+                bool heightOk = c.Center.y >= peakY - SummitHeightGuard.HeightTolerance;
                 SummitHeightGuard.ProbeOnce(c.Center, peakY, heightOk);
                 if (heightOk)
                 {
@@ -83,7 +83,7 @@ namespace PeakCSR
                 }
                 // A win below the threshold leaves the character unmarked, so the Win fallback
                 // reports it.
-                if (c.Center.y >= peakY - 250f)
+                if (c.Center.y >= peakY - SummitHeightGuard.HeightTolerance)
                     SummitHeightGuard.MarkSummited(c, "height_ok");
             }
             catch { }
