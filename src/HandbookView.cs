@@ -905,7 +905,7 @@ namespace PeakCSR
 
             // 版本号（居中；整行走本地化键）
             _lblVersion = PW.CreateText(_window.Body, "VersionLabel",
-                CsrLoc.T("handbook.footer.version", "0.6.30"), 15f,
+                CsrLoc.T("handbook.footer.version", PluginInfo.PLUGIN_VERSION), 15f,
                 PW.TextMuted, TextAlignmentOptions.Center);
             // The version text spans the full row and is centred; the cloud label covers the left
             // end and the 460-wide environment label starts at x 794.
@@ -925,7 +925,7 @@ namespace PeakCSR
         {
             if (_lblCloud != null) _lblCloud.text = CloudStatusText();
             if (_cloudDot != null) _cloudDot.color = CloudStatusColor();
-            if (_lblVersion != null) _lblVersion.text = CsrLoc.T("handbook.footer.version", "0.6.30");
+            if (_lblVersion != null) _lblVersion.text = CsrLoc.T("handbook.footer.version", PluginInfo.PLUGIN_VERSION);
             if (_lblEnv != null) _lblEnv.text = EnvText();
         }
 

@@ -148,9 +148,9 @@ namespace PeakCSR
 
             bool dirty = session.RuleDowngraded || CustomRuleGuard.IsDirtyRace(_gw.CurrentRace);
             string packet = (kind == "ACK")
-                ? PcsrProtocol.EncodeAck(elo, "0.6.30", session.Format, session.IsRatedMatch,
+                ? PcsrProtocol.EncodeAck(elo, PluginInfo.PLUGIN_VERSION, session.Format, session.IsRatedMatch,
                     minV, violations, dirty)
-                : PcsrProtocol.EncodeSyn(elo, "0.6.30", session.Format, session.IsRatedMatch,
+                : PcsrProtocol.EncodeSyn(elo, PluginInfo.PLUGIN_VERSION, session.Format, session.IsRatedMatch,
                     minV, violations, dirty);
             session.HandshakeSendCount++;
             if (_gw.SendChat(packet))

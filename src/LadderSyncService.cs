@@ -457,7 +457,7 @@ namespace PeakCSR
         /// </summary>
         private static void EvaluateVersionInfo(VersionCheckInfo info)
         {
-            string local = "0.6.30";
+            string local = PluginInfo.PLUGIN_VERSION;
             info.State = "unknown";
 
             // 契约字段：与本机协议版本不一致 → 阻断。缺失（旧云端）时保持旧行为不阻断。

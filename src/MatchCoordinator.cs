@@ -48,7 +48,7 @@ namespace PeakCSR
         public readonly PlayerProfileBridge Profile;
 
         // 本机插件版本与协议版本 (握手版本闸门用)。
-        private const string LocalPluginVersion = "0.6.30";
+        private const string LocalPluginVersion = PluginInfo.PLUGIN_VERSION;
         /// <summary>
         /// Passed with LocalPluginVersion into PcsrVersionGate.Evaluate. A different number
         /// reported by the opponent's handshake can produce a ProtocolMismatch verdict that blocks
