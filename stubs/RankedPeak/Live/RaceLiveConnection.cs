@@ -1,7 +1,7 @@
 // Stand-in for the race add-on's live race link (the race add-on the plug-in builds on): while this
 // client is in a race room it posts the local live frame to the race server every quarter second and
 // gets back the room's snapshot, the chat lines since the last one it saw and the race clock. It keeps
-// the other participants' live states by slot and relays chat both ways.
+// the other participants' live states by slot and relays chat both ways, its own lines in the order written.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -31,6 +31,8 @@ namespace RankedPeak.Live
         private int _generation;
         private readonly Dictionary<byte, LiveState> _peers = new Dictionary<byte, LiveState>();
         private readonly Dictionary<byte, string> _peerSteamIds = new Dictionary<byte, string>();
+        private readonly Queue<KeyValuePair<string, JObject>> _outgoingChat = new Queue<KeyValuePair<string, JObject>>();
+        private bool _sendingChat;
 
         /// <summary>The link is wanted (this client is in a race room).</summary>
         public bool IsActive => _code != null;
@@ -87,11 +89,23 @@ namespace RankedPeak.Live
         public bool SendChat(string body)
         {
             if (string.IsNullOrEmpty(body) || !IsConnected) return false;
-            string code = _code;
             JObject req = new JObject { ["steamId"] = SteamIdentity.GetSteamId64(), ["body"] = body };
-            StartCoroutine(RaceBackend.Post("/api/races/" + code + "/chat", req, null,
-                err => RankedPeakPlugin.Log?.LogWarning("chat line not delivered: " + err)));
+            _outgoingChat.Enqueue(new KeyValuePair<string, JObject>(_code, req));
+            if (!_sendingChat) StartCoroutine(SendQueuedChat());
             return true;
+        }
+
+        /// <summary>Lines go out one after another in the order they were written, as over one link.</summary>
+        private IEnumerator SendQueuedChat()
+        {
+            _sendingChat = true;
+            while (_outgoingChat.Count > 0)
+            {
+                KeyValuePair<string, JObject> line = _outgoingChat.Dequeue();
+                yield return RaceBackend.Post("/api/races/" + line.Key + "/chat", line.Value, null,
+                    err => RankedPeakPlugin.Log?.LogWarning("chat line not delivered: " + err));
+            }
+            _sendingChat = false;
         }
 
         private void Update()
